@@ -1,0 +1,1 @@
+namespace AdvancedSharpAdbClient; internal static class Placeholder {}
