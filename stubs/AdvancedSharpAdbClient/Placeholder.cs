@@ -1,1 +1,0 @@
-namespace AdvancedSharpAdbClient; internal static class Placeholder {}
