@@ -1061,10 +1061,10 @@ public sealed partial class AdbService : IAdbService
     {
         try
         {
-            // shouldRedirect is false for the live stream, with lines handed to onLine as they
+            // captureOutput is false for the live stream, with lines handed to onLine as they
             // arrive.
             await processRunner.RunAsync(AppPaths.AdbExe, BuildLogcatArgs(serial, bufferArgs, dump: false), onLine,
-                shouldRedirect: false, cancellationToken: cancellationToken).ConfigureAwait(false);
+                captureOutput: false, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -1077,7 +1077,7 @@ public sealed partial class AdbService : IAdbService
         CancellationToken cancellationToken = default)
     {
         var result = await processRunner.RunAsync(AppPaths.AdbExe, BuildLogcatArgs(serial, bufferArgs, dump: true),
-            null, shouldRedirect: true, TimeSpan.FromMinutes(2), cancellationToken: cancellationToken).ConfigureAwait(false);
+            null, captureOutput: true, TimeSpan.FromMinutes(2), cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!result.Success)
         {
             string error = result.StandardError.Trim();
@@ -1231,7 +1231,7 @@ public sealed partial class AdbService : IAdbService
     private Task<ProcessResult> RunAdbCliAsync(string serial, string arguments, Action<string>? onOutputLine,
         CancellationToken cancellationToken)
         => processRunner.RunAsync(AppPaths.AdbExe, $"-s {serial} {arguments}",
-            onLine: onOutputLine, shouldRedirect: true, cancellationToken: cancellationToken);
+            onOutputLine: onOutputLine, captureOutput: true, cancellationToken: cancellationToken);
 
     private static string BuildLogcatArgs(string serial, string bufferArgs, bool dump)
     {

@@ -186,9 +186,9 @@ public sealed class AppDownloader
             // so two parts with the same name would collide here.
             var local = Path.Combine(folder, part.FileName);
 
-            // No transform: the bytes must stay exactly as on the device so they can be verified.
+            // A plain pull: the bytes must stay exactly as on the device so they can be verified.
             await _adbService
-                .PullAsync(serial, part.DevicePath, local, transform: null, cancellationToken)
+                .PullAsync(serial, part.DevicePath, local, onOutputLine: null, cancellationToken)
                 .ConfigureAwait(false);
             // Checked again after the pull so a cancellation is not followed by hashing a file
             // that may be incomplete.

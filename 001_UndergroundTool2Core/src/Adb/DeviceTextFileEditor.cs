@@ -121,7 +121,7 @@ public sealed class DeviceTextFileEditor
             async local =>
             {
                 await File.WriteAllBytesAsync(local, bytes, cancellationToken);
-                return await this.adb.PushAsync(file.Serial, local, file.Path, progress: null, cancellationToken);
+                return await this.adb.PushAsync(file.Serial, local, file.Path, onOutputLine: null, cancellationToken);
             });
 
         // The push result alone is not trusted; the size on the device after the write must equal
@@ -158,7 +158,7 @@ public sealed class DeviceTextFileEditor
         WithLocalCopyAsync(
             async local =>
             {
-                await this.adb.PullAsync(serial, devicePath, local, progress: null, cancellationToken);
+                await this.adb.PullAsync(serial, devicePath, local, onOutputLine: null, cancellationToken);
                 return await File.ReadAllBytesAsync(local, cancellationToken);
             });
 

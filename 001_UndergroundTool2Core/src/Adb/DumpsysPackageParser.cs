@@ -32,13 +32,13 @@ internal static class DumpsysPackageParser
         return new AppDetails(
             PackageName: packageName,
             Type: Type(block),
-            Version: Value(block, "versionName"),
+            VersionName: Value(block, "versionName"),
             VersionCode: Value(block, "versionCode"),
             MinSdk: Value(block, "minSdk"),
             TargetSdk: Value(block, "targetSdk"),
             PrimaryAbi: NullableValue(block, "primaryCpuAbi"),
             SecondaryAbi: NullableValue(block, "secondaryCpuAbi"),
-            SignatureVersion: version,
+            SigningScheme: version,
             SignatureDigest: signature,
             ApkSizeBytes: apkSizeBytes,
             FirstInstallTime: LineValue(block, "firstInstallTime"),
@@ -47,10 +47,10 @@ internal static class DumpsysPackageParser
             DataDir: LineValue(block, "dataDir"),
             CodePath: LineValue(block, "codePath"),
             Permissions: Permissions(block),
-            ExportedActivities: ComponentsIn(dumpsys, "Activity Resolver Table:", packageName),
-            ExportedServices: ComponentsIn(dumpsys, "Service Resolver Table:", packageName),
-            ExportedReceivers: ComponentsIn(dumpsys, "Receiver Resolver Table:", packageName),
-            ContentProviders: Providers(dumpsys, packageName));
+            Activities: ComponentsIn(dumpsys, "Activity Resolver Table:", packageName),
+            Services: ComponentsIn(dumpsys, "Service Resolver Table:", packageName),
+            Receivers: ComponentsIn(dumpsys, "Receiver Resolver Table:", packageName),
+            Providers: Providers(dumpsys, packageName));
     }
 
     /// <summary>Sums the sizes <c>du</c> printed in kibibytes into bytes.</summary>

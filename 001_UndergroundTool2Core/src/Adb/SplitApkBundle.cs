@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using UndergroundTool2.Core.Apk;
 
 namespace UndergroundTool2.Core.Adb;
 

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Linq;
 using UndergroundTool2.Core.Apk;
 
-namespace UndergroundTool2.Core.Apps;
+namespace UndergroundTool2.Core.Adb;
 
 /// <summary>
 /// What the app manager says about an action before asking for it and after

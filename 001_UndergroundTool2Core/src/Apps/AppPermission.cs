@@ -1,4 +1,4 @@
-namespace UndergroundTool2.Core.Apps;
+namespace UndergroundTool2.Core.Adb;
 
 /// <summary>
 /// One permission the package declares, and its state -- the line the app

@@ -1,11 +1,11 @@
 namespace UndergroundTool2.Core.Cloud;
 
 /// <summary>
-/// Installed is listed apart from Confirmed and Unconfirmed.
+/// Installed is listed apart from Confirmed and PendingConfirmation.
 /// </summary>
 public enum CloudAgentUpdateOutcome
 {
     Confirmed = 0,
-    Unconfirmed = 1,
+    PendingConfirmation = 1,
     Installed = 2,
 }

@@ -86,6 +86,11 @@ public sealed class CloudBridgeService : ICloudBridgeService, IDisposable
     internal TimeSpan RetryDelay { get; set; } = TimeSpan.FromSeconds(1.5);
 
     /// <summary>
+    /// How many relays a connect asks for before it gives up.
+    /// </summary>
+    private const int ConnectAttempts = 3;
+
+    /// <summary>
     /// A snapshot list; pairing sessions are filtered out by the id recorded at open.
     /// </summary>
     public IReadOnlyList<CloudBridgedSession> Sessions =>
@@ -97,6 +102,47 @@ public sealed class CloudBridgeService : ICloudBridgeService, IDisposable
     /// </summary>
     public async Task<CloudBridgedSession> OpenPairingAsync(CloudDevice device, CancellationToken cancellationToken = default) =>
         await StartSessionAsync(device, CloudSessionTarget.Pairing, cancellationToken).ConfigureAwait(false);
+
+    /// <summary>
+    /// Opens a session to the device and attaches adb to its loopback end, so the device is
+    /// listed under the session's serial. A relay adb could not use is abandoned and a fresh one
+    /// asked for, up to <see cref="ConnectAttempts"/> times; a refusal that points at pairing is
+    /// not retried.
+    /// </summary>
+    public async Task<CloudBridgedSession> ConnectAsync(CloudDevice device, CloudSessionTarget target, CancellationToken cancellationToken = default)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            var session = await StartSessionAsync(device, target, cancellationToken).ConfigureAwait(false);
+            string result;
+            try
+            {
+                result = await _adbService.ConnectAsync(CloudBridgedSession.LoopbackHost, session.LocalPort, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                await AbandonAttemptAsync(session).ConfigureAwait(false);
+                throw;
+            }
+
+            var outcome = AdbConnectResult.Classify(result);
+            if (outcome.Attached())
+            {
+                _devicesBySession[session.SessionId] = new BridgedDevice(session, device, target);
+                RaiseBridgesChanged();
+                return session;
+            }
+
+            // Both are read before the abandon, whose own closure would otherwise be what they tell.
+            var failure = ConnectFailure(outcome, device, target, result, FarSideReason(session.SessionId), _sessions.DeviceAnswered(session.SessionId));
+            await AbandonAttemptAsync(session).ConfigureAwait(false);
+            if (failure is CloudAdbConnectRejectedException || attempt == ConnectAttempts)
+                throw failure;
+
+            _logger.LogInformation("Connecting {Device} failed ({Reason}); asking for a fresh relay", device.Name, failure.Message);
+            await Task.Delay(RetryDelay * attempt, cancellationToken).ConfigureAwait(false);
+        }
+    }
 
     private async Task<CloudBridgedSession> StartSessionAsync(CloudDevice device, CloudSessionTarget target, CancellationToken cancellationToken)
     {
@@ -514,7 +560,7 @@ public sealed class CloudBridgeService : ICloudBridgeService, IDisposable
         // "Unauthorized" is the inner adb server's answer when the handshake
         // at the end of the connect is refused, which points at pairing
         // rather than at the symptom below.
-        if (target == CloudSessionTarget.Connect
+        if (target == CloudSessionTarget.Adbd
             && (outcome == AdbConnectOutcome.Unauthorized
                 || RefusedOverWirelessDebugging(outcome, device, gatewayReason, deviceAnswered)))
         {

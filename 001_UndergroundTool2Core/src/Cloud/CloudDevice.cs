@@ -99,6 +99,12 @@ public sealed record CloudDevice
   public bool? InputConnected { get; init; }
 
   /// <summary>
+  /// Whether the gateway passes a request for screen sharing on to the agent, so the owner can be
+  /// asked from here. <c>false</c> when the field is absent.
+  /// </summary>
+  public bool GatewayRelaysScreenShare { get; init; }
+
+  /// <summary>
   /// Whether the agent is exempt from battery optimisation; <see langword="null"/> when not reported.
   /// </summary>
   public bool? BatteryExempt { get; init; }

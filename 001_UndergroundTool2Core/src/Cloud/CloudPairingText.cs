@@ -10,7 +10,7 @@ public static class CloudPairingText
     /// </summary>
     public static string? Refusal(CloudTeamKeyStatus status) => status switch
     {
-        CloudTeamKeyStatus.Missing =>
+        CloudTeamKeyStatus.NotServed =>
             "Pairing needs the team key, and the gateway has not provided one.",
 
         CloudTeamKeyStatus.InEffect => null,

@@ -1,5 +1,10 @@
+using System.Collections.Frozen;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 
 namespace UndergroundTool2.Core.Cloud;
 
@@ -154,189 +159,133 @@ public sealed record CloudGroupMember
     public required string Name { get; init; }
 }
 
-public sealed record CloudCreateGroupMessage : CloudControlMessage
-{
-    public required string Name { get; init; }
-}
-
-public sealed record CloudRenameGroupMessage : CloudControlMessage
-{
-    public required Guid GroupId { get; init; }
-    public required string Name { get; init; }
-}
-
-public sealed record CloudSetGroupVisibilityMessage : CloudControlMessage
-{
-    public required Guid GroupId { get; init; }
-    public required CloudGroupVisibility Visibility { get; init; }
-}
-
-public sealed record CloudDeleteGroupMessage : CloudControlMessage
-{
-    public required Guid GroupId { get; init; }
-}
-
-public sealed record CloudMoveDeviceMessage : CloudControlMessage
-{
-    public required Guid EndpointId { get; init; }
-    public required Guid ToGroupId { get; init; }
-}
-
-public sealed record CloudForgetDeviceMessage : CloudControlMessage
-{
-    public required Guid EndpointId { get; init; }
-}
-
-public sealed record CloudListUsersMessage : CloudControlMessage;
-
-public sealed record CloudUsersMessage : CloudControlMessage
-{
-    public required IReadOnlyList<CloudUser> Users { get; init; }
-}
-
-public sealed record CloudCreateUserMessage : CloudControlMessage
-{
-    public required string Name { get; init; }
-    /// <summary>
-    /// Defaults to false when the field is absent, so a new user is not an admin unless the sender
-    /// says so.
-    /// </summary>
-    public bool IsAdmin { get; init; }
-}
-
-public sealed record CloudUserCreatedMessage : CloudControlMessage
-{
-    public required CloudUser User { get; init; }
-    /// <summary>
-    /// The token only ever travels here, beside the user it was issued for; CloudUser itself has no
-    /// token field.
-    /// </summary>
-    public required string Token { get; init; }
-}
-
-public sealed record CloudUpdateUserMessage : CloudControlMessage
-{
-    public required string UserId { get; init; }
-    public required string Name { get; init; }
-    /// <summary>
-    /// Not nullable, so a message that leaves this out resets the user to non-admin rather than
-    /// keeping the current setting.
-    /// </summary>
-    public bool IsAdmin { get; init; }
-}
-
-public sealed record CloudRotateTokenMessage : CloudControlMessage
-{
-    public required string UserId { get; init; }
-}
-
-public sealed record CloudRemoveUserMessage : CloudControlMessage
-{
-    public required string UserId { get; init; }
-}
-
-public sealed record CloudOrphanGroupsMessage : CloudControlMessage
+/// <summary>
+/// The wire contract with the gateway: its endpoints, the protocol version and the JSON options
+/// messages are read and written with.
+/// </summary>
+public static class CloudProtocol
 {
     /// <summary>
-    /// Count is sent next to DomainIds, and nothing here makes the two agree, so a reader should
-    /// not assume Count equals the number of ids.
+    /// The one version both ends accept.
     /// </summary>
-    public required IReadOnlyList<int> DomainIds { get; init; }
-    public required int Count { get; init; }
-}
+    public const int Version = 1;
 
-public sealed record CloudIdentityMessage : CloudControlMessage;
-
-public sealed record CloudResolveOrphanGroupMessage : CloudControlMessage
-{
-    public required int DomainId { get; init; }
-
-    public required string TargetGroupName { get; init; }
-}
-
-public sealed record CloudReportAdbPairedMessage : CloudControlMessage
-{
-    public required Guid EndpointId { get; init; }
-
-    public required string PairingServiceType { get; init; }
-}
-
-public sealed record CloudReportAdbUnpairedMessage : CloudControlMessage
-{
-    public required Guid EndpointId { get; init; }
-}
-
-public sealed record CloudRecheckDeviceMessage : CloudControlMessage
-{
-    public required Guid EndpointId { get; init; }
-}
-
-public sealed record CloudErrorMessage : CloudControlMessage
-{
-    public required string Code { get; init; }
-    public required string Message { get; init; }
     /// <summary>
-    /// Set when the error concerns a single device; null for errors not tied to any endpoint.
+    /// These are matched with ordinal comparison against the raw JSON, so the casing here must
+    /// match what the gateway sends.
     /// </summary>
-    public Guid? EndpointId { get; init; }
-}
+    internal const string TypeProperty = "type";
+    internal const string DeviceStateType = "deviceState";
+    internal const string AttachedType = "attached";
 
-// ────────────────────────────────────────────────────────────────────────────────────────────
-// Session messages
-// ────────────────────────────────────────────────────────────────────────────────────────────
-
-public sealed record CloudOpenSessionMessage : CloudControlMessage
-{
-    public required Guid EndpointId { get; init; }
-}
-
-public sealed record CloudSessionOpenedMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
     /// <summary>
-    /// Every field after SessionId is optional, so a reply can carry just the session id.
-    /// DeviceReachable reads false when the field is absent.
+    /// The most a control frame may be: 64 KiB.
     /// </summary>
-    public Guid? EndpointId { get; init; }
-    public Guid? GroupId { get; init; }
-    public string? GroupName { get; init; }
-    public string? DeviceId { get; init; }
-    public string? DeviceKey { get; init; }
-    public bool DeviceReachable { get; init; }
-}
+    internal const int MaxControlFrameBytes = 64 * 1024;
 
-public sealed record CloudCloseSessionMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
-}
-
-public sealed record CloudRequestScreenShareMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
     /// <summary>
-    /// Without a value on the wire, this falls to the enum's default member.
+    /// <c>wss://host/client</c> from either spelling a gateway URL may have been typed as.
     /// </summary>
-    public ScreenShareMode Mode { get; init; }
-}
+    internal static Uri ControlUri(Uri baseUrl) => Endpoint(baseUrl, "/client", webSocket: true);
 
-public sealed record CloudRequestInstallMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
-    public required string ApkPath { get; init; }
-}
+    /// <summary>
+    /// The socket a session's device data is carried on.
+    /// </summary>
+    internal static Uri SessionDataUri(Uri baseUrl) => Endpoint(baseUrl, "/session/data", webSocket: true);
 
-public sealed record CloudRequestUninstallMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
-}
+    /// <summary>
+    /// Mints an address from an operator token for somebody else to install with.
+    /// </summary>
+    internal static Uri EnrollMintUri(Uri baseUrl) => Endpoint(baseUrl, "/enroll/mint", webSocket: false);
 
-public sealed record CloudSessionStateMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
-    public required bool Reachable { get; init; }
-}
+    /// <summary>Liveness, which answers whether the gateway is up rather than whether this client is in.</summary>
+    internal static Uri HealthUri(Uri baseUrl) => Endpoint(baseUrl, "/health", webSocket: false);
 
-public sealed record CloudDeviceGoneMessage : CloudControlMessage
-{
-    public required string SessionId { get; init; }
+    /// <summary>
+    /// The agent's APK, from the gateway rather than from anywhere else.
+    /// </summary>
+    internal static Uri AgentApkUri(Uri baseUrl) => Endpoint(baseUrl, "/agent.apk", webSocket: false);
+
+    /// <summary>
+    /// The gateway's own record of which agent build it holds.
+    /// </summary>
+    internal static Uri AgentVersionUri(Uri baseUrl) => Endpoint(baseUrl, "/agent.json", webSocket: false);
+
+    /// <summary>
+    /// The same PEM the enrolment bundle carries, fetched for a device that was enrolled before
+    /// the team's key was generated.
+    /// </summary>
+    internal static Uri TeamKeyUri(Uri baseUrl) => Endpoint(baseUrl, "/team-key", webSocket: false);
+
+    /// <summary>
+    /// Reads a gateway URL typed by the operator.
+    /// </summary>
+    /// <param name="url">The <c>ws</c>, <c>wss</c>, <c>http</c> or <c>https</c> URL of the gateway,
+    /// with or without a path.</param>
+    /// <returns>The URL, or <c>null</c> when it is not one of those four schemes.</returns>
+    public static Uri? ParseBaseUrl(string url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) &&
+        uri.Scheme is "http" or "https" or "ws" or "wss"
+            ? uri
+            : null;
+
+    /// <summary>
+    /// Whether the gateway's URL uses an encrypted transport.
+    /// </summary>
+    public static bool IsEncrypted(Uri gateway) =>
+        gateway.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.Ordinal) ||
+        gateway.Scheme.Equals(Uri.UriSchemeWss, StringComparison.Ordinal);
+
+    /// <summary>The discriminator an object carried, or <c>null</c> when it names none.</summary>
+    internal static string? TypeOf(JsonElement root) =>
+        root.ValueKind == JsonValueKind.Object &&
+        root.TryGetProperty(TypeProperty, out JsonElement element) &&
+        element.ValueKind == JsonValueKind.String
+            ? element.GetString()
+            : null;
+
+    /// <summary>
+    /// An endpoint of the gateway, keeping the base URL's choice of encryption and refusing any
+    /// scheme other than the four a gateway URL may have.
+    /// </summary>
+    private static Uri Endpoint(Uri baseUrl, string path, bool webSocket)
+    {
+        string scheme = baseUrl.Scheme switch
+        {
+            "https" or "wss" => webSocket ? "wss" : "https",
+            "http" or "ws" => webSocket ? "ws" : "http",
+            _ => throw new ArgumentException(
+                $"A gateway URL must be http(s) or ws(s), not '{baseUrl.Scheme}'.", nameof(baseUrl))
+        };
+        return new UriBuilder(baseUrl)
+        {
+            Scheme = scheme,
+            Path = baseUrl.AbsolutePath.TrimEnd('/') + path,
+            Query = string.Empty
+        }.Uri;
+    }
+
+    /// <summary>
+    /// Read off what the attribute declares rather than spelled a second time here, so the
+    /// discriminator this program reads back cannot drift from the one it writes out.
+    /// </summary>
+    private static FrozenSet<string> ReadDiscriminators() =>
+        Json.GetTypeInfo(typeof(CloudControlMessage)).PolymorphismOptions!.DerivedTypes
+            .Select(derived => (string)derived.TypeDiscriminator!)
+            .ToFrozenSet(StringComparer.Ordinal);
+
+    /// <summary>
+    /// Camel-cased because that is this wire's casing, with nulls left off what is written.
+    /// </summary>
+    internal static JsonSerializerOptions Json { get; } = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        TypeInfoResolver = new DefaultJsonTypeInfoResolver()
+    };
+
+    /// <summary>
+    /// The message types this build knows, as declared on <see cref="CloudControlMessage"/>.
+    /// </summary>
+    internal static FrozenSet<string> KnownTypes { get; } = ReadDiscriminators();
 }

@@ -14,12 +14,12 @@ public sealed class SealedUnlockStore : IServiceModeStore, ISealedUnlockStore, I
     // Holds an unlock for the rest of the session, also when it isn't remembered.
     private bool _grantedThisSession;
 
-    public SealedUnlockStore(string filePath, string purpose, ILogger<SealedUnlockStore> logger, string? binding = null)
+    public SealedUnlockStore(string filePath, string purpose, ILogger<SealedUnlockStore> logger, string? passwordHashBase64 = null)
     {
         _filePath = filePath;
         _purpose = purpose;
         _logger = logger;
-        _binding = binding;
+        _binding = passwordHashBase64;
     }
 
     public bool IsUnlocked
