@@ -31,7 +31,7 @@ namespace UndergroundTool2.Desktop;
 /// Composition root. Every service is built in the constructor, so the host exists before Avalonia
 /// calls Initialize and before any window is resolved.
 /// </summary>
-public class App : Application
+public partial class App : Application
 {
     private readonly IHost _host;
     private readonly ITopLevelProvider _topLevelProvider;

@@ -19,7 +19,7 @@ public partial class BusyStrip : UserControl
     }
 
     /// <summary>
-    /// Bindings inherit DataContext from the host, which must supply IsBusy, BusyMessage, CanCancel
+    /// Bindings inherit DataContext from the host, which must supply IsBusy, Status, IsCancellable
     /// and CancelCommand.
     /// </summary>
     public BusyStrip()

@@ -6,7 +6,7 @@ public partial class DeviceBar : UserControl
 {
     public DeviceBar()
     {
-        // Loads the XAML tree; bindings expect a MainWindowViewModel DataContext.
+        // Loads the XAML tree; bindings expect a DeviceBarViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -11,10 +11,13 @@ public sealed class CloudConnectionService : IHostedService
     readonly CloudConnectionOwner _connection;
     readonly IToastService _toastService;
     readonly ILogger<CloudConnectionService> _logger;
+    // Held only so the sweeper is built with the host and watches from the start.
+    readonly ICloudBridgeSweeper _sweeper;
     CancellationTokenSource? _lifetime;
 
-    public CloudConnectionService(CloudConnectionOwner connection, IToastService toastService, ILogger<CloudConnectionService> logger)
+    public CloudConnectionService(CloudConnectionOwner connection, IToastService toastService, ICloudBridgeSweeper sweeper, ILogger<CloudConnectionService> logger)
     {
+        _sweeper = sweeper;
         _connection = connection;
         _toastService = toastService;
         _logger = logger;

@@ -52,7 +52,7 @@ public sealed class GuideWindowService
     }
 
     /// <summary>Opens chapter <paramref name="chapterId"/>, optionally scrolled to <paramref name="anchor"/>.</summary>
-    public void Show(string chapterId, string? anchor = null) => Bring().ViewModel.Open(chapterId, anchor);
+    public void Show(string? chapterId, string? anchor = null) => Bring().ViewModel.Open(chapterId, anchor);
 
     /// <summary>Opens the guide on <paramref name="page"/>.</summary>
     public void ShowPage(string page) => Bring().ViewModel.OpenPage(page);

@@ -8,7 +8,7 @@ public interface IDialogService
     /// Resolves true only when the user picks the confirm button; button captions default to Yes
     /// and No.
     /// </summary>
-    Task<bool> ConfirmAsync(string title, string message, string confirmText = "Yes", string cancelText = "No");
+    Task<bool> ConfirmAsync(string title, string message, string ok = "Yes", string cancel = "No");
 
     Task ShowInfoAsync(string title, string message);
 

@@ -7,5 +7,5 @@ public interface IRemoteScreenService
     /// <summary>
     /// Returns whether a remote screen view was shown for the serial.
     /// </summary>
-    bool Show(string serial, CloudDevice device);
+    bool Show(string serial, CloudDevice? device);
 }

@@ -87,7 +87,7 @@ public sealed class StartupNoticeService : IHostedService
 
         switch (notice.Kind)
         {
-            case StartupNoticeKind.GuidePrompt:
+            case StartupNoticeKind.GettingStarted:
                 logger.LogInformation("First launch here: pointing to the user guide");
                 // The persistent form stays until dismissed or clicked, as the welcome would
                 // otherwise be missed.

@@ -235,11 +235,11 @@ public partial class AdbPageViewModel : PageViewModelBase
     private void ReadSessionKind()
     {
         var serial = OnlineSerial;
-        // Only a bridge whose target is Full counts as synthetic; a bridged device with any other
+        // Only a bridge whose target is Synthetic counts as synthetic; a bridged device with any other
         // target keeps the plain adb shell and scrcpy, though IsCloudSession still reads true for
         // it.
         IsSyntheticSession = serial is not null
-                             && _cloudBridge.ForSerial(serial)?.Target == CloudSessionTarget.Full;
+                             && _cloudBridge.ForSerial(serial)?.Target == CloudSessionTarget.Synthetic;
 
         // IsCloudSession is computed rather than stored, so nothing raises its change on its own;
         // it is announced here every time the kind is read.
@@ -356,16 +356,15 @@ public partial class AdbPageViewModel : PageViewModelBase
     private void FeedNotice(string notice) => Terminal.FeedText("\r\n\u001b[90m[" + notice + "]\u001b[0m\r\n");
 
     /// <summary>
-    /// The serial of a device ready for sideload, or null: an attached device that is not online — offline, unauthorized
-    /// or recovery, any of which means its serial does not answer adb sideload — reads as no device for this purpose
-    /// either, so Sideload disables on one the same way every other device action does.
+    /// The serial of a device ready for sideload, or null: only a device in recovery's sideload mode answers adb sideload,
+    /// so any other state — online included — reads as no device for this purpose and Sideload disables.
     /// </summary>
     private string? SideloadSerial
     {
         get
         {
             var active = Monitor.ActiveDevice;
-            return active is null || active.State != DeviceConnectionState.Device ? null : active.Serial;
+            return active is null || active.State != DeviceConnectionState.Sideload ? null : active.Serial;
         }
     }
 
@@ -390,7 +389,7 @@ public partial class AdbPageViewModel : PageViewModelBase
             await _adbService.TakeScreenshotAsync(serial, file, token);
             LastCaptureFolder = Path.GetDirectoryName(file);
             _toastService.ShowSuccess("Screenshot saved", Path.GetFileName(file));
-        }, "Failed to take screenshot", logProgress: false);
+        }, "Failed to take screenshot");
     }
 
     [RelayCommand(CanExecute = nameof(CanStartRecording))]
@@ -428,7 +427,7 @@ public partial class AdbPageViewModel : PageViewModelBase
             _recordingSerial = null;
             LastCaptureFolder = Path.GetDirectoryName(file);
             _toastService.ShowSuccess("Recording saved", Path.GetFileName(file));
-        }, "Failed to stop recording", logProgress: false);
+        }, "Failed to stop recording");
     }
 
     [RelayCommand(CanExecute = nameof(CanOpenCaptureFolder))]
@@ -494,7 +493,7 @@ public partial class AdbPageViewModel : PageViewModelBase
         {
             await _adbService.ForwardPortAsync(serial, local, device, token);
             _toastService.ShowSuccess("Port forwarding", $"tcp:{local} → device tcp:{device}");
-        }, "Failed to forward port", logProgress: false);
+        }, "Failed to forward port");
     }
 
     [RelayCommand(CanExecute = nameof(CanAct))]
@@ -527,13 +526,13 @@ public partial class AdbPageViewModel : PageViewModelBase
             // "Rebooting" first and then the failure notice.
             _toastService.ShowSuccess("Reboot", $"Rebooting to {target.ToString().ToLowerInvariant()}…");
             RunSafely(() => refusal, "Failed to reboot device");
-        }, "Failed to reboot device", logProgress: false);
+        }, "Failed to reboot device");
     }
 
     [RelayCommand(CanExecute = nameof(CanSideload))]
     private async Task SideloadAsync()
     {
-        // SideloadSerial, unlike OnlineSerial, depends on the device's state being exactly Device,
+        // SideloadSerial, unlike OnlineSerial, depends on the device's state being exactly Sideload,
         // which is also what CanSideload checks.
         var serial = SideloadSerial;
 
@@ -556,7 +555,7 @@ public partial class AdbPageViewModel : PageViewModelBase
             // handling.
             Status = "";
             _toastService.ShowSuccess("Sideload", "Sideload finished.");
-        }, "Sideload failed", logProgress: false);
+        }, "Sideload failed");
     }
 
     /// <summary>

@@ -127,7 +127,7 @@ public partial class AppsPageViewModel : PageViewModelBase
     /// True only when the online serial has a bridge whose target is the agent. An adb-target
     /// bridge or no bridge at all leaves it false, and the page behaves as on a local device.
     /// </summary>
-    private void ReadSessionKind() => IsSyntheticSession = OnlineSerial is { } s && _bridges.ForSerial(s)?.Target == CloudSessionTarget.Agent;
+    private void ReadSessionKind() => IsSyntheticSession = OnlineSerial is { } s && _bridges.ForSerial(s)?.Target == CloudSessionTarget.Synthetic;
 
     // One app at a time on an agent session, because each one opens a confirmation on the handset and the result does not come back here. A system app is refused outright
     private bool CanUninstall() => CanAct() && (IsSyntheticSession ? SelectedPackages.Count == 1 : SelectedPackages.Count > 0) && !SelectedPackages.Any(p => p.IsSystem);
@@ -204,6 +204,32 @@ public partial class AppsPageViewModel : PageViewModelBase
         var selected = SelectedPackages.Where(p => p.IsDisabled).ToList();
         return RunOnSelectionAsync(selected, "Enable", "Enabling", "enabled",
             (serial, user, package, token) => _adbService.SetEnabledAsync(serial, user, package, true, token));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanActOnSelection))]
+    private async Task ForceStopAsync()
+    {
+        var selected = SelectedPackages.ToList();
+        if (await RefusedForTheAgentAsync("Force stop", selected))
+            return;
+
+        await RunOnSelectionAsync(selected, "Force stop", "Stopping", "stopped",
+            (serial, user, package, token) => _adbService.ForceStopAsync(serial, user, package, token));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanActOnSelection))]
+    private async Task ClearDataAsync()
+    {
+        var selected = SelectedPackages.ToList();
+        if (await RefusedForTheAgentAsync("Clear data", selected))
+            return;
+
+        if (!await DialogService.ConfirmAsync("Clear data", AppActionText.ConfirmClearData(Names(selected)),
+                "Clear data", "Cancel"))
+            return;
+
+        await RunOnSelectionAsync(selected, "Clear data", "Clearing", "cleared",
+            (serial, user, package, token) => _adbService.ClearDataAsync(serial, user, package, token));
     }
 
     // Runs one action over the given packages, then reads the list again
@@ -361,7 +387,7 @@ public partial class AppsPageViewModel : PageViewModelBase
         // The device's own adb installs bundles as usual.
         var bridge = _bridges.ForSerial(serial);
         // Bundles are rejected before anything is pushed, so a mixed drop installs nothing.
-        if (bridge?.Target == CloudSessionTarget.Agent)
+        if (bridge?.Target == CloudSessionTarget.Synthetic)
         {
             if (files.Any(IsBundle))
             {
@@ -382,9 +408,9 @@ public partial class AppsPageViewModel : PageViewModelBase
                 if (IsBundle(file))
                     lastBundle = await InstallBundleAsync(bridge, serial, file, token);
                 else if (bridge is null)
-                    await _adbService.InstallApkAsync(serial, file, token: token);
+                    await _adbService.InstallApkAsync(serial, file, cancellationToken: token);
                 else
-                    await InstallOverTheBridgeAsync(bridge, serial, t => _adbService.InstallApkAsync(serial, file, overTheBridge: true, token: t), token);
+                    await InstallOverTheBridgeAsync(bridge, serial, t => _adbService.InstallApkAsync(serial, file, cancellationToken: t), token);
             },
             count => count == 1 ? (IsBundle(files[0]) ? lastBundle : Path.GetFileName(files[0])) + " installed." : $"{count} apps installed.");
 
@@ -421,12 +447,12 @@ public partial class AppsPageViewModel : PageViewModelBase
         await BusyAsync(async token =>
         {
             Status = "Pushing " + name + "…";
-            await _adbService.PushAsync(serial, file, devicePath, token: token);
+            await _adbService.PushAsync(serial, file, devicePath, cancellationToken: token);
             // A cancel that lands after the push has finished still counts as not delivered.
             token.ThrowIfCancellationRequested();
             delivered = true;
             Status = "";
-        }, "Install APK", showBusy: true);
+        }, "Install APK");
 
         if (!delivered)
             return;
@@ -458,11 +484,11 @@ public partial class AppsPageViewModel : PageViewModelBase
             Status = "Installing " + app + "…";
             if (bridge is null)
             {
-                await _adbService.InstallSplitAsync(serial, bundle.Files, token: token);
+                await _adbService.InstallSplitAsync(serial, bundle.Files, cancellationToken: token);
             }
             else
             {
-                await InstallOverTheBridgeAsync(bridge, serial, t => _adbService.InstallSplitAsync(serial, bundle.Files, overTheBridge: true, token: t), token);
+                await InstallOverTheBridgeAsync(bridge, serial, t => _adbService.InstallSplitAsync(serial, bundle.Files, cancellationToken: t), token);
             }
             return app;
         }
@@ -512,7 +538,7 @@ public partial class AppsPageViewModel : PageViewModelBase
             return;
 
         // An agent session asks the handset to remove the app instead of running adb
-        if (_bridges.ForSerial(serial) is { Target: CloudSessionTarget.Agent } bridge)
+        if (_bridges.ForSerial(serial) is { Target: CloudSessionTarget.Synthetic } bridge)
         {
             await AskToUninstallAsync(bridge, selected);
             return;

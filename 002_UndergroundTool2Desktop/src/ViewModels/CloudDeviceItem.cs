@@ -24,6 +24,9 @@ public sealed partial class CloudDeviceItem : ObservableObject
     [ObservableProperty] private CloudGroupChoice? _moveTarget;
     [ObservableProperty] private bool _isMatch;
 
+    /// <summary>What the row says while a connect it started is still running; null when none is.</summary>
+    [ObservableProperty] private string? _progressText;
+
     public ICommand? ConnectCommand { get; init; }
     public ICommand? ConnectSyntheticCommand { get; init; }
     public ICommand? DisconnectCommand { get; init; }
@@ -31,6 +34,8 @@ public sealed partial class CloudDeviceItem : ObservableObject
     public ICommand? ForgetCommand { get; init; }
     public ICommand? UpdateAgentCommand { get; init; }
     public ICommand? AskForScreenCommand { get; init; }
+    /// <summary>Stops the connect <see cref="ProgressText"/> is about.</summary>
+    public ICommand? CancelCommand { get; init; }
     public IReadOnlyList<CloudGroupChoice> MoveTargets { get; init; }
 
     /// <summary>Who this computer is right now, for holds that are about the viewer
@@ -61,7 +66,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
     /// Whether the session this computer holds is the synthetic one. False for any
     /// other session, including an adb one.
     /// </summary>
-    public bool IsSyntheticSession => SessionId is { } id && SessionKind?.Invoke(id) == CloudSessionTarget.Agent;
+    public bool IsSyntheticSession => SessionId is { } id && SessionKind?.Invoke(id) == CloudSessionTarget.Synthetic;
 
     /// <summary>
     /// Whether this device can be brought up to date from here, which is only true when
@@ -118,7 +123,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
     /// or one this computer never opened, is not a tidy-up.
     /// </summary>
     public bool CanReleaseStrandedSession => !IsBridged
-        && CloudDeviceHold.For(Device, Identity) == CloudDeviceHolder.This
+        && CloudDeviceHold.For(Device, Identity) == CloudDeviceHolder.Me
         && (HasStrandedSession?.Invoke(DeviceId) ?? false);
 
     /// <summary>
@@ -138,7 +143,10 @@ public sealed partial class CloudDeviceItem : ObservableObject
     /// <summary>
     /// Whether the device is available and nothing is open to it from here yet.
     /// </summary>
-    public bool CanConnect => Device.IsAvailable && !IsBridged;
+    public bool CanConnect => Device.IsAvailable && !IsBridged && !InProgress;
+
+    /// <summary>Whether a connect from this row is under way.</summary>
+    public bool InProgress => ProgressText is not null;
 
     /// <summary>
     /// The device needs attention before a session would work: adbd has no pairing with
@@ -177,7 +185,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
     /// Unlike CanConnect this reads the synthetic availability flag, so a device can be connectable
     /// by agent while the adb route is not.
     /// </summary>
-    public bool CanConnectSynthetic => Device.IsSyntheticAvailable && !IsBridged;
+    public bool CanConnectSynthetic => Device.IsSyntheticAvailable && !IsBridged && !InProgress;
 
     /// <summary>
     /// Whether both ways in are on offer and Disconnect would have nothing to do, so the
@@ -233,7 +241,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
         ?? "Ask the owner to allow whichever is missing: screen sharing, remote tapping, or both. A notice appears on their device and opens the agent when they tap it. Allowing it is theirs to do, at the device.";
 
     /// <summary>What a request that was pressed anyway lands on, if there is one.</summary>
-    public string? AskBlockedReason => CloudDeviceHold.Blocks(CloudDeviceVerb.AskOwner, Device, Identity);
+    public string? AskBlockedReason => CloudDeviceHold.Blocks(CloudDeviceVerb.AskTheOwner, Device, Identity);
 
     public bool CanAskTheOwner => AskBlockedReason is null;
 
@@ -345,6 +353,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
         OnPropertyChanged(nameof(CanDisconnect));
         OnPropertyChanged(nameof(DisconnectExplained));
         OnPropertyChanged(nameof(CanConnect));
+        OnPropertyChanged(nameof(InProgress));
         OnPropertyChanged(nameof(NeedsAttention));
         OnPropertyChanged(nameof(IsRevoked));
         OnPropertyChanged(nameof(CanShowPair));
@@ -385,4 +394,5 @@ public sealed partial class CloudDeviceItem : ObservableObject
     /// </summary>
     partial void OnDeviceChanged(CloudDevice value) => NotifyDerived();
     partial void OnSessionIdChanged(string? value) => NotifyDerived();
+    partial void OnProgressTextChanged(string? value) => NotifyDerived();
 }

@@ -41,9 +41,9 @@ public sealed partial class CloudGroupItem : ObservableObject
     /// <summary>
     /// Without a group behind the row it reads as shared with no members, not as private.
     /// </summary>
-    public CloudGroupVisibility Visibility => Group?.Visibility ?? CloudGroupVisibility.Shared;
+    public CloudGroupVisibility Visibility => Group?.Visibility ?? CloudGroupVisibility.Unmanaged;
     public IReadOnlyList<CloudGroupMember> Members => Group?.Members ?? Array.Empty<CloudGroupMember>();
-    public bool IsPrivate => Visibility == CloudGroupVisibility.Private;
+    public bool IsPrivate => Visibility == CloudGroupVisibility.Managed;
 
     /// <summary>
     /// Whether the user had this group shut when a search opened it. Only meaningful while a

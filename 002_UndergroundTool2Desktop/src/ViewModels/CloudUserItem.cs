@@ -22,7 +22,7 @@ public sealed partial class CloudUserItem(CloudUser user) : ObservableObject
     /// <summary>
     /// Invoked on every read of the guard properties; a null result means no caller is known yet.
     /// </summary>
-    public required Func<CloudIdentity> Caller { get; init; }
+    public required Func<CloudIdentity?> Caller { get; init; }
 
     /// <summary>The full user table, for last-admin checks on edits.</summary>
     public Func<IReadOnlyList<CloudUser>>? Peers { get; init; }

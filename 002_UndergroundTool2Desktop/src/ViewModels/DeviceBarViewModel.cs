@@ -176,7 +176,7 @@ public partial class DeviceBarViewModel : ObservableObject
         // Cloud bridges are looked up only for wireless devices.
         var cloudBridge = device.IsWireless ? _cloudBridge.ForSerial(device.Serial) : null;
         var label = cloudBridge is not null
-            ? cloudBridge.Target == CloudSessionTarget.Agent ? $"{cloudBridge.Device.Name} (agent)" : cloudBridge.Device.Name
+            ? cloudBridge.Target == CloudSessionTarget.Synthetic ? $"{cloudBridge.Device.Name} (agent)" : cloudBridge.Device.Name
             : device.Serial;
         // For example model "Pixel 8" and label "lab-phone (agent)" give "Pixel 8 · lab-phone
         // (agent)"; with no model the label stands alone.

@@ -150,7 +150,7 @@ public partial class DevicePageViewModel : ObservableObject
         {
             var device = _monitor.ActiveDevice;
 
-            if (device?.State == DeviceConnectionState.Device)
+            if (device?.State == DeviceConnectionState.Online)
             {
                 // Clearing guidance before loading hides the disconnected explanation as soon as
                 // the unit is authorized, even while properties are still loading.
@@ -300,7 +300,7 @@ public partial class DevicePageViewModel : ObservableObject
         var device = _monitor.ActiveDevice;
         // Reload acts only on a fully authorized device; other states are already explained by
         // RefreshAsync, so there is nothing to reload.
-        if (device is not { State: DeviceConnectionState.Device })
+        if (device is not { State: DeviceConnectionState.Online })
         {
             return;
         }
@@ -325,6 +325,36 @@ public partial class DevicePageViewModel : ObservableObject
             // Reset in finally so a failed or cancelled load never leaves the command disabled.
             IsRefreshing = false;
         }
+    }
+
+    /// <summary>Fills the battery, storage, memory and uptime tiles; an unknown reading leaves its tile hidden.</summary>
+    private void ShowVitals(DeviceVitals vitals)
+    {
+        BatteryValue = vitals.BatteryLevelPercent is { } level ? $"{level}%" : null;
+        BatteryPercent = vitals.BatteryLevelPercent ?? 0;
+        HasBatteryMeter = vitals.BatteryLevelPercent is not null;
+        IsBatteryLow = vitals.BatteryLevelPercent is { } low && low < LowBatteryPercent;
+        BatteryCaption = vitals.BatteryTemperatureCelsius is { } celsius
+            ? $"{vitals.BatteryStatus} · {celsius:0.0} °C"
+            : vitals.BatteryStatus.ToString();
+
+        var hasStorage = vitals.StorageTotalBytes is > 0 && vitals.StorageFreeBytes is not null;
+        StoragePercent = hasStorage ? 100.0 * vitals.StorageFreeBytes!.Value / vitals.StorageTotalBytes!.Value : 0;
+        HasStorageMeter = hasStorage;
+        IsStorageLow = hasStorage && StoragePercent < LowStoragePercent;
+        StorageValue = hasStorage ? FormatBytes(vitals.StorageFreeBytes!.Value) + " free" : null;
+        StorageCaption = hasStorage ? "of " + FormatBytes(vitals.StorageTotalBytes!.Value) : null;
+
+        var hasMemory = vitals.MemoryTotalBytes is > 0 && vitals.MemoryAvailableBytes is not null;
+        MemoryPercent = hasMemory ? 100.0 * vitals.MemoryAvailableBytes!.Value / vitals.MemoryTotalBytes!.Value : 0;
+        HasMemoryMeter = hasMemory;
+        MemoryValue = hasMemory ? FormatBytes(vitals.MemoryAvailableBytes!.Value) + " free" : null;
+        MemoryCaption = hasMemory ? "of " + FormatBytes(vitals.MemoryTotalBytes!.Value) : null;
+
+        UptimeValue = vitals.Uptime is { } uptime ? FormatUptime(uptime) : null;
+
+        HasVitals = BatteryValue is not null || hasStorage || hasMemory || UptimeValue is not null;
+        CapturedAt = $"Updated {DateTime.Now:t}";
     }
 
     /// <summary>
@@ -352,7 +382,7 @@ public partial class DevicePageViewModel : ObservableObject
             {
                 Flags.Add(new DeviceFlag(
                     ageYears == 1 ? "Security patch 1 year old" : $"Security patch {ageYears} years old",
-                    Warning: true));
+                    IsWarning: true));
             }
         }
 
@@ -360,14 +390,14 @@ public partial class DevicePageViewModel : ObservableObject
         // ShowFlags must run after ShowVitals.
         if (IsStorageLow)
         {
-            Flags.Add(new DeviceFlag($"Storage {StoragePercent:0}% free", Warning: true));
+            Flags.Add(new DeviceFlag($"Storage {StoragePercent:0}% free", IsWarning: true));
         }
 
         // The property pattern matches only a non-null reading, so an unknown temperature never
         // flags; exactly 45 °C counts as hot.
         if (vitals.BatteryTemperatureCelsius is >= HotBatteryCelsius)
         {
-            Flags.Add(new DeviceFlag($"Battery {vitals.BatteryTemperatureCelsius:0.0} °C", Warning: true));
+            Flags.Add(new DeviceFlag($"Battery {vitals.BatteryTemperatureCelsius:0.0} °C", IsWarning: true));
         }
 
         // Unlocked is a finding, not a fault — developer units legitimately
@@ -377,7 +407,7 @@ public partial class DevicePageViewModel : ObservableObject
         // property is treated as no evidence, not as locked or unlocked.
         if (vitals.IsBootloaderUnlocked == true || lockState == "0")
         {
-            Flags.Add(new DeviceFlag("Bootloader unlocked", Warning: false));
+            Flags.Add(new DeviceFlag("Bootloader unlocked", IsWarning: false));
         }
     }
 

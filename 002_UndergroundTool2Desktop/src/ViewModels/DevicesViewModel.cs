@@ -67,13 +67,13 @@ public partial class DirectoryNode : ObservableObject
         ? Task.CompletedTask
         : _loading ??= _loadChildren(this);
 
-    public void Invalidate(bool reload = true)
+    public void Invalidate(bool expand = true)
     {
         // Dropping the cached task lets the next EnsureChildrenAsync run the loader again.
         _loading = null;
         Children.Clear();
         AddPlaceholder();
-        if (reload && IsExpanded)
+        if (expand && IsExpanded)
             _ = EnsureChildrenAsync();
     }
 

@@ -206,7 +206,7 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
     {
         DeviceInfo? device = dbgMonitor.ActiveDevice;
         AttachedSerial = device is not null
-            && device.State == DeviceConnectionState.Authorized
+            && device.State == DeviceConnectionState.Online
             && !device.IsWireless
             ? device.Serial
             : null;
@@ -294,7 +294,7 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
                 Name = DeviceName.Trim(),
                 GroupId = SelectedGroup?.GroupId,
                 ConsentPolicy = AskTheOwnerEachTime
-                    ? CloudConsentPolicy.AskTheOwnerEachTime
+                    ? CloudConsentPolicy.Prompt
                     : CloudConsentPolicy.OnceOnDevice,
                 DeviceId = _reEnrollingDeviceId,
             };

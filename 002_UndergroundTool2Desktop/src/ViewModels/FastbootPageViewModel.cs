@@ -84,7 +84,7 @@ public partial class FastbootPageViewModel : PageViewModelBase
 
     /// <summary>The device is in the ADB <c>bootloader</c> state — the fastboot prerequisite.</summary>
     private bool IsInBootloader =>
-        Monitor.ActiveDevice?.State == DeviceConnectionState.Bootloader;
+        Monitor.ActiveDevice?.State == DeviceConnectionState.BootLoader;
 
     private bool CanUseFastboot() => !IsBusy && IsInBootloader;
 

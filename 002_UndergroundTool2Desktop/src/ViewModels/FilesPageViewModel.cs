@@ -571,7 +571,7 @@ public partial class FilesPageViewModel : PageViewModelBase
         {
             var file = await _editor.OpenAsync(serial, path, token);
             FileOpened?.Invoke(this, file);
-        }, "Failed to open file", blocking: false);
+        }, "Failed to open file");
     }
 
     /// <summary>
@@ -597,7 +597,7 @@ public partial class FilesPageViewModel : PageViewModelBase
         // Only when the folder on screen is the one that was saved into, and that device is still
         // in charge; otherwise it simply shows up in its folder's next listing.
         var folder = file.Path[..(file.Path.LastIndexOf('/') + 1)];
-        if (outcome == SaveOutcome.Written && created && folder == CurrentPath && file.Serial == OnlineSerial)
+        if (outcome == SaveOutcome.Saved && created && folder == CurrentPath && file.Serial == OnlineSerial)
         {
             await LoadFilesAsync(folder);
         }
@@ -679,7 +679,7 @@ public partial class FilesPageViewModel : PageViewModelBase
             await _adbService.DeleteDirectoryAsync(serial, node.Path, token);
             removed = true;
             _toastService.ShowSuccess("Delete", $"{node.Path} removed.");
-        }, "Failed to remove folder", blocking: false);
+        }, "Failed to remove folder");
 
         if (removed)
         {
@@ -717,7 +717,7 @@ public partial class FilesPageViewModel : PageViewModelBase
             _toastService.ShowSuccess("New folder", $"{name} created.");
             // The tree's children are reloaded so the new folder shows up under the selected one.
             SelectedDirectory?.Invalidate(expand: true);
-        }, "Failed to create folder", blocking: false);
+        }, "Failed to create folder");
     }
 
     [RelayCommand(CanExecute = nameof(CanAct))]
@@ -748,7 +748,7 @@ public partial class FilesPageViewModel : PageViewModelBase
             }
 
             FileOpened?.Invoke(this, DeviceTextFileEditor.CreateNew(serial, path));
-        }, "Failed to create file", blocking: false);
+        }, "Failed to create file");
     }
 
     private void BuildRoots()
@@ -756,7 +756,7 @@ public partial class FilesPageViewModel : PageViewModelBase
         Roots.Clear();
         _rootsAreSynthetic = IsSyntheticSession;
         // / is always the first root, and starts expanded so its top level loads at once.
-        var rootNode = new DirectoryNode("/", loadChildren: LoadChildrenAsync) { IsExpanded = true };
+        var rootNode = new DirectoryNode("/", null, LoadChildrenAsync) { IsExpanded = true };
         Roots.Add(rootNode);
 
         // The synthetic roots are added beside / rather than instead of it.
@@ -765,7 +765,7 @@ public partial class FilesPageViewModel : PageViewModelBase
         {
             foreach (var synthetic in SyntheticFileRoots.All)
             {
-                var root = new DirectoryNode(synthetic, loadChildren: LoadChildrenAsync, note: synthetic);
+                var root = new DirectoryNode(synthetic, null, LoadChildrenAsync, synthetic);
                 Roots.Add(root);
                 if (synthetic == "/sdcard/Android/data/com.soltalin.adbcloud.agent/files")
                 {

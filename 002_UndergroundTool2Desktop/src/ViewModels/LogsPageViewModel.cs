@@ -162,7 +162,7 @@ public partial class LogsPageViewModel : PageViewModelBase, IDisposable
         string? serial = OnlineSerial;
         // False when no device is online or no bridge is registered for the serial.
         IsSyntheticSession = serial is not null
-                             && _bridges.ForSerial(serial)?.Target == CloudSessionTarget.AgentEmulator;
+                             && _bridges.ForSerial(serial)?.Target == CloudSessionTarget.Synthetic;
     }
 
     // ---- Property changes -------------------------------------------------------------

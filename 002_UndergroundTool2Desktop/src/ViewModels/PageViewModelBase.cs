@@ -19,12 +19,15 @@ public abstract partial class PageViewModelBase : ObservableObject
     private bool _isStale = true;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanCancel))]
     private bool _isBusy;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BusyMessage))]
     private string _status = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanCancel))]
     private bool _isCancellable;
 
     protected PageViewModelBase(
@@ -69,7 +72,10 @@ public abstract partial class PageViewModelBase : ObservableObject
 
     protected bool CanAct() => !IsBusy && OnlineSerial != null;
 
-    private bool CanCancel() => IsBusy && IsCancellable;
+    public bool CanCancel => IsBusy && IsCancellable;
+
+    /// <summary>the status line under its BusyStrip name</summary>
+    public string BusyMessage => Status;
 
     partial void OnIsBusyChanged(bool value)
     {
@@ -183,11 +189,11 @@ public abstract partial class PageViewModelBase : ObservableObject
     /// <summary>run an action over a selection one item at a time, reporting progress and gathering the failures</summary>
     protected async Task RunBatchAsync<T>(
         IReadOnlyList<T> items,
-        string title,
-        string verb,
-        Func<T, string> label,
-        Func<T, CancellationToken, Task> action,
-        Func<int, string> successMessage)
+        string actionName,
+        string activeVerb,
+        Func<T, string> displayName,
+        Func<T, CancellationToken, Task> run,
+        Func<int, string> completionMessage)
     {
         await BusyAsync(
             async token =>
@@ -200,18 +206,18 @@ public abstract partial class PageViewModelBase : ObservableObject
                     // only if its action honours the token.
                     token.ThrowIfCancellationRequested();
 
-                    // Example: the second of five items reads "Deleting foo (2 of 5)…" when verb
+                    // Example: the second of five items reads "Deleting foo (2 of 5)…" when activeVerb
                     // is "Deleting".
-                    Status = $"{verb} {label(items[index])} ({index + 1} of {items.Count})…";
+                    Status = $"{activeVerb} {displayName(items[index])} ({index + 1} of {items.Count})…";
 
                     try
                     {
-                        await action(items[index], token).ConfigureAwait(true);
+                        await run(items[index], token).ConfigureAwait(true);
                     }
                     catch (Exception exception) when (exception is not OperationCanceledException)
                     {
-                        Logger.LogError(exception, "{Title}: {Item}", title, label(items[index]));
-                        failures.Add($"{label(items[index])}: {exception.Message}");
+                        Logger.LogError(exception, "{Title}: {Item}", actionName, displayName(items[index]));
+                        failures.Add($"{displayName(items[index])}: {exception.Message}");
                     }
                 }
 
@@ -223,14 +229,14 @@ public abstract partial class PageViewModelBase : ObservableObject
                 {
                     // Failures are joined by blank lines, one entry per failed item, all in a
                     // single dialog.
-                    await DialogService.ShowErrorAsync(title, string.Join("\n\n", failures));
+                    await DialogService.ShowErrorAsync(actionName, string.Join("\n\n", failures));
                 }
                 else
                 {
-                    OnBatchSucceeded(title, successMessage(items.Count));
+                    OnBatchSucceeded(actionName, completionMessage(items.Count));
                 }
             },
-            title,
+            actionName,
             cancellable: true);
     }
 

@@ -702,7 +702,7 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
 
 	string	run = _typed.ToString();
 	_ = ReportFailureAsync(
-	    () => input.SendTextAsync(run, committed: false, Closing),
+	    () => input.SendTextAsync(run, insertAtCursor: false, Closing),
 	    exception => logger.LogWarning(exception, "Text for {Serial} was not delivered", serial));
     }
 

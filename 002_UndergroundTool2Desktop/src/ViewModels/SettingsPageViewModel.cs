@@ -360,6 +360,10 @@ public partial class SettingsPageViewModel : ObservableObject
     /// <summary>Admin buttons appear only for an admin the gateway has confirmed is still connected.</summary>
     public bool CanManageUsers => _cloudGateway.IsConnected && _cloudGateway.CurrentUser is { IsAdmin: true };
 
+    /// <summary>The role line beside Manage users, or empty while not connected.</summary>
+    public string CloudRoleDescription => !_cloudGateway.IsConnected || _cloudGateway.CurrentUser is null ? ""
+        : CanManageUsers ? "Administrator: you can add, disable and remove the gateway's users." : "Member: an administrator manages the users and their tokens.";
+
     /// <summary>Whether there is a running session whose token can be regenerated.</summary>
     public bool CanRotateOwnToken => _cloudGateway.IsConnected && _cloudGateway.CurrentUser is not null;
 
@@ -406,7 +410,7 @@ public partial class SettingsPageViewModel : ObservableObject
 
         // A rotation that produced a token shows it once in a dialog with a copy button; everything
         // else is a toast.
-        if (outcome is { Result: CloudRotationResult.Applied, Token: { Length: > 0 } token })
+        if (outcome is { Result: CloudRotationResult.Rotated, Token: { Length: > 0 } token })
         {
             await _dialogService.ShowTokenAsync(
                 "Your new token",
@@ -419,7 +423,7 @@ public partial class SettingsPageViewModel : ObservableObject
                     "The clipboard refused. Select the token and copy it manually."))
                 .ConfigureAwait(true);
         }
-        else if (outcome.Result == CloudRotationResult.Applied)
+        else if (outcome.Result == CloudRotationResult.Rotated)
         {
             _toastService.ShowSuccess("Cloud", outcome.Message);
         }
@@ -456,6 +460,7 @@ public partial class SettingsPageViewModel : ObservableObject
         OnPropertyChanged(nameof(CloudConnectionStatus));
         OnPropertyChanged(nameof(ConnectedAs));
         OnPropertyChanged(nameof(CanManageUsers));
+        OnPropertyChanged(nameof(CloudRoleDescription));
         OnPropertyChanged(nameof(CanRotateOwnToken));
         OnPropertyChanged(nameof(CanSignOut));
         OnPropertyChanged(nameof(CloudGatewayActionLabel));
@@ -514,13 +519,13 @@ public partial class SettingsPageViewModel : ObservableObject
     public bool IsUpdateSupported => _updates.Phase != UpdatePhase.Unsupported;
 
     /// <summary>Whether an update has been found and is ready to install.</summary>
-    public bool CanUpdateNow => _updates.Phase == UpdatePhase.UpdateAvailable;
+    public bool CanUpdateNow => _updates.Phase == UpdatePhase.Available;
 
     /// <summary>Whether something will move on its own, so the buttons stand still until it does.</summary>
     public bool IsUpdateWorking => _updates.Phase is UpdatePhase.Checking or UpdatePhase.Downloading;
 
     /// <summary>Whether the found update carries notes the viewer can open.</summary>
-    public bool HasUpdateNotes => _updates.Phase == UpdatePhase.UpdateAvailable
+    public bool HasUpdateNotes => _updates.Phase == UpdatePhase.Available
         && !string.IsNullOrWhiteSpace(_updates.Available?.NotesMarkdown);
 
     /// <summary>The notes button's caption, naming the version the notes are for.</summary>
@@ -534,7 +539,7 @@ public partial class SettingsPageViewModel : ObservableObject
         UpdatePhase phase = _updates.Phase;
         // Checking, Downloading and Unsupported all block a new check, as does any phase not
         // listed here.
-        return phase is UpdatePhase.Idle or UpdatePhase.Checked or UpdatePhase.UpdateAvailable;
+        return phase is UpdatePhase.Unchecked or UpdatePhase.UpToDate or UpdatePhase.Available;
     }
 
     /// <summary>Looks for a newer version — once, now.</summary>

@@ -89,6 +89,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         nameof(TransferCommand),
         nameof(DeleteOrphanCommand),
         nameof(CloseOrphansCommand))]
+    [NotifyPropertyChangedFor(nameof(ShowEmptyMessage))]
     public partial bool IsBusy { get; set; }
 
     [ObservableProperty]
@@ -124,9 +125,11 @@ public sealed partial class UsersDialogViewModel : ObservableObject
     public partial string RegenerateHeading { get; set; } = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Description))]
     public partial string RegenerateWarning { get; set; } = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Description))]
     public partial string RemoveWarning { get; set; } = "";
 
     [ObservableProperty]
@@ -153,9 +156,11 @@ public sealed partial class UsersDialogViewModel : ObservableObject
     public partial string BearerNote { get; set; } = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowEmptyMessage))]
     public partial string Error { get; set; } = "";
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Description))]
     public partial string Notice { get; set; } = "";
 
     [ObservableProperty]
@@ -176,6 +181,27 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         UsersDialogState.Regenerate => new FooterShape("Regenerate", ConfirmRegenerateCommand, "Cancel", CancelRegenerateCommand, FooterEmphasis.Strong),
         _ => throw new ArgumentOutOfRangeException(nameof(State), State, null),
     };
+
+    /// <summary>
+    /// The line under the error: the warning of a panel that asks to confirm, otherwise the latest
+    /// notice.
+    /// </summary>
+    public string Description => State switch
+    {
+        UsersDialogState.Remove => RemoveWarning,
+        UsersDialogState.Regenerate => RegenerateWarning,
+        _ => Notice,
+    };
+
+    /// <summary>The gateway listed nobody, as opposed to a search hiding everyone or a call failing.</summary>
+    public bool ShowEmptyMessage => IsListShowing && !IsBusy && Users.Count == 0 && Error.Length == 0;
+
+    public string EmptyMessage => "There are no users yet. New user adds one.";
+
+    /// <summary>There are users, but the search hides every one of them.</summary>
+    public bool ShowNoMatchMessage => IsListShowing && Users.Count > 0 && ListedUsers.Count == 0;
+
+    public string NoMatchMessage => $"No user matches “{CloudSearchTerm.Of(SearchTerm)}”.";
 
     public string FooterPrimaryText => Footer.PrimaryText;
 
@@ -754,7 +780,13 @@ public sealed partial class UsersDialogViewModel : ObservableObject
 
     partial void OnSearchTermChanged(string value) => ApplyListFilter();
 
-    private void ApplyListFilter() => ListedUsers.Refresh();
+    private void ApplyListFilter()
+    {
+        ListedUsers.Refresh();
+        OnPropertyChanged(nameof(ShowEmptyMessage));
+        OnPropertyChanged(nameof(ShowNoMatchMessage));
+        OnPropertyChanged(nameof(NoMatchMessage));
+    }
 
     partial void OnStateChanged(UsersDialogState oldValue, UsersDialogState newValue)
     {
@@ -769,6 +801,9 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         OnPropertyChanged(nameof(FooterPrimaryText));
         OnPropertyChanged(nameof(FooterCloseText));
         OnPropertyChanged(nameof(IsFooterPrimaryEnabled));
+        OnPropertyChanged(nameof(Description));
+        OnPropertyChanged(nameof(ShowEmptyMessage));
+        OnPropertyChanged(nameof(ShowNoMatchMessage));
         // Coming back from Detail keeps the search, and arriving from any other panel clears it.
         // Reaching the list always clears the selection.
         if (newValue == UsersDialogState.List && oldValue != UsersDialogState.Detail)

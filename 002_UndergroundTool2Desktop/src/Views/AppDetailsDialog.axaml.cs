@@ -66,7 +66,7 @@ public partial class AppDetailsDialog : FAContentDialog
         {
             AppType.User          => "User app",
             AppType.System        => "System app",
-            AppType.SystemUpdated => "System app, updated",
+            AppType.UpdatedSystem => "System app, updated",
             _                     => (string?)null
         };
 

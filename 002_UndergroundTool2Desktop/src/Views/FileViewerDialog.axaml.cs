@@ -52,7 +52,7 @@ public partial class FileViewerDialog : FAContentDialog
 
         IsPrimaryButtonEnabled = CanSave;
         ContentBox.TextChanged += (_, _) => OnTextChanged();
-        PrimaryButtonClick += (_, args) =>
+        PrimaryButtonClick += (sender, args) =>
         {
             // Keep the dialog open; the save reports its result in the banner.
             args.Cancel = true;
@@ -143,9 +143,9 @@ public partial class FileViewerDialog : FAContentDialog
             // The third argument says whether to overwrite a file that changed on the device since
             // it was loaded.
             var outcome = await _save(_file, text, _overwriteArmed);
-            // Only a ModifiedSinceLoad outcome arms the overwrite, so the next Save passes true
+            // Only a ChangedOnDevice outcome arms the overwrite, so the next Save passes true
             // and overwrites; any other outcome disarms it.
-            _overwriteArmed = outcome == SaveOutcome.ModifiedSinceLoad;
+            _overwriteArmed = outcome == SaveOutcome.ChangedOnDevice;
             switch (outcome)
             {
                 case SaveOutcome.Saved:

@@ -1,15 +1,12 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using FluentAvalonia.UI.Controls;
 using UndergroundTool2.Desktop.ViewModels;
 
 namespace UndergroundTool2.Desktop.Views;
 
 // Fluent dialog for ADB-over-WiFi: connect + the one USB prerequisite.
-public class WlanConnectDialog : FAContentDialog
+public partial class WlanConnectDialog : FAContentDialog
 {
     public WlanConnectDialog(WlanConnectViewModel viewModel)
     {
@@ -19,14 +16,4 @@ public class WlanConnectDialog : FAContentDialog
     }
 
     protected override Type StyleKeyOverride => typeof(FAContentDialog);
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

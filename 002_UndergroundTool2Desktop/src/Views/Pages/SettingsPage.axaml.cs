@@ -122,7 +122,7 @@ public partial class SettingsPage : UserControl
                         new TextBlock
                         {
                             Classes = { "caption", "settingDescription" },
-                            [!TextBlock.TextProperty] = new Binding("OutputFolder"),
+                            [!TextBlock.TextProperty] = new Binding("OutputDirectory"),
                         },
                     },
                 },
@@ -167,7 +167,7 @@ public partial class SettingsPage : UserControl
                     [Grid.ColumnProperty] = 1,
                     MinWidth = 140,
                     VerticalAlignment = VerticalAlignment.Center,
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("ThemeOptions"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Themes"),
                     [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedTheme") { Mode = BindingMode.TwoWay },
                 },
             },
@@ -201,7 +201,7 @@ public partial class SettingsPage : UserControl
                         {
                             Classes = { "caption", "settingDescription", "mono" },
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("LogFolder"),
+                            [!TextBlock.TextProperty] = new Binding("LogDirectory"),
                         },
                     },
                 },
@@ -211,7 +211,7 @@ public partial class SettingsPage : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 0, 16, 0),
                     Content = "Open log folder",
-                    [!Button.CommandProperty] = new Binding("OpenLogFolderCommand"),
+                    [!Button.CommandProperty] = new Binding("OpenAppLogFolderCommand"),
                 },
                 new ToggleSwitch
                 {
@@ -219,7 +219,7 @@ public partial class SettingsPage : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     OnContent = "",
                     OffContent = "",
-                    [!ToggleButton.IsCheckedProperty] = new Binding("DebugLogging") { Mode = BindingMode.TwoWay },
+                    [!ToggleButton.IsCheckedProperty] = new Binding("DebugLoggingEnabled") { Mode = BindingMode.TwoWay },
                 },
             },
         },
@@ -267,7 +267,7 @@ public partial class SettingsPage : UserControl
                             VerticalAlignment = VerticalAlignment.Center,
                             OnContent = "",
                             OffContent = "",
-                            [!ToggleButton.IsCheckedProperty] = new Binding("KillAdbServerOnExit") { Mode = BindingMode.TwoWay },
+                            [!ToggleButton.IsCheckedProperty] = new Binding("KillAdbOnExit") { Mode = BindingMode.TwoWay },
                         },
                     },
                 },
@@ -302,17 +302,17 @@ public partial class SettingsPage : UserControl
             [Grid.ColumnProperty] = 1,
             Content = "Unlock",
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("!ServiceOptionsUnlocked"),
+            [!Visual.IsVisibleProperty] = new Binding("!AreServiceOptionsUnlocked"),
         };
         unlockButton.Click += OnUnlockServiceOptions;
 
-        // The whole card is hidden when ServiceOptionsAvailable is false, whatever the locked
+        // The whole card is hidden when IsServiceOptionsCardVisible is false, whatever the locked
         // state.
         return new Border
         {
             Classes = { "card", "setting" },
             Margin = cardGap,
-            [!Visual.IsVisibleProperty] = new Binding("ServiceOptionsAvailable"),
+            [!Visual.IsVisibleProperty] = new Binding("IsServiceOptionsCardVisible"),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -321,7 +321,7 @@ public partial class SettingsPage : UserControl
                     new StackPanel
                     {
                         // The two status lines below use opposite bindings on
-                        // ServiceOptionsUnlocked, so only one is ever shown.
+                        // AreServiceOptionsUnlocked, so only one is ever shown.
                         [Grid.ColumnProperty] = 0,
                         VerticalAlignment = VerticalAlignment.Center,
                         Children =
@@ -331,14 +331,14 @@ public partial class SettingsPage : UserControl
                             {
                                 Classes = { "caption", "settingDescription" },
                                 TextWrapping = TextWrapping.Wrap,
-                                [!Visual.IsVisibleProperty] = new Binding("!ServiceOptionsUnlocked"),
+                                [!Visual.IsVisibleProperty] = new Binding("!AreServiceOptionsUnlocked"),
                                 Text = "Locked. Device programming on the Fastboot page needs this.",
                             },
                             new TextBlock
                             {
                                 Classes = { "caption", "settingDescription" },
                                 TextWrapping = TextWrapping.Wrap,
-                                [!Visual.IsVisibleProperty] = new Binding("ServiceOptionsUnlocked"),
+                                [!Visual.IsVisibleProperty] = new Binding("AreServiceOptionsUnlocked"),
                                 Text = "Unlocked. Device programming on the Fastboot page is available.",
                             },
                         },
@@ -349,7 +349,7 @@ public partial class SettingsPage : UserControl
                         [Grid.ColumnProperty] = 1,
                         Content = "Lock",
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!Visual.IsVisibleProperty] = new Binding("ServiceOptionsUnlocked"),
+                        [!Visual.IsVisibleProperty] = new Binding("AreServiceOptionsUnlocked"),
                         [!Button.CommandProperty] = new Binding("LockServiceOptionsCommand"),
                     },
                 },
@@ -370,7 +370,7 @@ public partial class SettingsPage : UserControl
                 // The label and the progress ring share one Panel cell with opposite visibility,
                 // so the button keeps its place while a test runs.
                 Text = "Test",
-                [!Visual.IsVisibleProperty] = new Binding("!IsTestingCloudConnection"),
+                [!Visual.IsVisibleProperty] = new Binding("!ProbeCloudGatewayCommand.IsRunning"),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             },
@@ -379,7 +379,7 @@ public partial class SettingsPage : UserControl
                 Width = 16,
                 Height = 16,
                 IsIndeterminate = true,
-                [!Visual.IsVisibleProperty] = new Binding("IsTestingCloudConnection"),
+                [!Visual.IsVisibleProperty] = new Binding("ProbeCloudGatewayCommand.IsRunning"),
             },
         },
     };
@@ -398,17 +398,17 @@ public partial class SettingsPage : UserControl
             Content = "Manage users",
             Margin = new Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("IsCloudAdmin"),
+            [!Visual.IsVisibleProperty] = new Binding("CanManageUsers"),
         };
         // Manage users is handled in the page, not through a bound command, and the button shows
-        // only while IsCloudAdmin is true.
+        // only while CanManageUsers is true.
         manageUsersButton.Click += OnManageUsers;
 
         return new Border
         {
             Classes = { "card", "setting" },
             Margin = cardGap,
-            [!Visual.IsVisibleProperty] = new Binding("CloudAvailable"),
+            [!Visual.IsVisibleProperty] = new Binding("IsServiceModeActive"),
             Child = new StackPanel
             {
                 Children =
@@ -423,7 +423,7 @@ public partial class SettingsPage : UserControl
                             new StackPanel
                             {
                                 // The cloud card has two modes. The summary grid below shows when
-                                // IsEditingCloudSettings is false, and the edit panel shows when
+                                // IsEditingCloudGateway is false, and the edit panel shows when
                                 // it is true, so the two never appear together.
                                 [Grid.ColumnProperty] = 0,
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -445,7 +445,7 @@ public partial class SettingsPage : UserControl
                                 VerticalAlignment = VerticalAlignment.Center,
                                 OnContent = "",
                                 OffContent = "",
-                                [!ToggleButton.IsCheckedProperty] = new Binding("CloudEnabled") { Mode = BindingMode.TwoWay },
+                                [!ToggleButton.IsCheckedProperty] = new Binding("CloudGatewayEnabled") { Mode = BindingMode.TwoWay },
                             },
                         },
                     },
@@ -453,7 +453,7 @@ public partial class SettingsPage : UserControl
                     {
                         ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto"),
                         Margin = new Thickness(0, 12, 0, 0),
-                        [!Visual.IsVisibleProperty] = new Binding("!IsEditingCloudSettings"),
+                        [!Visual.IsVisibleProperty] = new Binding("!IsEditingCloudGateway"),
                         Children =
                         {
                             new StackPanel
@@ -471,13 +471,13 @@ public partial class SettingsPage : UserControl
                                         // pushing the buttons off the card.
                                         Classes = { "body" },
                                         TextTrimming = TextTrimming.CharacterEllipsis,
-                                        [!TextBlock.TextProperty] = new Binding("CloudSignedInAs"),
+                                        [!TextBlock.TextProperty] = new Binding("ConnectedAs"),
                                     },
                                     new TextBlock
                                     {
                                         Classes = { "caption", "secondary", "mono" },
                                         Margin = new Thickness(0, 2, 0, 0),
-                                        [!TextBlock.TextProperty] = new Binding("CloudGatewayUrl"),
+                                        [!TextBlock.TextProperty] = new Binding("CloudGatewayUrlDisplay"),
                                     },
                                 },
                             },
@@ -487,17 +487,17 @@ public partial class SettingsPage : UserControl
                                 Margin = new Thickness(8, 0, 0, 0),
                                 MinWidth = 48,
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("IsCloudSignedIn"),
-                                [!Button.CommandProperty] = new Binding("TestCloudConnectionCommand"),
+                                [!Visual.IsVisibleProperty] = new Binding("CanSignOut"),
+                                [!Button.CommandProperty] = new Binding("ProbeCloudGatewayCommand"),
                                 Content = BuildTestButtonContent(),
                             },
                             new Button
                             {
                                 [Grid.ColumnProperty] = 2,
-                                [!ContentControl.ContentProperty] = new Binding("EditCloudButtonText"),
+                                [!ContentControl.ContentProperty] = new Binding("CloudGatewayActionLabel"),
                                 Margin = new Thickness(8, 0, 0, 0),
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Button.CommandProperty] = new Binding("EditCloudSettingsCommand"),
+                                [!Button.CommandProperty] = new Binding("EditCloudGatewayCommand"),
                             },
                             new Button
                             {
@@ -505,7 +505,7 @@ public partial class SettingsPage : UserControl
                                 Content = "Sign out",
                                 Margin = new Thickness(8, 0, 0, 0),
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("IsCloudSignedIn"),
+                                [!Visual.IsVisibleProperty] = new Binding("CanSignOut"),
                                 [!Button.CommandProperty] = new Binding("SignOutCommand"),
                             },
                         },
@@ -513,14 +513,14 @@ public partial class SettingsPage : UserControl
                     new StackPanel
                     {
                         Margin = new Thickness(0, 12, 0, 0),
-                        [!Visual.IsVisibleProperty] = new Binding("IsEditingCloudSettings"),
+                        [!Visual.IsVisibleProperty] = new Binding("IsEditingCloudGateway"),
                         Children =
                         {
                             new TextBlock { Classes = { "fieldLabel" }, Text = "Gateway address" },
                             new TextBox
                             {
                                 PlaceholderText = "https://adb.example.com",
-                                [!TextBox.TextProperty] = new Binding("GatewayUrlDraft")
+                                [!TextBox.TextProperty] = new Binding("CloudGatewayUrl")
                                 {
                                     Mode = BindingMode.TwoWay,
                                     UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
@@ -531,7 +531,7 @@ public partial class SettingsPage : UserControl
                             {
                                 Classes = { "mono" },
                                 PlaceholderText = "userId.secret",
-                                [!TextBox.TextProperty] = new Binding("UserTokenDraft")
+                                [!TextBox.TextProperty] = new Binding("CloudUserToken")
                                 {
                                     Mode = BindingMode.TwoWay,
                                     UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
@@ -547,17 +547,17 @@ public partial class SettingsPage : UserControl
                                     new Button
                                     {
                                         // The edit panel's draft text boxes use LostFocus, so
-                                        // typed text reaches GatewayUrlDraft and UserTokenDraft
+                                        // typed text reaches CloudGatewayUrl and CloudUserToken
                                         // only when the box loses focus, not on each key press.
                                         Content = "Regenerate token",
-                                        [!Visual.IsVisibleProperty] = new Binding("CanRegenerateToken"),
-                                        [!Button.CommandProperty] = new Binding("RegenerateTokenCommand"),
+                                        [!Visual.IsVisibleProperty] = new Binding("CanRotateOwnToken"),
+                                        [!Button.CommandProperty] = new Binding("RotateOwnTokenCommand"),
                                     },
                                     new Button
                                     {
                                         MinWidth = 48,
                                         Margin = new Thickness(8, 0, 0, 0),
-                                        [!Button.CommandProperty] = new Binding("TestCloudConnectionCommand"),
+                                        [!Button.CommandProperty] = new Binding("ProbeCloudGatewayCommand"),
                                         Content = BuildTestButtonContent(),
                                     },
                                     new Button
@@ -565,13 +565,13 @@ public partial class SettingsPage : UserControl
                                         Classes = { "panel", "accent" },
                                         Content = "Save",
                                         Margin = new Thickness(8, 0, 0, 0),
-                                        [!Button.CommandProperty] = new Binding("SaveCloudSettingsCommand"),
+                                        [!Button.CommandProperty] = new Binding("SaveCloudGatewayCommand"),
                                     },
                                     new Button
                                     {
                                         Content = "Cancel",
                                         Margin = new Thickness(8, 0, 0, 0),
-                                        [!Button.CommandProperty] = new Binding("CancelCloudEditCommand"),
+                                        [!Button.CommandProperty] = new Binding("CancelCloudGatewayEditCommand"),
                                     },
                                 },
                             },
@@ -582,16 +582,16 @@ public partial class SettingsPage : UserControl
                         Classes = { "caption", "settingDescription" },
                         Margin = new Thickness(0, 8, 0, 0),
                         TextWrapping = TextWrapping.Wrap,
-                        [!TextBlock.TextProperty] = new Binding("CloudStatusMessage"),
-                        [!Visual.IsVisibleProperty] = new Binding("CloudStatusMessage") { Converter = StringConverters.IsNotNullOrEmpty },
+                        [!TextBlock.TextProperty] = new Binding("CloudConnectionStatus"),
+                        [!Visual.IsVisibleProperty] = new Binding("CloudConnectionStatus") { Converter = StringConverters.IsNotNullOrEmpty },
                     },
                     new TextBlock
                     {
                         Classes = { "caption", "settingDescription" },
                         Margin = new Thickness(0, 8, 0, 0),
                         TextWrapping = TextWrapping.Wrap,
-                        [!TextBlock.TextProperty] = new Binding("CloudErrorMessage"),
-                        [!Visual.IsVisibleProperty] = new Binding("CloudErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty },
+                        [!TextBlock.TextProperty] = new Binding("CloudGatewayStatus"),
+                        [!Visual.IsVisibleProperty] = new Binding("CloudGatewayStatus") { Converter = StringConverters.IsNotNullOrEmpty },
                     },
                     new Grid
                     {
@@ -625,14 +625,14 @@ public partial class SettingsPage : UserControl
     /// </summary>
     private Border BuildUpdatesCard(Thickness cardGap)
     {
-        // The link shows only while UpdateAvailable is true, and its text comes from the view
+        // The link shows only while HasUpdateNotes is true, and its text comes from the view
         // model.
         var updateNotesLink = new HyperlinkButton
         {
             Margin = new Thickness(0, 2, 0, 0),
             Padding = new Thickness(0),
-            [!Visual.IsVisibleProperty] = new Binding("UpdateAvailable"),
-            [!ContentControl.ContentProperty] = new Binding("UpdateNotesLinkText"),
+            [!Visual.IsVisibleProperty] = new Binding("HasUpdateNotes"),
+            [!ContentControl.ContentProperty] = new Binding("UpdateNotesLabel"),
         };
         // The link is handled in the page rather than through a command binding.
         updateNotesLink.Click += OnShowUpdateNotes;
@@ -680,15 +680,15 @@ public partial class SettingsPage : UserControl
                                 Margin = new Thickness(0, 0, 10, 0),
                                 IsIndeterminate = true,
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("IsCheckingForUpdates"),
+                                [!Visual.IsVisibleProperty] = new Binding("IsUpdateWorking"),
                             },
                             new Button
                             {
                                 [Grid.ColumnProperty] = 2,
                                 Content = "Check for updates",
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("UpdateChecksSupported"),
-                                [!Button.CommandProperty] = new Binding("CheckForUpdateCommand"),
+                                [!Visual.IsVisibleProperty] = new Binding("IsUpdateSupported"),
+                                [!Button.CommandProperty] = new Binding("CheckUpdatesCommand"),
                             },
                             new Button
                             {
@@ -697,8 +697,8 @@ public partial class SettingsPage : UserControl
                                 Content = "Update now",
                                 Margin = new Thickness(8, 0, 0, 0),
                                 VerticalAlignment = VerticalAlignment.Center,
-                                [!Visual.IsVisibleProperty] = new Binding("CanInstallUpdate"),
-                                [!Button.CommandProperty] = new Binding("InstallUpdateCommand"),
+                                [!Visual.IsVisibleProperty] = new Binding("CanUpdateNow"),
+                                [!Button.CommandProperty] = new Binding("UpdateNowCommand"),
                             },
                         },
                     },
@@ -706,12 +706,12 @@ public partial class SettingsPage : UserControl
                     {
                         ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                         Margin = new Thickness(0, 12, 0, 0),
-                        [!Visual.IsVisibleProperty] = new Binding("UpdateChecksSupported"),
+                        [!Visual.IsVisibleProperty] = new Binding("IsUpdateSupported"),
                         Children =
                         {
                             new StackPanel
                             {
-                                // This row has the same UpdateChecksSupported visibility as the
+                                // This row has the same IsUpdateSupported visibility as the
                                 // Check button, so both the manual and the startup check options
                                 // disappear together.
                                 [Grid.ColumnProperty] = 0,
@@ -734,7 +734,7 @@ public partial class SettingsPage : UserControl
                                 VerticalAlignment = VerticalAlignment.Center,
                                 OnContent = "",
                                 OffContent = "",
-                                [!ToggleButton.IsCheckedProperty] = new Binding("CheckForUpdatesAtStartup") { Mode = BindingMode.TwoWay },
+                                [!ToggleButton.IsCheckedProperty] = new Binding("CheckUpdatesAtStartup") { Mode = BindingMode.TwoWay },
                             },
                         },
                     },
@@ -788,7 +788,7 @@ public partial class SettingsPage : UserControl
                 {
                     Classes = { "caption" },
                     Margin = new Thickness(0, 10, 0, 0),
-                    [!TextBlock.TextProperty] = new Binding("CurrentVersion") { StringFormat = "Version {0}" },
+                    [!TextBlock.TextProperty] = new Binding("AppVersion") { StringFormat = "Version {0}" },
                 },
                 new TextBlock
                 {
@@ -808,7 +808,7 @@ public partial class SettingsPage : UserControl
                     Classes = { "caption" },
                     Margin = new Thickness(0, 4, 0, 0),
                     TextWrapping = TextWrapping.Wrap,
-                    [!TextBlock.TextProperty] = new Binding("AboutDetails"),
+                    [!TextBlock.TextProperty] = new Binding("LgplNotice"),
                 },
                 new WrapPanel
                 {
@@ -821,13 +821,13 @@ public partial class SettingsPage : UserControl
                             // update notes link above uses a page handler.
                             Classes = { "toolbar" },
                             Content = "Release notes",
-                            [!Button.CommandProperty] = new Binding("ShowReleaseNotesCommand"),
+                            [!Button.CommandProperty] = new Binding("OpenReleaseNotesCommand"),
                         },
                         new Button
                         {
                             Classes = { "toolbar" },
                             Content = "View licences",
-                            [!Button.CommandProperty] = new Binding("ShowLicencesCommand"),
+                            [!Button.CommandProperty] = new Binding("OpenLicencesCommand"),
                         },
                     },
                 },

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.Logging;
 using UndergroundTool2.Core.Update;
-using UndergroundTool2.Desktop.Dialogs;
 using UndergroundTool2.Desktop.ViewModels;
 
 namespace UndergroundTool2.Desktop.Views.Pages
@@ -28,7 +27,7 @@ namespace UndergroundTool2.Desktop.Views.Pages
             _usersDialogFactory = usersDialogFactory;
             _logger = logger;
 
-            InitializeComponent();
+            BuildLayout();
 
             DataContext = viewModel;
             Loaded += OnLoaded;
@@ -43,7 +42,7 @@ namespace UndergroundTool2.Desktop.Views.Pages
 
         public void ShowUpdatesCard()
         {
-            UpdatesCard.BringIntoView();
+            this.FindControl<Border>("UpdatesCard")?.BringIntoView();
         }
 
         private async void OnUnlockServiceOptions(object? sender, RoutedEventArgs e)
