@@ -36,6 +36,9 @@ public partial class App : Application
     private readonly IHost _host;
     private readonly ITopLevelProvider _topLevelProvider;
 
+    /// <summary>The composition's services, for the tests that run the program as it joins itself.</summary>
+    internal IServiceProvider Services => _host.Services;
+
     public App()
     {
         var fileLoggerProvider = new FileLoggerProvider(new FileLoggerOptions

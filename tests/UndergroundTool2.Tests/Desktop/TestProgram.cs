@@ -1,0 +1,128 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
+using UndergroundTool2.Desktop;
+using UndergroundTool2.Desktop.Views;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(UndergroundTool2.Tests.Desktop.TestProgram))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UndergroundTool2.Tests.Desktop;
+
+/// <summary>
+/// Runs the program as it joins itself: the real <see cref="App"/> with its own composition, on a fresh HOME, with the
+/// device stand-in (stubs/device) listening before the program starts its adb server.
+/// </summary>
+public static class TestProgram
+{
+    public static string Home { get; } = Directory.CreateTempSubdirectory("ut2-home-").FullName;
+
+    public static string DeviceFolder => Path.Combine(Home, "device");
+
+    public static string RepoRoot { get; } = FindRepoRoot();
+
+    public static string Adb => Path.Combine(AppContext.BaseDirectory, "platform-tools", "linux", "adb");
+
+    private static App? _app;
+    private static Process? _device;
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // Before anything reads AppPaths, so settings, logs and ~/.android are this run's own.
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        // The lifetime is the desktop one, set before the framework completes its start, so App starts as it does for a user.
+        var builder = AppBuilder.Configure(() =>
+            {
+                StartDevice();
+                return new App();
+            })
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The headless session sets the app up itself; the builder's lifetime is the one it hands the app, as
+        // SetupWithLifetime would.
+        typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        return builder;
+    }
+
+    /// <summary>Starts the program once per test run, as its desktop lifetime would.</summary>
+    public static App Start()
+    {
+        if (_app is null)
+        {
+            _app = (App)Application.Current!;
+            ((IClassicDesktopStyleApplicationLifetime)_app.ApplicationLifetime!).MainWindow!.Show();
+        }
+        return _app;
+    }
+
+    public static MainWindow Window =>
+        (MainWindow)((IClassicDesktopStyleApplicationLifetime)Start().ApplicationLifetime!).MainWindow!;
+
+    public static IReadOnlyList<Window> Windows =>
+        ((IClassicDesktopStyleApplicationLifetime)Start().ApplicationLifetime!).Windows;
+
+    public static T Get<T>() where T : notnull => Start().Services.GetRequiredService<T>();
+
+    /// <summary>Lets the UI thread run until <paramref name="condition"/> holds.</summary>
+    public static async Task WaitFor(Func<bool> condition, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting");
+            await Task.Delay(50);
+        }
+    }
+
+    public static string RunAdb(string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(Adb, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    private static void StartDevice()
+    {
+        // A server started before the device would not have seen it.
+        RunAdb("kill-server");
+        _device = Process.Start(new ProcessStartInfo("python3", $"stubs/device/adbd.py --dir \"{DeviceFolder}\" --fresh")
+        {
+            WorkingDirectory = RepoRoot,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        _device.OutputDataReceived += (_, _) => { };
+        _device.ErrorDataReceived += (_, _) => { };
+        _device.BeginOutputReadLine();
+        _device.BeginErrorReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            RunAdb("kill-server");
+            _device.Kill(entireProcessTree: true);
+        };
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            try
+            {
+                using var probe = new TcpClient("127.0.0.1", 5555);
+                return;
+            }
+            catch (SocketException) when (DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    private static string FindRepoRoot() =>
+        typeof(TestProgram).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+            .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "RepoRoot").Value!;
+}
