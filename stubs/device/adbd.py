@@ -8,15 +8,24 @@ device folder's `fs/`; Android's own tools are scripts in its /system/bin that r
 device's state files. Services: shell: and shell,v2,... (raw or pty), exec:, sync:, tcpip:PORT,
 usb:, reboot:[MODE], tcp:PORT, sideload-host:SIZE:BLOCK.
 
+While the device is up (device mode) it also serves, on ports of their own:
+  agent port (5600)    the agent's emulated adbd (agent.py): the same transport, banner marked with
+                       agent=<package>, adding gateway:display and gateway:input; no reboot/tcpip/usb/root
+  pairing port (5601)  wireless-debugging pairing with a 6-digit code (pairing.py)
+In bootloader mode adbd is down and the bootloader (bootloader.py) answers fastboot over TCP (5700).
+
 Device folder:
   fs/               the device's own file tree (copied from rootfs/ on --fresh)
   bootloader.vars   what the bootloader knows (serial, lock state, hw.*); boot props come from it
   mode              device | recovery | sideload | bootloader (bootloader: adbd stays down until
-                    something writes another mode)
+                    something writes another mode; the bootloader stand-in writes it on reboot)
+  partitions        the partition table the bootloader knows; flashed/ holds flashed images
+  pairing-code      the pairing code the device shows right now
   run/              wiped at every boot: runtime properties, /proc/uptime and /proc/meminfo
   sideload.zip      the last package `adb sideload` sent
 
 Start: python3 stubs/device/adbd.py --dir <device-folder> [--fresh] [--port 5555] [--wlan 127.0.0.2]
+       [--agent-port 5600] [--pairing-port 5601] [--fastboot-port 5700] [--mode bootloader]   (port 0 = off)
 """
 
 import argparse
@@ -33,6 +42,11 @@ import termios
 import threading
 import time
 
+sys.dont_write_bytecode = True  # the pieces below are imported from the source tree; leave no caches in it
+import agent  # noqa: E402
+import bootloader  # noqa: E402
+import pairing  # noqa: E402
+
 HERE = os.path.dirname(os.path.abspath(__file__))
 
 A_CNXN = 0x4E584E43
@@ -43,6 +57,7 @@ A_WRTE = 0x45545257
 VERSION = 0x01000001
 MAX_PAYLOAD = 1024 * 1024
 FEATURES = "shell_v2,cmd,stat_v2"
+AGENT_PACKAGE = "com.soltalin.adbcloud.agent"
 BOOT_SECONDS = 2.0
 SHELL_UID = 2000
 # The parts of the host's /usr the device's shell sees: programs, their libraries, python for the
@@ -149,8 +164,9 @@ class Stream:
 class Connection:
     """One TCP link from the adb server: the handshake and the stream table."""
 
-    def __init__(self, device, sock, where):
+    def __init__(self, device, sock, where, agent_port=False):
         self.device, self.sock, self.where = device, sock, where
+        self.agent = agent_port
         self.streams = {}
         self.next_id = 1
         self.send_lock = threading.Lock()
@@ -200,7 +216,7 @@ class Connection:
         if command == A_CNXN:
             self.max_data = max(4096, min(arg1, MAX_PAYLOAD))
             log(f"{self.where}: CNXN from host {data.rstrip(bytes(1)).decode(errors='replace')}")
-            self.send(A_CNXN, VERSION, MAX_PAYLOAD, self.device.banner().encode())
+            self.send(A_CNXN, VERSION, MAX_PAYLOAD, self.device.banner(self.agent).encode())
         elif command == A_OPEN:
             service = data.rstrip(bytes(1)).decode(errors="replace")
             local_id = self.next_id
@@ -223,11 +239,13 @@ class Connection:
 
 
 class Device:
-    def __init__(self, folder, port, host):
+    def __init__(self, folder, port, host, agent_port=0, pairing_port=0, fastboot_port=0):
         self.folder = os.path.abspath(folder)
         self.fs = os.path.join(self.folder, "fs")
         self.run_dir = os.path.join(self.folder, "run")
-        self.port, self.host = port, host
+        self.port, self.host, self.agent_port = port, host, agent_port
+        self.pairing = pairing.PairingService(self, host, pairing_port) if pairing_port else None
+        self.bootloader = bootloader.Bootloader(self, host, fastboot_port) if fastboot_port else None
         self.listeners = {}
         self.connections = set()
         self.processes = set()
@@ -259,11 +277,12 @@ class Device:
         props.update(read_props(os.path.join(self.run_dir, "properties/runtime.prop")))
         return props
 
-    def banner(self):
+    def banner(self, agent_port=False):
         props = self.props()
         return (f"{self.kind}::ro.product.name={props.get('ro.product.name', '')};"
                 f"ro.product.model={props.get('ro.product.model', '')};"
-                f"ro.product.device={props.get('ro.product.device', '')};features={FEATURES}")
+                f"ro.product.device={props.get('ro.product.device', '')};features={FEATURES}"
+                + (f";agent={AGENT_PACKAGE}" if agent_port else ""))
 
     def wlan_address(self):
         """The address of the device's up Wi-Fi interface, from its network state file."""
@@ -336,9 +355,13 @@ class Device:
 
     def boot(self):
         mode = self.mode()
+        if self.bootloader:
+            self.bootloader.stop()
         if mode == "bootloader":
             log("in bootloader mode: adbd is down until the mode file says otherwise")
             self.kind = "bootloader"
+            if self.bootloader:
+                self.start_extra(self.bootloader.start, "bootloader")
             return
         self.kind = mode if mode in ("recovery", "sideload") else "device"
         self.prepare_fs()
@@ -348,19 +371,31 @@ class Device:
         self.write_meminfo()
         self.append_log("I", "init", f"boot completed ({self.kind})")
         self.listen(self.host, self.port)
+        if self.kind == "device" and self.agent_port:
+            self.start_extra(lambda: self.listen(self.host, self.agent_port, agent_port=True), "agent")
+        if self.kind == "device" and self.pairing:
+            self.start_extra(self.pairing.start, "pairing")
         persisted = self.props().get("persist.adb.tcp.port")
         if persisted and persisted.isdigit() and self.kind == "device":
             self.start_tcpip(int(persisted))
         self.up = True
         log(f"up as '{self.kind}' on {self.host}:{self.port} (folder {self.folder})")
 
-    def listen(self, host, port):
+    def listen(self, host, port, agent_port=False):
         server = socket.socket(socket.AF_INET, socket.SOCK_STREAM)
         server.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
         server.bind((host, port))
         server.listen(8)
         self.listeners[(host, port)] = server
-        threading.Thread(target=self.accept_loop, args=(server, f"{host}:{port}"), daemon=True).start()
+        threading.Thread(target=self.accept_loop, args=(server, f"{host}:{port}", agent_port), daemon=True).start()
+
+    @staticmethod
+    def start_extra(start, what):
+        """Starts a port beside adbd's own; one that cannot listen is reported, not fatal."""
+        try:
+            start()
+        except OSError as error:
+            log(f"{what}: cannot listen: {error.strerror}")
 
     @staticmethod
     def close_listener(server):
@@ -370,14 +405,14 @@ class Device:
             pass
         server.close()
 
-    def accept_loop(self, server, where):
+    def accept_loop(self, server, where, agent_port=False):
         while True:
             try:
                 sock, _ = server.accept()
             except OSError:
                 return
             sock.setsockopt(socket.IPPROTO_TCP, socket.TCP_NODELAY, 1)
-            conn = Connection(self, sock, where)
+            conn = Connection(self, sock, where, agent_port)
             self.connections.add(conn)
             threading.Thread(target=conn.run, daemon=True).start()
 
@@ -397,17 +432,38 @@ class Device:
         log(f"listening in TCP mode on {address}:{port}")
         return True
 
+    def tcpip_listeners(self):
+        return [key for key in self.listeners if key not in ((self.host, self.port), (self.host, self.agent_port))]
+
     def stop_tcpip(self):
-        for key in [key for key in self.listeners if key != (self.host, self.port)]:
+        for key in self.tcpip_listeners():
             self.close_listener(self.listeners.pop(key))
         self.tcp_port = None
         self.set_runtime_prop("service.adb.tcp.port", "")
+
+    def follow_wlan(self):
+        """Wi-Fi going down (svc wifi disable) takes adb over Wi-Fi with it; when it is back, adbd
+        listens on it again."""
+        address = self.wlan_address()
+        wireless = self.tcpip_listeners()
+        if address is None and wireless:
+            for key in wireless:
+                self.close_listener(self.listeners.pop(key))
+                for conn in [c for c in self.connections if c.where == f"{key[0]}:{key[1]}"]:
+                    conn.drop()
+            log("Wi-Fi is down: adb over Wi-Fi stopped")
+        elif address and (address, self.tcp_port) not in self.listeners:
+            self.start_tcpip(self.tcp_port)
 
     def shutdown(self):
         self.up = False
         for server in self.listeners.values():
             self.close_listener(server)
         self.listeners.clear()
+        if self.pairing:
+            self.pairing.stop()
+        if self.bootloader:
+            self.bootloader.stop()
         for conn in list(self.connections):
             conn.drop()
         for process in list(self.processes):
@@ -426,7 +482,8 @@ class Device:
         mode = {"": "device", "bootloader": "bootloader", "fastboot": "bootloader", "recovery": "recovery",
                 "sideload": "sideload", "sideload-auto-reboot": "sideload"}.get(target, "device")
         log(f"reboot '{target}' -> {mode}")
-        self.append_log("I", "ShutdownThread", f"Rebooting, reason: {target or 'none'}")
+        if self.kind != "bootloader":
+            self.append_log("I", "ShutdownThread", f"Rebooting, reason: {target or 'none'}")
         self.set_mode(mode)
         self.shutdown()
         time.sleep(BOOT_SECONDS)
@@ -485,6 +542,8 @@ class Device:
                 self.tick += 1
                 if self.tick % 8 == 0:
                     self.write_meminfo()
+                    if self.tcp_port:
+                        self.follow_wlan()
                 power = read_props(os.path.join(self.run_dir, "properties/runtime.prop")).get("sys.powerctl", "")
                 if power.startswith("reboot"):
                     threading.Thread(target=self.reboot, args=(power.partition(",")[2],), daemon=True).start()
@@ -586,6 +645,15 @@ class Device:
         name, _, argument = service.partition(":")
         if self.kind == "sideload" and name != "sideload-host":
             stream.refuse()
+        elif stream.conn.agent and name in ("gateway", "reboot", "tcpip", "usb", "root", "sideload-host"):
+            # The agent's adbd adds the screen services and cannot restart the device or its adbd.
+            if service == "gateway:display":
+                agent.serve_display(self, stream)
+            elif service == "gateway:input":
+                agent.serve_input(self, stream)
+            else:
+                log(f"agent refused service '{service}'")
+                stream.refuse()
         elif name == "shell" or name.startswith("shell,"):
             options = name.split(",")[1:]
             term = next((o[5:] for o in options if o.startswith("TERM=")), "")
@@ -842,6 +910,11 @@ def main():
     parser.add_argument("--port", type=int, default=5555)
     parser.add_argument("--host", default="127.0.0.1")
     parser.add_argument("--wlan", help="the device's Wi-Fi address (tcpip listens there), e.g. 127.0.0.3")
+    parser.add_argument("--agent-port", type=int, default=5600, help="the agent's adbd (0: no agent)")
+    parser.add_argument("--pairing-port", type=int, default=5601, help="wireless-debugging pairing (0: off)")
+    parser.add_argument("--fastboot-port", type=int, default=5700, help="the bootloader's fastboot TCP port (0: off)")
+    parser.add_argument("--mode", choices=("device", "recovery", "sideload", "bootloader"),
+                        help="start in this mode (written to the folder's mode file)")
     args = parser.parse_args()
 
     folder = os.path.abspath(args.dir)
@@ -851,6 +924,7 @@ def main():
         os.makedirs(folder, exist_ok=True)
         shutil.copytree(os.path.join(HERE, "rootfs"), os.path.join(folder, "fs"), symlinks=True)
         shutil.copyfile(os.path.join(HERE, "bootloader.vars"), os.path.join(folder, "bootloader.vars"))
+        shutil.copyfile(os.path.join(HERE, "partitions"), os.path.join(folder, "partitions"))
         with open(os.path.join(folder, "mode"), "w") as f:
             f.write("device\n")
 
@@ -861,7 +935,11 @@ def main():
         with open(interfaces, "w", encoding="utf-8") as f:
             f.writelines(lines)
 
-    device = Device(folder, args.port, args.host)
+    if args.mode:
+        with open(os.path.join(folder, "mode"), "w") as f:
+            f.write(args.mode + "\n")
+
+    device = Device(folder, args.port, args.host, args.agent_port, args.pairing_port, args.fastboot_port)
     if not device.userns:
         log("bwrap cannot map the shell uid here; commands run as the caller's uid")
 
