@@ -198,7 +198,7 @@ sealed partial class Gateway(Model model, ILogger<Gateway> logger)
                     Name = name,
                     DisplayName = EmptyAsNull(message.Text("displayName")),
                     IsAdmin = message.Flag("isAdmin") ?? false,
-                    Token = Model.NewSecret("ut2_"),
+                    Token = Model.NewSecret("ut2."),
                 };
                 model.Users.Add(created);
                 outbox.Add(connection, Wire.Message("userCreated", id, ("userId", created.UserId), ("token", created.Token)));
@@ -213,7 +213,7 @@ sealed partial class Gateway(Model model, ILogger<Gateway> logger)
                 {
                     RequireAdmin(me);
                 }
-                holder.Token = Model.NewSecret("ut2_");
+                holder.Token = Model.NewSecret("ut2.");
                 outbox.Add(connection, Wire.Message("userCreated", id, ("userId", holder.UserId), ("token", holder.Token)));
                 // Every other computer signed in with the old token is signed out; this one reconnects itself.
                 Revoke(holder, "The token was replaced.", outbox, except: connection);

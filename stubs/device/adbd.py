@@ -158,7 +158,10 @@ class Stream:
         self.ready.set()
         self.incoming.put(None)
         for callback in self.on_close:
-            callback()
+            try:
+                callback()
+            except OSError:  # its socket is closed already: the command ended as the link dropped
+                pass
 
 
 class Connection:

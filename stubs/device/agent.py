@@ -10,6 +10,9 @@
                    then reads every input message (type u8, flags u8, body length u16 BE, body) and writes a
                    readable line for each into the device's log (tag "input"), e.g. "touch down x=360 y=640".
 
+Both refuse (CLSE) while the owner has not allowed them on the handset: the screen until the consent file SCREEN_CONSENT
+exists, input while the agent's accessibility service is not in the secure setting enabled_accessibility_services.
+
 The screen size is the device's own: /sys/class/graphics/fb0/virtual_size, or the `wm size` override kept in
 the global setting display_size_forced.
 """
@@ -30,6 +33,8 @@ GLOBAL_ACTIONS = {1: "back", 2: "home", 3: "recents", 4: "notifications", 5: "qu
                   7: "split screen", 8: "lock screen", 9: "screenshot"}
 ACTIONS = sum(1 << action for action in GLOBAL_ACTIONS)
 TOUCH_ACTIONS = {0: "down", 1: "up", 2: "move", 3: "cancel"}
+# Present once the owner has allowed the agent to share the screen (Android's screen-capture consent, given on the handset).
+SCREEN_CONSENT = "data/data/com.soltalin.adbcloud.agent/screen_capture_allowed"
 
 
 def screen_size(fs):
@@ -80,6 +85,10 @@ def nal_units(pipe):
 
 
 def serve_display(device, stream):
+    if not os.path.exists(os.path.join(device.fs, SCREEN_CONSENT)):
+        device.append_log("W", "agent", "screen capture refused: the owner has not allowed screen sharing")
+        stream.refuse()
+        return
     width, height = video_size(*screen_size(device.fs))
     process = device.spawn(
         ["/usr/bin/ffmpeg", "-hide_banner", "-loglevel", "error", "-nostdin", "-re",
@@ -166,7 +175,21 @@ def describe(kind, flags, body, width, height):
     return f"message type {kind} ({len(body)} bytes) ignored"
 
 
+def input_allowed(fs):
+    """Whether the agent's accessibility service is switched on: without it the agent cannot tap, so it refuses input."""
+    try:
+        with open(os.path.join(fs, "data/system/users/0/settings_secure"), encoding="utf-8") as f:
+            return any(line.startswith("enabled_accessibility_services=") and "com.soltalin.adbcloud.agent/" in line
+                       for line in f)
+    except OSError:
+        return False
+
+
 def serve_input(device, stream):
+    if not input_allowed(device.fs):
+        device.append_log("W", "agent", "input refused: the accessibility service is off")
+        stream.refuse()
+        return
     width, height = screen_size(device.fs)
     stream.accept()
     body = b"inp1" + struct.pack(">iiIIBB2x", width, height, VERBS, ACTIONS, 0, 1)

@@ -89,6 +89,9 @@ public interface ICloudGatewayClient
     /// <summary>The agent version the gateway publishes (<c>/agent.json</c>), or null when it names none.</summary>
     Task<string?> GetPublishedAgentVersionAsync(CancellationToken cancellationToken = default);
 
+    /// <summary>The team's adb key (<c>GET /team-key</c>), or null when the gateway holds none.</summary>
+    Task<byte[]?> GetTeamKeyAsync(CancellationToken cancellationToken = default);
+
     Task<IReadOnlyList<CloudUser>> ListUsersAsync();
 
     Task<CloudUserBearer> CreateUserAsync(string name, string? displayName, bool isAdmin);

@@ -24,6 +24,11 @@ public sealed class ServicePasswordVerifier
         if (string.IsNullOrEmpty(password))
             return false;
 
+        // A salt or hash that is not base64, as the placeholders of a build without a service password are, matches
+        // no password.
+        if (!IsBase64(_config.SaltBase64) || !IsBase64(_config.HashBase64))
+            return false;
+
         var salt = Convert.FromBase64String(_config.SaltBase64);
         var expected = Convert.FromBase64String(_config.HashBase64);
 
@@ -35,4 +40,6 @@ public sealed class ServicePasswordVerifier
         // Constant time compare.
         return CryptographicOperations.FixedTimeEquals(derived, expected);
     }
+
+    private static bool IsBase64(string text) => Convert.TryFromBase64String(text, new byte[text.Length], out _);
 }

@@ -31,7 +31,7 @@ public sealed class TerminalScreen
     /// character split across two reads still decodes as one character.
     /// </summary>
     private readonly System.Text.Decoder _utf8 = Encoding.UTF8.GetDecoder();
-    private readonly char[] _decoded = new char[4096];
+    private char[] _decoded = new char[4096];
     private readonly StringBuilder _oscBuffer = new();
     private readonly List<int> _params = new();
     private ParserState _state = ParserState.Ground;
@@ -85,6 +85,9 @@ public sealed class TerminalScreen
 
     public void Feed(byte[] bytes, int count)
     {
+        // A broken sequence held over from the last read decodes to one character more than its bytes.
+        var needed = _utf8.GetCharCount(bytes, 0, count);
+        if (needed > _decoded.Length) _decoded = new char[needed];
         var decoded = _utf8.GetChars(bytes, 0, count, _decoded, 0);
         for (var i = 0; i < decoded; i++)
         {

@@ -19,6 +19,7 @@ public sealed class AdbLifecycleService : IHostedService, IAdbServerRestart
     private readonly CloudTeamKeyGate _teamKeyGate;
     private readonly ISettingsService _settingsService;
     private readonly IToastService _toastService;
+    private readonly ICloudGatewayClient _gateway;
     private readonly ILogger<AdbLifecycleService> _logger;
     /// <summary>One start, restart or stop at a time.</summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -30,6 +31,8 @@ public sealed class AdbLifecycleService : IHostedService, IAdbServerRestart
         CloudTeamKeyGate teamKeyGate,
         ISettingsService settingsService,
         IToastService toastService,
+        CloudConnectionOwner cloud,
+        ICloudGatewayClient gateway,
         ILogger<AdbLifecycleService> logger)
     {
         _adbService = adbService;
@@ -37,7 +40,33 @@ public sealed class AdbLifecycleService : IHostedService, IAdbServerRestart
         _teamKeyGate = teamKeyGate;
         _settingsService = settingsService;
         _toastService = toastService;
+        _gateway = gateway;
         _logger = logger;
+        // Each time the cloud connects, the team key it serves becomes this machine's adb identity.
+        cloud.StateChanged += (_, _) =>
+        {
+            if (cloud.State == CloudConnectionState.Connected) _ = ApplyTeamKeyAsync();
+        };
+    }
+
+    /// <summary>
+    /// Keeps the gateway's team key; a new or rotated one restarts the server, which installs it as
+    /// the adb identity on its way up, so the key is in effect.
+    /// </summary>
+    private async Task ApplyTeamKeyAsync()
+    {
+        try
+        {
+            var result = CloudTeamKey.Apply(await _gateway.GetTeamKeyAsync().ConfigureAwait(false), AppPaths.TeamAdbKeyDirectory, _logger);
+            if (result is TeamKeyResult.Provisioned or TeamKeyResult.Rotated)
+            {
+                await RestartAsync().ConfigureAwait(false);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Could not take the team key from the gateway");
+        }
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)

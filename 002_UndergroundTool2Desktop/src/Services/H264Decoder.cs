@@ -215,7 +215,7 @@ public sealed unsafe class H264Decoder : IDisposable
     }
 
     private static string Missing => $"""
-        The FFmpeg libraries the screen view decodes with could not be loaded. They are vendored per OS under '{AppPaths.FFmpegDirectory}', which is missing or incomplete here, and no matching set is installed on this system either. FFmpeg 8.1 is required (avcodec 62, avutil 60). See the repository README.
+        The FFmpeg libraries the screen view decodes with could not be loaded. They are vendored per OS under '{AppPaths.FFmpegDirectory}', which is missing or incomplete here, and no matching set is installed on this system either. FFmpeg 7.1 is required (avcodec {ffmpeg.LibraryVersionMap["avcodec"]}, avutil {ffmpeg.LibraryVersionMap["avutil"]}). See the repository README.
         """;
 
     /// <summary>

@@ -309,16 +309,19 @@ public partial class FastbootPageViewModel : PageViewModelBase
             return;
         }
 
-        await ApplyPostFlashPolicyAsync();
-        await RefreshAsync();
+        // Rebooted, the device has left the bootloader (fastboot would wait for it); only a forced lock keeps it there.
+        if (await ApplyPostFlashPolicyAsync())
+        {
+            await RefreshAsync();
+        }
     }
 
     /// <summary>
     /// Runs after the images are on the device and the device is still in
     /// bootloader: writes the production mode, locks the bootloader if requested
-    /// and reboots unless a lock is forced.
+    /// and reboots unless a lock is forced. True when the device stays in bootloader.
     /// </summary>
-    private async Task ApplyPostFlashPolicyAsync()
+    private async Task<bool> ApplyPostFlashPolicyAsync()
     {
         // Decide gets both the user's production checkbox and the value last read from the device;
         // it may force a lock, ask about one, or neither, and returns the production value to
@@ -360,6 +363,7 @@ public partial class FastbootPageViewModel : PageViewModelBase
                 await _fastbootService.RebootAsync();
             }
         }, "Post-flash step failed");
+        return policy.ForceLock;
     }
 
     [RelayCommand(CanExecute = nameof(CanSaveVariables))]

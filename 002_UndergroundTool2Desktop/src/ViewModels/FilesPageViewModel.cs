@@ -424,7 +424,13 @@ public partial class FilesPageViewModel : PageViewModelBase
         }
 
         // Reached only when every segment was found, so the tree selection matches the path
-        // exactly.
+        // exactly. The tree keeps every row whose IsSelected is set, so the one selected before
+        // is let go first; left selected, it takes over once this one leaves the tree.
+        if (SelectedDirectory is { } previous && previous != node)
+        {
+            previous.IsSelected = false;
+        }
+
         node.IsSelected = true;
         SelectedDirectory = node;
     }

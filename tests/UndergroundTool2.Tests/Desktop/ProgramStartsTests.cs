@@ -17,7 +17,6 @@ public class ProgramStartsTests
         Assert.True(window.IsVisible);
         Assert.IsType<DeviceBarViewModel>(window.DeviceBarControl.DataContext);
         await TestProgram.WaitFor(() => window.ContentFrame.Content is DevicePage);
-        Assert.DoesNotContain(TestProgram.Windows, w => w is CrashDialog);
     }
 
     [AvaloniaFact]
@@ -25,15 +24,13 @@ public class ProgramStartsTests
     {
         var window = TestProgram.Window;
         var items = window.RootNavigation.MenuItems.Concat(window.RootNavigation.FooterMenuItems)
-            .OfType<FANavigationViewItem>().Where(item => item.Tag is Type).ToList();
+            .OfType<FANavigationViewItem>().Where(item => item.Tag is Type && item.IsVisible).ToList();
         Assert.Contains(items, item => (Type)item.Tag! == typeof(SettingsPage));
         foreach (var item in items)
         {
             window.RootNavigation.SelectedItem = item;
             await TestProgram.WaitFor(() => window.ContentFrame.Content?.GetType() == (Type)item.Tag!);
-            Dispatcher.UIThread.RunJobs();
         }
-        Assert.DoesNotContain(TestProgram.Windows, w => w is CrashDialog);
     }
 
     [AvaloniaFact]

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Notifications;
 using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
 using UndergroundTool2.Desktop;
@@ -27,6 +28,12 @@ public static class TestProgram
 
     public static string Adb => Path.Combine(AppContext.BaseDirectory, "platform-tools", "linux", "adb");
 
+    /// <summary>
+    /// Every toast the program showed in this run, in order. The window keeps only its newest three on screen, so a toast
+    /// raised once (the startup notice, the update check at startup) is looked up here; clicking one runs its OnClick.
+    /// </summary>
+    public static List<Notification> Toasts { get; } = [];
+
     private static App? _app;
     private static Process? _device;
 
@@ -42,7 +49,14 @@ public static class TestProgram
                 StartDevice();
                 return new App();
             })
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(_ => Control.LoadedEvent.AddClassHandler<NotificationCard>((card, _) =>
+            {
+                if (!Toasts.Contains(card.Content))
+                {
+                    Toasts.Add((Notification)card.Content!);
+                }
+            }));
         // The headless session sets the app up itself; the builder's lifetime is the one it hands the app, as
         // SetupWithLifetime would.
         typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
@@ -53,7 +67,9 @@ public static class TestProgram
     /// <summary>Starts the program once per test run, as its desktop lifetime would.</summary>
     public static App Start()
     {
-        if (_app is null)
+        // Avalonia's headless tests give each test its own App (isolation per test): each is the program started
+        // afresh on the same HOME and the same device.
+        if (!ReferenceEquals(_app, Application.Current))
         {
             _app = (App)Application.Current!;
             ((IClassicDesktopStyleApplicationLifetime)_app.ApplicationLifetime!).MainWindow!.Show();
@@ -90,6 +106,10 @@ public static class TestProgram
 
     private static void StartDevice()
     {
+        if (_device is not null)
+        {
+            return;
+        }
         // A server started before the device would not have seen it.
         RunAdb("kill-server");
         _device = Process.Start(new ProcessStartInfo("python3", $"stubs/device/adbd.py --dir \"{DeviceFolder}\" --fresh")
@@ -102,10 +122,23 @@ public static class TestProgram
         _device.ErrorDataReceived += (_, _) => { };
         _device.BeginOutputReadLine();
         _device.BeginErrorReadLine();
+        // The update feed stand-in (stubs/update-feed) on the Core build's default UpdateFeedUrl, up before the app's
+        // update check at startup (5 s after the host starts) asks it for latest.json.
+        var feed = Process.Start(new ProcessStartInfo("python3", "-m http.server 8800 --bind 127.0.0.1 --directory stubs/update-feed")
+        {
+            WorkingDirectory = RepoRoot,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        feed.OutputDataReceived += (_, _) => { };
+        feed.ErrorDataReceived += (_, _) => { };
+        feed.BeginOutputReadLine();
+        feed.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             RunAdb("kill-server");
             _device.Kill(entireProcessTree: true);
+            feed.Kill();
         };
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (true)

@@ -1,0 +1,236 @@
+using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using FluentAvalonia.UI.Controls;
+using UndergroundTool2.Core.Adb;
+using UndergroundTool2.Desktop.Services;
+using UndergroundTool2.Desktop.ViewModels;
+using UndergroundTool2.Desktop.Views.Pages;
+
+namespace UndergroundTool2.Tests.Desktop;
+
+/// <summary>The adb server, the device bar, the WLAN dialog, the Device page and the Properties page.</summary>
+public class DeviceJobsTests
+{
+    private const string Cable = "emulator-5554";
+    private const string Wireless = "127.0.0.2:5555";
+
+    private static IDeviceMonitorService Monitor => TestProgram.Get<IDeviceMonitorService>();
+
+    [AvaloniaFact]
+    public async Task AdbServerStartsWithTheAppRestartsFromSettingsAndStopsAtExitWhenSet()
+    {
+        await TestProgram.WaitFor(() => IsOnline(Cable));
+        var settings = TestProgram.Get<SettingsPageViewModel>();
+        using (var held = new TcpClient("127.0.0.1", 5037))
+        {
+            await settings.RestartAdbServerCommand.ExecuteAsync(null);
+            // The old server closes every connection as it goes.
+            Assert.Equal(0, await held.GetStream().ReadAsync(new byte[1], new CancellationTokenSource(10_000).Token));
+        }
+        await TestProgram.WaitFor(() => IsOnline(Cable));
+
+        // What the host does when the program ends: the server goes with it when Settings says so.
+        settings.KillAdbOnExit = true;
+        var lifecycle = TestProgram.Get<AdbLifecycleService>();
+        await lifecycle.StopAsync(CancellationToken.None);
+        await TestProgram.WaitFor(() => !ServerAnswers());
+        await lifecycle.StartAsync(CancellationToken.None);
+        await TestProgram.WaitFor(() => IsOnline(Cable));
+    }
+
+    [AvaloniaFact]
+    public async Task DeviceBarListsTheDeviceWithItsModelAndThePickedOneIsActiveOnEveryPage()
+    {
+        var bar = TestProgram.Get<DeviceBarViewModel>();
+        var devicePage = TestProgram.Get<DevicePageViewModel>();
+        await ConnectWirelessAsync();
+        await TestProgram.WaitFor(() => bar.Devices.Any(d => d.Serial == Wireless));
+        Assert.Contains(bar.Devices, d => d.Display == "HH83 · emulator-5554" && d.IsConnected && !d.IsWireless);
+
+        bar.SelectedDevice = bar.Devices.Single(d => d.Serial == Wireless);
+        await TestProgram.WaitFor(() => Monitor.ActiveDevice?.Serial == Wireless && devicePage.ConnectionSummary == "Connected over WLAN");
+        Assert.Equal("Connected", bar.ConnectionStatus);
+
+        bar.SelectedDevice = bar.Devices.Single(d => d.Serial == Cable);
+        await TestProgram.WaitFor(() => devicePage.ConnectionSummary == "Connected over USB");
+        await DisconnectWirelessAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task DisconnectingTheWirelessDeviceDropsItFromTheListAndTheCableOneTakesOver()
+    {
+        var bar = TestProgram.Get<DeviceBarViewModel>();
+        await ConnectWirelessAsync();
+        await TestProgram.WaitFor(() => bar.Devices.Any(d => d.Serial == Wireless));
+        var row = bar.Devices.Single(d => d.Serial == Wireless);
+        bar.SelectedDevice = row;
+        await TestProgram.WaitFor(() => Monitor.ActiveDevice?.Serial == Wireless);
+
+        await row.DisconnectCommand!.ExecuteAsync(row);
+        await TestProgram.WaitFor(() => bar.Devices.All(d => d.Serial != Wireless) && Monitor.ActiveDevice?.Serial == Cable);
+        Assert.Equal(Cable, bar.SelectedDevice?.Serial);
+    }
+
+    [AvaloniaFact]
+    public async Task WlanDialogEnablesTcpIpConnectsAndDisconnects()
+    {
+        await SelectCableAsync();
+        var wlan = TestProgram.Get<WlanConnectViewModel>();
+        foreach (var typed in new[] { " ", "127.0.0.2:port" })
+        {
+            wlan.Address = typed;
+            await wlan.ConnectCommand.ExecuteAsync(null);
+            Assert.Equal("Type the device's IP address, for example 192.168.1.10.", wlan.ErrorMessage);
+        }
+
+        wlan.Address = "";
+        await wlan.EnableTcpIpCommand.ExecuteAsync(null);
+        Assert.Null(wlan.ErrorMessage);
+        Assert.Equal("127.0.0.2", wlan.Address);
+        await wlan.ConnectCommand.ExecuteAsync(null);
+        Assert.True(wlan.IsConnected, wlan.ErrorMessage);
+        await TestProgram.WaitFor(() => IsOnline(Wireless));
+
+        await wlan.ConnectCommand.ExecuteAsync(null);
+        Assert.False(wlan.IsConnected);
+        Assert.Equal("Disconnected from 127.0.0.2:5555.", wlan.StatusMessage);
+        await TestProgram.WaitFor(() => Monitor.Devices.All(d => d.Serial != Wireless));
+    }
+
+    [AvaloniaFact]
+    public async Task DevicePageShowsTheDeviceRefreshesAndGuidesWhenItIsGone()
+    {
+        await SelectCableAsync();
+        var page = TestProgram.Get<DevicePageViewModel>();
+        await TestProgram.WaitFor(() => page.HasProperties);
+        Assert.Equal("HH83", page.Headline);
+        Assert.Contains(new DeviceProperty("Security Patch", "2021-04-05"), page.Properties);
+        Assert.DoesNotContain(page.Properties, row => row.Value == "N/A");
+        Assert.True(page is { HasVitals: true, StorageValue: not null, MemoryValue: not null, UptimeValue: not null });
+        Assert.StartsWith("Security patch", Assert.Single(page.Flags).Text);
+        Assert.Contains(new DeviceProperty("Brand", "nid"), page.Hardware);
+
+        var capacity = Path.Combine(TestProgram.DeviceFolder, "fs/sys/class/power_supply/battery/capacity");
+        var level = File.ReadAllText(capacity);
+        File.WriteAllText(capacity, "42\n");
+        await page.ReloadCommand.ExecuteAsync(null);
+        File.WriteAllText(capacity, level);
+        Assert.Equal("42%", page.BatteryValue);
+
+        TestProgram.RunAdb("kill-server");
+        await TestProgram.WaitFor(() => page is { HasGuidance: true, HasProperties: false, Headline: "No device connected" });
+        await TestProgram.Get<IAdbServerRestart>().RestartAsync();
+        await TestProgram.WaitFor(() => page.HasProperties);
+    }
+
+    [AvaloniaFact]
+    public async Task DeviceInfoAndHardwareConfigAreCopiedToTheClipboard()
+    {
+        await SelectCableAsync();
+        var page = TestProgram.Get<DevicePageViewModel>();
+        await TestProgram.WaitFor(() => page.HasProperties);
+        await page.CopyDeviceInfoCommand.ExecuteAsync(null);
+        Assert.Contains("Model\tHH83" + Environment.NewLine, await ClipboardTextAsync());
+        await page.CopyHardwareCommand.ExecuteAsync(null);
+        Assert.StartsWith("Brand\tnid" + Environment.NewLine, await ClipboardTextAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task PropertiesPageListsAndFiltersEveryProperty()
+    {
+        var properties = await ShowPropertiesAsync();
+        Assert.Contains(properties.Properties, row => row is { Name: "ro.product.model", Value: "HH83" });
+
+        properties.Filter = "SECURITY_patch";
+        Assert.Contains(new DeviceProperty("ro.build.version.security_patch", "2021-04-05"), properties.Properties);
+        Assert.All(properties.Properties, row => Assert.Contains("security_patch", row.Name + row.Value, StringComparison.OrdinalIgnoreCase));
+        properties.Filter = "no-such-property";
+        Assert.True(properties.IsEmpty);
+        Assert.Equal("No properties match the filter.", properties.EmptyMessage);
+        properties.Filter = "";
+    }
+
+    [AvaloniaFact]
+    public async Task PropertiesPageCopiesAndSavesTheSelectedRows()
+    {
+        var properties = await ShowPropertiesAsync();
+        properties.Filter = "ro.hw.rfid";
+        var grid = ((PropertiesPage)TestProgram.Window.ContentFrame.Content!).FindControl<DataGrid>("PropertyGrid")!;
+        await TestProgram.WaitFor(() => grid.ItemsSource == properties.Properties);
+        grid.Focus();
+        TestProgram.Window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.Control);
+        var expected = $"ro.hw.rfid\tM6E-Nano{Environment.NewLine}ro.hw.rfid.regionid\tEU{Environment.NewLine}";
+        await properties.CopyCommand.ExecuteAsync(null);
+        Assert.Equal(expected, await ClipboardTextAsync());
+
+        var folder = Directory.CreateTempSubdirectory("ut2-properties-").FullName;
+        var name = $"HH83_emulator-5554_properties_{DateTime.Now:yyyy-MM-dd}.txt";
+        await Picker.WithChooserAsync(TestProgram.Window, async () =>
+        {
+            var saving = properties.SaveAsCommand.ExecuteAsync(null);
+            var chooser = await Picker.ChooserAsync();
+            Assert.Equal(name, chooser.FileName);
+            chooser.Navigate(folder);
+            chooser.Ok();
+            await TestProgram.WaitFor(() => saving.IsCompleted);
+        });
+        Assert.Equal(expected, File.ReadAllText(Path.Combine(folder, name)));
+        properties.Filter = "";
+    }
+
+    private static bool ServerAnswers()
+    {
+        try
+        {
+            using var probe = new TcpClient("127.0.0.1", 5037);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+    }
+
+    private static bool IsOnline(string serial) => Monitor.Devices.Any(d => d.Serial == serial && d.IsConnected);
+
+    private static async Task SelectCableAsync()
+    {
+        await TestProgram.WaitFor(() => IsOnline(Cable));
+        Monitor.SelectDevice(Cable);
+        await TestProgram.WaitFor(() => Monitor.ActiveDevice?.Serial == Cable);
+    }
+
+    private static async Task ConnectWirelessAsync()
+    {
+        await SelectCableAsync();
+        var adb = TestProgram.Get<IAdbService>();
+        await adb.EnableTcpIpAsync(Cable);
+        Assert.True(AdbConnectResult.Classify(await adb.ConnectAsync("127.0.0.2")).Attached());
+        await TestProgram.WaitFor(() => IsOnline(Wireless));
+    }
+
+    private static async Task DisconnectWirelessAsync()
+    {
+        await TestProgram.Get<IAdbService>().DisconnectAsync(Wireless);
+        await TestProgram.WaitFor(() => Monitor.Devices.All(d => d.Serial != Wireless));
+    }
+
+    private static async Task<string?> ClipboardTextAsync() => await TestProgram.Window.Clipboard!.TryGetTextAsync();
+
+    private static async Task<PropertiesPageViewModel> ShowPropertiesAsync()
+    {
+        await SelectCableAsync();
+        var window = TestProgram.Window;
+        // The window opens on its first page; a page chosen before that lands would be replaced by it.
+        await TestProgram.WaitFor(() => window.ContentFrame.Content is Control { IsLoaded: true });
+        window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.OfType<FANavigationViewItem>()
+            .Single(item => Equals(item.Tag, typeof(PropertiesPage)));
+        var properties = TestProgram.Get<PropertiesPageViewModel>();
+        await TestProgram.WaitFor(() => window.ContentFrame.Content is PropertiesPage && properties.Properties.Count > 0);
+        return properties;
+    }
+}
