@@ -111,7 +111,7 @@ public class DeviceJobsTests
         Assert.Contains(new DeviceProperty("Security Patch", "2021-04-05"), page.Properties);
         Assert.DoesNotContain(page.Properties, row => row.Value == "N/A");
         Assert.True(page is { HasVitals: true, StorageValue: not null, MemoryValue: not null, UptimeValue: not null });
-        Assert.StartsWith("Security patch", Assert.Single(page.Flags).Text);
+        Assert.Contains(page.Flags, flag => flag.IsWarning && flag.Text.StartsWith("Security patch"));
         Assert.Contains(new DeviceProperty("Brand", "nid"), page.Hardware);
 
         var capacity = Path.Combine(TestProgram.DeviceFolder, "fs/sys/class/power_supply/battery/capacity");

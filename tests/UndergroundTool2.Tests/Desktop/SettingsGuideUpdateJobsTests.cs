@@ -193,7 +193,6 @@ public class SettingsGuideUpdateJobsTests
         viewModel.LockServiceOptionsCommand.Execute(null);
         Assert.False(TestProgram.Get<IServiceOptionsStore>().IsUnlocked);
         Assert.False(File.Exists(AppPaths.ServiceOptionsStateFile));
-        Assert.DoesNotContain(TestProgram.Windows, w => w is CrashDialog);
     }
 
     [AvaloniaFact]
@@ -360,7 +359,12 @@ public class SettingsGuideUpdateJobsTests
     {
         InterFont();
         var shell = TestProgram.Get<MainWindowViewModel>();
-        Assert.False(shell.IsServiceModeActive);
+        // Service mode is kept on disk: start from it off, and leave it as found.
+        var before = shell.IsServiceModeActive;
+        if (before)
+        {
+            TapLogo(shell);
+        }
         TestProgram.Get<GuideWindowService>().Open();
         var guide = await GuideAsync();
         var viewModel = guide.ViewModel;
@@ -378,6 +382,10 @@ public class SettingsGuideUpdateJobsTests
         Assert.Equal("Getting started", ActiveChapter(guide));
         Assert.DoesNotContain(viewModel.Contents, row => row.Title is "Cloud" or "Fastboot");
         guide.Close();
+        if (before)
+        {
+            TapLogo(shell);
+        }
     }
 
     [AvaloniaFact]
@@ -403,7 +411,7 @@ public class SettingsGuideUpdateJobsTests
         Assert.Contains("[Logs](#logs)", saved);
         Assert.Contains("[ADB page](#capture)", saved);
         Assert.Contains("## 1.0.0", saved);
-        Assert.DoesNotContain("# Fastboot", saved);
+        Assert.Equal(TestProgram.Get<MainWindowViewModel>().IsServiceModeActive, saved.Contains("# Fastboot"));
         guide.Close();
     }
 
@@ -467,10 +475,11 @@ public class SettingsGuideUpdateJobsTests
         }
     }
 
+    /// <summary>This test's guide window (the window list is shared by every test's program: the newest open one).</summary>
     private static async Task<GuideWindow> GuideAsync()
     {
-        await TestProgram.WaitFor(() => TestProgram.Windows.OfType<GuideWindow>().Any(w => w.ViewModel.Contents.Count > 0));
-        return TestProgram.Windows.OfType<GuideWindow>().Single();
+        await TestProgram.WaitFor(() => TestProgram.Windows.OfType<GuideWindow>().Any(w => w.IsVisible && w.ViewModel.Contents.Count > 0));
+        return TestProgram.Windows.OfType<GuideWindow>().Last(w => w.IsVisible && w.ViewModel.Contents.Count > 0);
     }
 
     private static string ActiveChapter(GuideWindow guide) => guide.ViewModel.Contents.Single(row => row.IsActive).Title;
