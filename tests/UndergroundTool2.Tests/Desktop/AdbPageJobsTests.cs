@@ -53,7 +53,7 @@ public class AdbPageJobsTests
 
         var shot = Directory.GetFiles(screenshots, "Screenshot_*.png").OrderDescending().First();
         Assert.Equal([0x89, 0x50, 0x4E, 0x47], File.ReadAllBytes(shot)[..4]);
-        Assert.Equal(screenshots, Assert.Single(OpenedByDesktop(() => adb.OpenCaptureFolderCommand.Execute(null))));
+        Assert.Equal(screenshots, Assert.Single(TestProgram.OpenedByDesktop(() => adb.OpenCaptureFolderCommand.Execute(null))));
     }
 
     [AvaloniaFact]
@@ -225,31 +225,6 @@ public class AdbPageJobsTests
         var settings = TestProgram.Get<ISettingsService>();
         settings.Settings.OutputDirectory ??= Directory.CreateTempSubdirectory("ut2-output-").FullName;
         return settings.Settings.OutputDirectory;
-    }
-
-    /// <summary>What <paramref name="action"/> handed to the desktop's opener (xdg-open), which stands in here.</summary>
-    private static string[] OpenedByDesktop(Action action)
-    {
-        var bin = Directory.CreateTempSubdirectory("ut2-xdg-").FullName;
-        var opened = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            action();
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!File.Exists(opened) && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(50);
-            }
-            return File.Exists(opened) ? File.ReadAllLines(opened) : [];
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
     }
 
     /// <summary>Lets the device listen on its Wi-Fi address too and connects adb there, as a second serial for it.</summary>

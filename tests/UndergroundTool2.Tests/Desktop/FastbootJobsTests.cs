@@ -155,7 +155,7 @@ public class FastbootJobsTests
         var fastboot = TestProgram.Get<FastbootPageViewModel>();
         Assert.Equal(
             ["https://dl.google.com/android/repository/usb_driver_r13-windows.zip"],
-            OpenedByDesktop(() => fastboot.DownloadUsbDriversCommand.Execute(null)));
+            TestProgram.OpenedByDesktop(() => fastboot.DownloadUsbDriversCommand.Execute(null)));
     }
 
     // ---- Helpers ----
@@ -226,31 +226,6 @@ public class FastbootJobsTests
             TarFile.CreateFromDirectory(images, gzip, includeBaseDirectory: false);
         }
         return new Package(path, written);
-    }
-
-    /// <summary>What <paramref name="action"/> handed to the desktop's opener (xdg-open), which stands in here.</summary>
-    private static string[] OpenedByDesktop(Action action)
-    {
-        var bin = Directory.CreateTempSubdirectory("ut2-xdg-").FullName;
-        var opened = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            action();
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!File.Exists(opened) && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(50);
-            }
-            return File.Exists(opened) ? File.ReadAllLines(opened) : [];
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
     }
 
     /// <summary>Dialogs already answered; one leaves the window's tree a moment after it is hidden.</summary>

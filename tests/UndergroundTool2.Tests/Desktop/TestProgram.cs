@@ -104,6 +104,31 @@ public static class TestProgram
         return output;
     }
 
+    /// <summary>What <paramref name="action"/> handed to the desktop's opener (xdg-open), which stands in here.</summary>
+    public static string[] OpenedByDesktop(Action action)
+    {
+        var bin = Directory.CreateTempSubdirectory("ut2-xdg-").FullName;
+        var opened = Path.Combine(bin, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            action();
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (!File.Exists(opened) && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(50);
+            }
+            return File.Exists(opened) ? File.ReadAllLines(opened) : [];
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
     private static void StartDevice()
     {
         if (_device is not null)
