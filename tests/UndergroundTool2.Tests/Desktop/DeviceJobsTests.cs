@@ -40,6 +40,7 @@ public class DeviceJobsTests
         await TestProgram.WaitFor(() => !ServerAnswers());
         await lifecycle.StartAsync(CancellationToken.None);
         await TestProgram.WaitFor(() => IsOnline(Cable));
+        settings.KillAdbOnExit = false;
     }
 
     [AvaloniaFact]
@@ -112,7 +113,8 @@ public class DeviceJobsTests
         Assert.DoesNotContain(page.Properties, row => row.Value == "N/A");
         Assert.True(page is { HasVitals: true, StorageValue: not null, MemoryValue: not null, UptimeValue: not null });
         Assert.Contains(page.Flags, flag => flag.IsWarning && flag.Text.StartsWith("Security patch"));
-        Assert.Contains(new DeviceProperty("Brand", "nid"), page.Hardware);
+        // The brand is the bootloader's, which the Fastboot page's flash may have changed.
+        Assert.Contains(new DeviceProperty("Brand", FastbootJobsTests.BootloaderVariable("hw.brand")!), page.Hardware);
 
         var capacity = Path.Combine(TestProgram.DeviceFolder, "fs/sys/class/power_supply/battery/capacity");
         var level = File.ReadAllText(capacity);
@@ -136,7 +138,7 @@ public class DeviceJobsTests
         await page.CopyDeviceInfoCommand.ExecuteAsync(null);
         Assert.Contains("Model\tHH83" + Environment.NewLine, await ClipboardTextAsync());
         await page.CopyHardwareCommand.ExecuteAsync(null);
-        Assert.StartsWith("Brand\tnid" + Environment.NewLine, await ClipboardTextAsync());
+        Assert.StartsWith($"Brand\t{FastbootJobsTests.BootloaderVariable("hw.brand")}{Environment.NewLine}", await ClipboardTextAsync());
     }
 
     [AvaloniaFact]

@@ -194,7 +194,7 @@ public class FastbootJobsTests
         await TestProgram.WaitFor(() => monitor.ActiveDevice is { Serial: Serial, State: DeviceConnectionState.Online });
     }
 
-    private static string? BootloaderVariable(string name) =>
+    internal static string? BootloaderVariable(string name) =>
         File.ReadLines(Path.Combine(TestProgram.DeviceFolder, "bootloader.vars"))
             .Select(line => line.Split(':', 2))
             .Where(pair => pair.Length == 2 && pair[0].Trim() == name)

@@ -171,6 +171,7 @@ public class SettingsGuideUpdateJobsTests
         await TestProgram.WaitFor(() => monitor.Devices.Any(d => d.Serial == Serial && d.State == DeviceConnectionState.Online));
         monitor.SelectDevice(Serial);
         await TestProgram.WaitFor(() => TestProgram.Toasts.Skip(toasts).Any(t => t.Message == "The adb server was restarted."));
+        viewModel.KillAdbOnExit = false;
     }
 
     [AvaloniaFact]

@@ -6,11 +6,13 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Notifications;
 using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using UndergroundTool2.Desktop;
 using UndergroundTool2.Desktop.Views;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(UndergroundTool2.Tests.Desktop.TestProgram))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: UndergroundTool2.Tests.Desktop.EndsAsTheProgramEnds]
 
 namespace UndergroundTool2.Tests.Desktop;
 
@@ -183,4 +185,21 @@ public static class TestProgram
     private static string FindRepoRoot() =>
         typeof(TestProgram).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
             .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "RepoRoot").Value!;
+}
+
+/// <summary>
+/// Ends each test's program as the program ends (App's shutdown: its host stopped, then disposed), so no device monitor
+/// or other work of an earlier test's program keeps running into the next test.
+/// </summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class EndsAsTheProgramEndsAttribute : Xunit.v3.BeforeAfterTestAttribute
+{
+    public override void After(System.Reflection.MethodInfo methodUnderTest, Xunit.v3.IXunitTest test)
+    {
+        if (Application.Current is App app)
+        {
+            using var host = app.Services.GetRequiredService<IHost>();
+            host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
+        }
+    }
 }
