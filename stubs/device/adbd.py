@@ -715,28 +715,37 @@ class Device:
         process = self.spawn(argv, term, theirs, theirs, theirs if merge_stderr else None)
         theirs.close()
         stream.on_close.append(lambda: (self.hang_up(process), ours.shutdown(socket.SHUT_RDWR)))
+        self.splice(stream, ours, half_close=False)
+        self.finish(process)
+        stream.close()
 
+    @staticmethod
+    def splice(stream, sock, half_close):
+        """Copies the stream into sock, and sock into the stream until sock ends; half_close passes the stream's end on."""
         def pump_in():
             while True:
                 data = stream.read()
                 if not data:
                     break
                 try:
-                    ours.sendall(data)
+                    sock.sendall(data)
                 except OSError:
                     break
+            if half_close:
+                try:
+                    sock.shutdown(socket.SHUT_WR)
+                except OSError:
+                    pass
 
         threading.Thread(target=pump_in, daemon=True).start()
         while True:
             try:
-                data = ours.recv(65536)
+                data = sock.recv(65536)
             except OSError:
                 data = b""
             if not data or not stream.write(data):
                 break
-        ours.close()
-        self.finish(process)
-        stream.close()
+        sock.close()
 
     def run_v2_raw(self, stream, argv, term):
         stdin_r, stdin_w = os.pipe()
@@ -856,30 +865,7 @@ class Device:
         target.settimeout(None)
         stream.accept()
         stream.on_close.append(lambda: target.close())
-
-        def pump_in():
-            while True:
-                data = stream.read()
-                if not data:
-                    break
-                try:
-                    target.sendall(data)
-                except OSError:
-                    break
-            try:
-                target.shutdown(socket.SHUT_WR)
-            except OSError:
-                pass
-
-        threading.Thread(target=pump_in, daemon=True).start()
-        while True:
-            try:
-                data = target.recv(65536)
-            except OSError:
-                data = b""
-            if not data or not stream.write(data):
-                break
-        target.close()
+        self.splice(stream, target, half_close=True)
         stream.close()
 
     def sideload(self, stream, argument):

@@ -53,7 +53,7 @@ public class AdbPageJobsTests
 
         var shot = Directory.GetFiles(screenshots, "Screenshot_*.png").OrderDescending().First();
         Assert.Equal([0x89, 0x50, 0x4E, 0x47], File.ReadAllBytes(shot)[..4]);
-        Assert.Equal(screenshots, Assert.Single(TestProgram.OpenedByDesktop(() => adb.OpenCaptureFolderCommand.Execute(null))));
+        Assert.Equal(screenshots, Assert.Single(await TestProgram.OpenedByDesktop(() => adb.OpenCaptureFolderCommand.Execute(null))));
     }
 
     [AvaloniaFact]
@@ -168,7 +168,8 @@ public class AdbPageJobsTests
             await TestProgram.WaitFor(() => monitor.ActiveDevice?.State == DeviceConnectionState.Recovery);
 
             Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(Path.Combine(TestProgram.DeviceFolder, "sideload.zip")));
-            Assert.Contains(Lines(adb.Terminal), line => line.StartsWith("$ adb sideload"));
+            // Indented when the shell's last words (adb's own, with no pty) ended in a bare line feed.
+            Assert.Contains(Lines(adb.Terminal), line => line.TrimStart().StartsWith("$ adb sideload"));
         }
         finally
         {

@@ -127,7 +127,7 @@ public class AppsFilesLogsJobsTests
         var saved = Assert.Single(Directory.GetFiles(Path.Combine(output, "Apps"), Demo + "*.apk"));
         var onDevice = Shell($"pm path {Demo}").Trim()["package:".Length..];
         Assert.Equal(Shell($"sha256sum {onDevice}").Split(' ')[0], Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(saved))));
-        Assert.Equal(Path.Combine(output, "Apps"), Opened(() => apps.OpenDownloadedAppsCommand.Execute(null)));
+        Assert.Equal([Path.Combine(output, "Apps")], await TestProgram.OpenedByDesktop(() => apps.OpenDownloadedAppsCommand.Execute(null)));
     }
 
     [AvaloniaFact]
@@ -209,7 +209,7 @@ public class AppsFilesLogsJobsTests
         Assert.Contains("ut2-saved", File.ReadAllText(saved));
         Assert.DoesNotContain("ut2-left-out", File.ReadAllText(saved));
         File.Delete(saved);
-        Assert.Equal(Path.Combine(output, "Logs"), Opened(() => logs.OpenLogFolderCommand.Execute(null)));
+        Assert.Equal([Path.Combine(output, "Logs")], await TestProgram.OpenedByDesktop(() => logs.OpenLogFolderCommand.Execute(null)));
     }
 
     [AvaloniaFact]
@@ -227,7 +227,7 @@ public class AppsFilesLogsJobsTests
             Assert.NotNull(zip.GetEntry("main_entry.txt"));
         }
         File.Delete(saved);
-        Assert.Equal(Path.Combine(output, "Bugreports"), Opened(() => logs.OpenBugreportFolderCommand.Execute(null)));
+        Assert.Equal([Path.Combine(output, "Bugreports")], await TestProgram.OpenedByDesktop(() => logs.OpenBugreportFolderCommand.Execute(null)));
     }
 
     // ---- G. Files page ----
@@ -401,31 +401,6 @@ public class AppsFilesLogsJobsTests
         editor.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.S, KeyModifiers = KeyModifiers.Control });
         await TestProgram.WaitFor(() => text.Text is { Length: > 0 } || editor.FindControl<TextBlock>("ErrorText")!.IsVisible);
         Assert.Equal(notice, text.Text);
-    }
-
-    /// <summary>What the program handed the desktop's opener (xdg-open) when <paramref name="open"/> ran.</summary>
-    private static string Opened(Action open)
-    {
-        var bin = Directory.CreateTempSubdirectory("ut2-xdg-").FullName;
-        var record = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf %s \"$1\" > '{record}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            open();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!File.Exists(record) && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(50);
-        }
-        return File.ReadAllText(record);
     }
 
     private static async Task<AppsPageViewModel> AppsAsync()

@@ -32,6 +32,7 @@ public class CloudJobsTests : IDisposable
     public async Task BackgroundConnectionComesUpAtStartAndALossGivesTheCloudNotice()
     {
         Gateway.Start();
+        await StartupConnectDone();
         Save(Gateway.Url, MariaToken, enabled: true);
         var client = TestProgram.Get<ICloudGatewayClient>();
         await client.DisconnectAsync();
@@ -631,6 +632,7 @@ public class CloudJobsTests : IDisposable
     {
         Gateway.Start();
         var client = TestProgram.Get<ICloudGatewayClient>();
+        await StartupConnectDone();
         if (!client.IsConnected || client.Endpoint?.UserToken != token || TestProgram.Get<ISettingsService>().Settings.CloudUserToken != token)
         {
             Save(Gateway.Url, token, enabled: true);
@@ -639,6 +641,10 @@ public class CloudJobsTests : IDisposable
         }
         return client;
     }
+
+    /// <summary>The program connects on what is saved as it starts; a test's own connect waits for that attempt to end.</summary>
+    private static Task StartupConnectDone() =>
+        TestProgram.WaitFor(() => TestProgram.Get<CloudConnectionOwner>().State != CloudConnectionState.Connecting);
 
     /// <summary>The content dialog titled <paramref name="title"/>, once it is on screen.</summary>
     internal static async Task<FAContentDialog> DialogShown(string title)

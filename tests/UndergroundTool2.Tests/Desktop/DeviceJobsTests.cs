@@ -40,7 +40,6 @@ public class DeviceJobsTests
         await TestProgram.WaitFor(() => !ServerAnswers());
         await lifecycle.StartAsync(CancellationToken.None);
         await TestProgram.WaitFor(() => IsOnline(Cable));
-        settings.KillAdbOnExit = false;
     }
 
     [AvaloniaFact]

@@ -150,12 +150,12 @@ public class FastbootJobsTests
     }
 
     [AvaloniaFact]
-    public void TheUsbDriversLinkOpensInTheBrowser()
+    public async Task TheUsbDriversLinkOpensInTheBrowser()
     {
         var fastboot = TestProgram.Get<FastbootPageViewModel>();
         Assert.Equal(
             ["https://dl.google.com/android/repository/usb_driver_r13-windows.zip"],
-            TestProgram.OpenedByDesktop(() => fastboot.DownloadUsbDriversCommand.Execute(null)));
+            await TestProgram.OpenedByDesktop(() => fastboot.DownloadUsbDriversCommand.Execute(null)));
     }
 
     // ---- Helpers ----

@@ -71,7 +71,9 @@ public class SettingsGuideUpdateJobsTests
     {
         InterFont();
         // Each test's program starts on the run's settings, so a first launch and an upgrade are the program's startup
-        // notice run again on a settings file of that kind.
+        // notice run again on a settings file of that kind, after this program's own (a welcome on the run's first launch).
+        await TestProgram.WaitFor(() => TestProgram.Get<ISettingsService>().Settings.LastSeenVersion == AppInfo.Version);
+        await Task.Delay(300);
         var shown = TestProgram.Toasts.Count;
         var firstLaunch = await NoticeOnStartAsync(null);
         Assert.Equal(AppInfo.Version, firstLaunch.Settings.LastSeenVersion);
@@ -144,7 +146,7 @@ public class SettingsGuideUpdateJobsTests
         viewModel.DebugLoggingEnabled = false;
         Assert.Equal(LogLevel.Information, TestProgram.Get<FileLoggerProvider>().MinimumLevel);
 
-        Assert.Equal([AppPaths.LogDirectory], await OpenedAsync(() => Click(page, "Open log folder")));
+        Assert.Equal([AppPaths.LogDirectory], await TestProgram.OpenedByDesktop(() => Click(page, "Open log folder")));
     }
 
     [AvaloniaFact]
@@ -171,7 +173,6 @@ public class SettingsGuideUpdateJobsTests
         await TestProgram.WaitFor(() => monitor.Devices.Any(d => d.Serial == Serial && d.State == DeviceConnectionState.Online));
         monitor.SelectDevice(Serial);
         await TestProgram.WaitFor(() => TestProgram.Toasts.Skip(toasts).Any(t => t.Message == "The adb server was restarted."));
-        viewModel.KillAdbOnExit = false;
     }
 
     [AvaloniaFact]
@@ -291,7 +292,7 @@ public class SettingsGuideUpdateJobsTests
         guide.Close();
 
         Assert.True(File.Exists(AppPaths.ThirdPartyNoticesFile));
-        Assert.Equal([AppPaths.ThirdPartyNoticesFile], await OpenedAsync(() => Click(page, "View licences")));
+        Assert.Equal([AppPaths.ThirdPartyNoticesFile], await TestProgram.OpenedByDesktop(() => Click(page, "View licences")));
     }
 
     // ---- L. User guide ----
@@ -345,7 +346,7 @@ public class SettingsGuideUpdateJobsTests
         viewModel.FollowLink("adb.md");
         Assert.Equal("ADB", ActiveChapter(guide));
         Assert.Equal(["https://developer.android.com/studio/debug/dev-options"],
-            await OpenedAsync(() => viewModel.FollowLink("https://developer.android.com/studio/debug/dev-options")));
+            await TestProgram.OpenedByDesktop(() => viewModel.FollowLink("https://developer.android.com/studio/debug/dev-options")));
 
         var shown = TestProgram.Toasts.Count;
         var copy = guide.GetVisualDescendants().OfType<Button>().Single(b => ToolTip.GetTip(b) as string == "Copy");
@@ -515,32 +516,6 @@ public class SettingsGuideUpdateJobsTests
         for (var tap = 0; tap < 10; tap++)
         {
             shell.RegisterLogoTap();
-        }
-    }
-
-    /// <summary>
-    /// What the program hands to the desktop's opener while <paramref name="action"/> runs: xdg-open, found on PATH, is
-    /// a recorder for that time.
-    /// </summary>
-    private static async Task<string[]> OpenedAsync(Action action)
-    {
-        var bin = Directory.CreateTempSubdirectory("ut2-xdg-").FullName;
-        var record = Path.Combine(bin, "opened");
-        var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s\\n' \"$1\" >> '{record}'\n");
-        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            action();
-            await TestProgram.WaitFor(() => File.Exists(record));
-            await Task.Delay(200);
-            return File.ReadAllLines(record);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
         }
     }
 

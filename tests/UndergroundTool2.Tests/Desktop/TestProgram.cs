@@ -37,6 +37,7 @@ public static class TestProgram
     public static List<Notification> Toasts { get; } = [];
 
     private static App? _app;
+    private static bool _deviceListed;
     private static Process? _device;
 
     public static AppBuilder BuildAvaloniaApp()
@@ -59,6 +60,14 @@ public static class TestProgram
                     Toasts.Add((Notification)card.Content!);
                 }
             }));
+        // Each test's setup takes the UI dispatcher for the session's thread first thing, before work left from the test
+        // before (a process's exit, a socket's end) can take it for its own thread.
+        var runtime = builder.RuntimePlatformServicesInitializer!;
+        builder.UseRuntimePlatformSubsystem(() =>
+        {
+            _ = Avalonia.Threading.Dispatcher.UIThread;
+            runtime();
+        }, builder.RuntimePlatformServicesName!);
         // The headless session sets the app up itself; the builder's lifetime is the one it hands the app, as
         // SetupWithLifetime would.
         typeof(AppBuilder).GetField("_lifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
@@ -66,7 +75,7 @@ public static class TestProgram
         return builder;
     }
 
-    /// <summary>Starts the program once per test run, as its desktop lifetime would.</summary>
+    /// <summary>Starts the test's program, as its desktop lifetime would.</summary>
     public static App Start()
     {
         // Avalonia's headless tests give each test its own App (isolation per test): each is the program started
@@ -75,6 +84,15 @@ public static class TestProgram
         {
             _app = (App)Application.Current!;
             ((IClassicDesktopStyleApplicationLifetime)_app.ApplicationLifetime!).MainWindow!.Show();
+            // A test goes on once the program's own start (its adb server, the device monitor) is done, as a user finds
+            // it a moment after launch; the run's first program also waits for the device to come online.
+            var started = _app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStarted;
+            var monitor = _app.Services.GetRequiredService<UndergroundTool2.Core.Adb.IDeviceMonitorService>();
+            SpinWait.SpinUntil(
+                () => started.IsCancellationRequested
+                    && (_deviceListed || monitor.Devices.Any(d => d.State == UndergroundTool2.Core.Adb.DeviceConnectionState.Online)),
+                TimeSpan.FromSeconds(30));
+            _deviceListed = true;
         }
         return _app;
     }
@@ -98,7 +116,14 @@ public static class TestProgram
         }
     }
 
+    /// <summary>Runs adb beside the started program, as a user at a terminal would.</summary>
     public static string RunAdb(string arguments)
+    {
+        Start();
+        return AdbOutput(arguments);
+    }
+
+    private static string AdbOutput(string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(Adb, arguments) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
@@ -106,24 +131,25 @@ public static class TestProgram
         return output;
     }
 
-    /// <summary>What <paramref name="action"/> handed to the desktop's opener (xdg-open), which stands in here.</summary>
-    public static string[] OpenedByDesktop(Action action)
+    /// <summary>
+    /// What the program hands to the desktop's opener while <paramref name="action"/> runs: xdg-open, found on PATH, is
+    /// a recorder for that time.
+    /// </summary>
+    public static async Task<string[]> OpenedByDesktop(Action action)
     {
         var bin = Directory.CreateTempSubdirectory("ut2-xdg-").FullName;
-        var opened = Path.Combine(bin, "opened");
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var record = Path.Combine(bin, "opened");
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\nprintf '%s\\n' \"$1\" >> '{record}'\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try
         {
             action();
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (!File.Exists(opened) && DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(50);
-            }
-            return File.Exists(opened) ? File.ReadAllLines(opened) : [];
+            await WaitFor(() => File.Exists(record));
+            await Task.Delay(200);
+            return File.ReadAllLines(record);
         }
         finally
         {
@@ -138,7 +164,7 @@ public static class TestProgram
             return;
         }
         // A server started before the device would not have seen it.
-        RunAdb("kill-server");
+        AdbOutput("kill-server");
         _device = Process.Start(new ProcessStartInfo("python3", $"stubs/device/adbd.py --dir \"{DeviceFolder}\" --fresh")
         {
             WorkingDirectory = RepoRoot,
@@ -163,7 +189,7 @@ public static class TestProgram
         feed.BeginErrorReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
-            RunAdb("kill-server");
+            AdbOutput("kill-server");
             _device.Kill(entireProcessTree: true);
             feed.Kill();
         };
@@ -198,6 +224,8 @@ public sealed class EndsAsTheProgramEndsAttribute : Xunit.v3.BeforeAfterTestAttr
     {
         if (Application.Current is App app)
         {
+            // One adb server and its device serve the whole run, as with the setting off; KillAdbOnExit's tests stop it.
+            app.Services.GetRequiredService<UndergroundTool2.Core.Settings.ISettingsService>().Settings.KillAdbOnExit = false;
             using var host = app.Services.GetRequiredService<IHost>();
             host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
         }
