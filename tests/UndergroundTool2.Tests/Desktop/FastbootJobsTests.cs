@@ -164,6 +164,7 @@ public class FastbootJobsTests
     private static async Task<FastbootPageViewModel> InBootloaderAsync()
     {
         var monitor = TestProgram.Get<IDeviceMonitorService>();
+        monitor.SelectDevice(Serial);
         await TestProgram.WaitFor(() => monitor.ActiveDevice is { Serial: Serial, State: DeviceConnectionState.Online });
         await await TestProgram.Get<IAdbService>().RebootAsync(Serial, RebootTarget.Bootloader);
         var fastboot = TestProgram.Get<FastbootPageViewModel>();

@@ -37,7 +37,7 @@ public static class TestProgram
     public static List<Notification> Toasts { get; } = [];
 
     private static App? _app;
-    private static bool _deviceListed;
+    private static bool _deviceCameOnline;
     private static Process? _device;
 
     public static AppBuilder BuildAvaloniaApp()
@@ -90,9 +90,9 @@ public static class TestProgram
             var monitor = _app.Services.GetRequiredService<UndergroundTool2.Core.Adb.IDeviceMonitorService>();
             SpinWait.SpinUntil(
                 () => started.IsCancellationRequested
-                    && (_deviceListed || monitor.Devices.Any(d => d.State == UndergroundTool2.Core.Adb.DeviceConnectionState.Online)),
+                    && (_deviceCameOnline || monitor.Devices.Any(d => d.State == UndergroundTool2.Core.Adb.DeviceConnectionState.Online)),
                 TimeSpan.FromSeconds(30));
-            _deviceListed = true;
+            _deviceCameOnline = true;
         }
         return _app;
     }
