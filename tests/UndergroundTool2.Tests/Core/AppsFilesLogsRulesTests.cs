@@ -241,12 +241,7 @@ public class AppsFilesLogsRulesTests
             var file = Path.Combine(folder, Guid.NewGuid().ToString("N"));
             if (manifest?.Split(':') is [var package, .. var split])
             {
-                File.WriteAllText(Path.Combine(folder, "AndroidManifest.xml"),
-                    $"<manifest package=\"{package}\"{(split.Length > 0 ? $" split=\"{split[0]}\"" : "")} />");
-                using var aapt = Process.Start(new ProcessStartInfo("aapt", $"package -f -M \"{folder}/AndroidManifest.xml\" -F \"{file}\"")
-                    { RedirectStandardError = true })!;
-                aapt.WaitForExit();
-                Assert.Equal(0, aapt.ExitCode);
+                file = TestApk.Build(folder, package, split.FirstOrDefault());
             }
             else
             {

@@ -1,10 +1,8 @@
 using System.Diagnostics;
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
 using UndergroundTool2.Core.Adb;
@@ -164,7 +162,14 @@ public class AdbPageJobsTests
             await TestProgram.WaitFor(() => monitor.ActiveDevice?.State == DeviceConnectionState.Sideload);
             await TestProgram.WaitFor(() => adb.SideloadCommand.CanExecute(null));
 
-            await Run(WithPickedFile(package, () => adb.SideloadCommand.ExecuteAsync(null)));
+            await Picker.WithChooserAsync(TestProgram.Window, async () =>
+            {
+                var sideloading = adb.SideloadCommand.ExecuteAsync(null);
+                var chooser = await Picker.ChooserAsync();
+                chooser.Navigate(Path.GetDirectoryName(package));
+                chooser.SelectSingleFile(chooser.Items.Single(item => item.Path == package));
+                await Run(sideloading);
+            });
             await TestProgram.WaitFor(() => monitor.ActiveDevice?.State == DeviceConnectionState.Recovery);
 
             Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(Path.Combine(TestProgram.DeviceFolder, "sideload.zip")));
@@ -305,23 +310,6 @@ public class AdbPageJobsTests
         await TestProgram.WaitFor(() => monitor.ActiveDevice is { Serial: Serial, State: DeviceConnectionState.Online });
     }
 
-    /// <summary>Runs <paramref name="action"/> with the window's file picker answering <paramref name="file"/>.</summary>
-    private static async Task WithPickedFile(string file, Func<Task> action)
-    {
-        var field = typeof(TopLevel).GetField("_storageProvider", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var window = TestProgram.Window;
-        var previous = field.GetValue(window);
-        field.SetValue(window, PickerAnswering.For(file));
-        try
-        {
-            await action();
-        }
-        finally
-        {
-            field.SetValue(window, previous);
-        }
-    }
-
     private static IEnumerable<FAContentDialog> OpenDialogs() =>
         TestProgram.Window.GetVisualDescendants().OfType<FAContentDialog>();
 
@@ -336,48 +324,5 @@ public class AdbPageJobsTests
             Assert.Fail(text);
         }
         await action;
-    }
-
-    /// <summary>
-    /// A file picker that answers with one file. Avalonia's storage interfaces are closed to implementers at compile
-    /// time only, so the picker and its file are proxies.
-    /// </summary>
-    private class PickerAnswering : DispatchProxy
-    {
-        private string _file = "";
-
-        public static IStorageProvider For(string file)
-        {
-            var picker = DispatchProxy.Create<IStorageProvider, PickerAnswering>();
-            ((PickerAnswering)(object)picker)._file = file;
-            return picker;
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-        {
-            "get_CanOpen" => true,
-            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>([PickedFile.For(_file)]),
-            _ => throw new NotSupportedException(method.Name),
-        };
-    }
-
-    private class PickedFile : DispatchProxy
-    {
-        private string _path = "";
-
-        public static IStorageFile For(string path)
-        {
-            var file = DispatchProxy.Create<IStorageFile, PickedFile>();
-            ((PickedFile)(object)file)._path = path;
-            return file;
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
-        {
-            "get_Name" => Path.GetFileName(_path),
-            "get_Path" => new Uri(_path),
-            "Dispose" => null,
-            _ => throw new NotSupportedException(method.Name),
-        };
     }
 }

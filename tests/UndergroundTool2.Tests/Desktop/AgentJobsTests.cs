@@ -215,7 +215,7 @@ public class AgentJobsTests
         {
             var apps = await PageAsync<AppsPage, AppsPageViewModel>();
             await TestProgram.WaitFor(() => apps.IsSyntheticSession && !apps.IsBusy);
-            await apps.InstallDroppedFilesAsync([Apk("org.ut2.asked")]);
+            await apps.InstallDroppedFilesAsync([TestApk.Build(Directory.CreateTempSubdirectory("ut2-agent-apk-").FullName, "org.ut2.asked")]);
             await TestProgram.WaitFor(() => CloudJobsTests.Toasted("Install APK", "org.ut2.asked.apk"));
             await TestProgram.WaitFor(() => Shell("pm path org.ut2.asked").Contains("package:"));
 
@@ -281,18 +281,6 @@ public class AgentJobsTests
         TestProgram.Window.GetVisualDescendants().OfType<FAContentDialog>().FirstOrDefault(dialog => dialog.GetType() == typeof(FAContentDialog));
 
     private static string Shell(string command) => TestProgram.RunAdb($"-s emulator-5554 shell {command}");
-
-    /// <summary>An APK that names only its package, as aapt builds one without android.jar.</summary>
-    private static string Apk(string package)
-    {
-        var folder = Directory.CreateTempSubdirectory("ut2-agent-apk-").FullName;
-        File.WriteAllText(Path.Combine(folder, "AndroidManifest.xml"), $"<manifest package=\"{package}\" />");
-        var apk = Path.Combine(folder, package + ".apk");
-        using var aapt = Process.Start(new ProcessStartInfo("aapt", $"package -f -M \"{folder}/AndroidManifest.xml\" -F \"{apk}\"") { RedirectStandardError = true })!;
-        aapt.WaitForExit();
-        Assert.Equal(0, aapt.ExitCode);
-        return apk;
-    }
 
     /// <summary>Switches the agent's accessibility service on the device, which is what lets the agent tap.</summary>
     private static void AllowTapping(bool allowed) =>

@@ -45,12 +45,12 @@ public class AppsFilesLogsJobsTests
     {
         var apps = await AppsAsync();
         var folder = Directory.CreateTempSubdirectory("ut2-install-").FullName;
-        var apk = Apk(folder, "org.ut2.single");
+        var apk = TestApk.Build(folder, "org.ut2.single");
         var bundle = Path.Combine(folder, "split.apks");
         using (var zip = ZipFile.Open(bundle, ZipArchiveMode.Create))
         {
-            zip.CreateEntryFromFile(Apk(folder, "org.ut2.split", "config.en"), "split_config.en.apk");
-            zip.CreateEntryFromFile(Apk(folder, "org.ut2.split"), "base.apk");
+            zip.CreateEntryFromFile(TestApk.Build(folder, "org.ut2.split", "config.en"), "split_config.en.apk");
+            zip.CreateEntryFromFile(TestApk.Build(folder, "org.ut2.split"), "base.apk");
         }
 
         await Run(apps.InstallDroppedFilesAsync([apk, bundle, Path.Combine(folder, "notes.txt")]));
@@ -418,27 +418,13 @@ public class AppsFilesLogsJobsTests
         apps.OnSelectionChanged();
     }
 
-    /// <summary>Builds an APK that names only its package (and split), as aapt can without android.jar.</summary>
-    private static string Apk(string folder, string package, string? split = null)
-    {
-        var source = Directory.CreateTempSubdirectory("ut2-apk-").FullName;
-        File.WriteAllText(Path.Combine(source, "AndroidManifest.xml"),
-            $"<manifest package=\"{package}\"{(split is null ? "" : $" split=\"{split}\"")} />");
-        var apk = Path.Combine(folder, $"{package}{(split is null ? "" : "." + split)}.apk");
-        using var aapt = Process.Start(new ProcessStartInfo("aapt", $"package -f -M \"{source}/AndroidManifest.xml\" -F \"{apk}\"")
-            { RedirectStandardError = true })!;
-        aapt.WaitForExit();
-        Assert.Equal(0, aapt.ExitCode);
-        return apk;
-    }
-
     /// <summary>Installs the package straight through adb unless it is there already.</summary>
     private static async Task InstalledAsync(string package, bool system = false)
     {
         await TestProgram.WaitFor(() => TestProgram.Get<IDeviceMonitorService>().ActiveDevice?.State == DeviceConnectionState.Online);
         if (Shell($"pm path {package}").Trim().Length == 0)
         {
-            var apk = Apk(Directory.CreateTempSubdirectory("ut2-apk-").FullName, package);
+            var apk = TestApk.Build(Directory.CreateTempSubdirectory("ut2-apk-").FullName, package);
             Assert.Contains("Success", TestProgram.RunAdb($"-s {Serial} install \"{apk}\""));
         }
         if (system)

@@ -695,18 +695,9 @@ public class CloudJobsTests : IDisposable
             {
                 Run("dotnet", "build stubs/cloud-gateway --nologo -v q");
             }
-            _process = Process.Start(new ProcessStartInfo("dotnet",
+            _process = TestProgram.StartQuietly("dotnet",
                 $"\"{Built}\" --seed stubs/cloud-gateway/seed.json --urls {Url} --adbd 127.0.0.1:5555 " +
-                $"--work \"{Path.Combine(TestProgram.Home, "cloud-gateway")}\"")
-            {
-                WorkingDirectory = TestProgram.RepoRoot,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            })!;
-            _process.OutputDataReceived += (_, _) => { };
-            _process.ErrorDataReceived += (_, _) => { };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+                $"--work \"{Path.Combine(TestProgram.Home, "cloud-gateway")}\"");
             using var http = new HttpClient();
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (true)

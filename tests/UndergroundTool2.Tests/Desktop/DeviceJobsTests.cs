@@ -37,7 +37,7 @@ public class DeviceJobsTests
         settings.KillAdbOnExit = true;
         var lifecycle = TestProgram.Get<AdbLifecycleService>();
         await lifecycle.StopAsync(CancellationToken.None);
-        await TestProgram.WaitFor(() => !ServerAnswers());
+        await TestProgram.WaitFor(() => !TestProgram.Answers(5037));
         await lifecycle.StartAsync(CancellationToken.None);
         await TestProgram.WaitFor(() => IsOnline(Cable));
     }
@@ -181,19 +181,6 @@ public class DeviceJobsTests
         });
         Assert.Equal(expected, File.ReadAllText(Path.Combine(folder, name)));
         properties.Filter = "";
-    }
-
-    private static bool ServerAnswers()
-    {
-        try
-        {
-            using var probe = new TcpClient("127.0.0.1", 5037);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
     }
 
     private static bool IsOnline(string serial) => Monitor.Devices.Any(d => d.Serial == serial && d.IsConnected);

@@ -160,16 +160,16 @@ public class SettingsGuideUpdateJobsTests
         viewModel.KillAdbOnExit = false;
         await lifecycle.StopAsync(CancellationToken.None);
         await Task.Delay(500);
-        Assert.True(AdbServerAnswers());
+        Assert.True(TestProgram.Answers(5037));
         viewModel.KillAdbOnExit = true;
         Assert.True(Saved().KillAdbOnExit);
         await lifecycle.StopAsync(CancellationToken.None);
-        await TestProgram.WaitFor(() => !AdbServerAnswers(), 5);
+        await TestProgram.WaitFor(() => !TestProgram.Answers(5037), 5);
 
         var toasts = TestProgram.Toasts.Count;
         await viewModel.RestartAdbServerCommand.ExecuteAsync(null);
 
-        Assert.True(AdbServerAnswers());
+        Assert.True(TestProgram.Answers(5037));
         await TestProgram.WaitFor(() => monitor.Devices.Any(d => d.Serial == Serial && d.State == DeviceConnectionState.Online));
         monitor.SelectDevice(Serial);
         await TestProgram.WaitFor(() => TestProgram.Toasts.Skip(toasts).Any(t => t.Message == "The adb server was restarted."));
@@ -263,11 +263,11 @@ public class SettingsGuideUpdateJobsTests
             File.Copy(file, Path.Combine(altered, Path.GetFileName(file)));
         }
         File.AppendAllText(Path.Combine(altered, "UndergroundTool2-1.1.0-x64.msi"), "tampered");
-        using var feed = Process.Start(new ProcessStartInfo("python3", $"-m http.server 8801 --bind 127.0.0.1 --directory {altered}"))!;
+        using var feed = TestProgram.StartQuietly("python3", $"-m http.server 8801 --bind 127.0.0.1 --directory {altered}");
         try
         {
             msi = MsiUpdates("http://127.0.0.1:8801/", staging);
-            await TestProgram.WaitFor(() => Answers(8801));
+            await TestProgram.WaitFor(() => TestProgram.Answers(8801));
             update = await msi.CheckForUpdateAsync();
             await Assert.ThrowsAsync<InvalidDataException>(() => msi.DownloadAsync(update!));
             Assert.False(File.Exists(installer));
@@ -527,21 +527,6 @@ public class SettingsGuideUpdateJobsTests
         "1.0.0",
         staging,
         NullLogger<ManifestUpdateService>.Instance);
-
-    private static bool AdbServerAnswers() => Answers(5037);
-
-    private static bool Answers(int port)
-    {
-        try
-        {
-            using var probe = new TcpClient("127.0.0.1", port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
-    }
 
     private static string ReadShared(string path)
     {

@@ -165,28 +165,10 @@ public static class TestProgram
         }
         // A server started before the device would not have seen it.
         AdbOutput("kill-server");
-        _device = Process.Start(new ProcessStartInfo("python3", $"stubs/device/adbd.py --dir \"{DeviceFolder}\" --fresh")
-        {
-            WorkingDirectory = RepoRoot,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _device.OutputDataReceived += (_, _) => { };
-        _device.ErrorDataReceived += (_, _) => { };
-        _device.BeginOutputReadLine();
-        _device.BeginErrorReadLine();
+        _device = StartQuietly("python3", $"stubs/device/adbd.py --dir \"{DeviceFolder}\" --fresh");
         // The update feed stand-in (stubs/update-feed) on the Core build's default UpdateFeedUrl, up before the app's
         // update check at startup (5 s after the host starts) asks it for latest.json.
-        var feed = Process.Start(new ProcessStartInfo("python3", "-m http.server 8800 --bind 127.0.0.1 --directory stubs/update-feed")
-        {
-            WorkingDirectory = RepoRoot,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        feed.OutputDataReceived += (_, _) => { };
-        feed.ErrorDataReceived += (_, _) => { };
-        feed.BeginOutputReadLine();
-        feed.BeginErrorReadLine();
+        var feed = StartQuietly("python3", "-m http.server 8800 --bind 127.0.0.1 --directory stubs/update-feed");
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             AdbOutput("kill-server");
@@ -194,17 +176,40 @@ public static class TestProgram
             feed.Kill();
         };
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (true)
+        while (!Answers(5555))
         {
-            try
-            {
-                using var probe = new TcpClient("127.0.0.1", 5555);
-                return;
-            }
-            catch (SocketException) when (DateTime.UtcNow < deadline)
-            {
-                Thread.Sleep(100);
-            }
+            Assert.True(DateTime.UtcNow < deadline, "The device stand-in did not start.");
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>A stand-in started from the repository's root, its output read and dropped so it never blocks on it.</summary>
+    public static Process StartQuietly(string fileName, string arguments)
+    {
+        var process = Process.Start(new ProcessStartInfo(fileName, arguments)
+        {
+            WorkingDirectory = RepoRoot,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    /// <summary>Whether something on this machine accepts connections on <paramref name="port"/>.</summary>
+    public static bool Answers(int port)
+    {
+        try
+        {
+            using var probe = new TcpClient("127.0.0.1", port);
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
         }
     }
 
