@@ -24,10 +24,13 @@ built() {
 }
 
 if ! built; then
-    # The archive the machine already reaches: the first deb.debian.org-style URI of its own Debian sources.
+    # The archive the machine already reaches: the first Debian archive URI of its own apt sources.
     mirror="${UT2_DEBIAN_MIRROR:-$(grep -rhoE 'https?://[^ ]+/debian/?( |$)' /etc/apt/sources.list /etc/apt/sources.list.d/ 2>/dev/null \
         | head -n1 | tr -d ' ' || true)}"
-    mirror="${mirror:-http://deb.debian.org/debian}"
+    if [ -z "$mirror" ]; then
+        echo "build.sh: the machine's apt sources name no Debian archive; set UT2_DEBIAN_MIRROR to one" >&2
+        exit 1
+    fi
 
     apt="$cache/apt"
     mkdir -p "$apt/etc/sources.list.d" "$apt/etc/preferences.d" "$apt/lists/partial" "$apt/cache/archives/partial" "$cache/src"
