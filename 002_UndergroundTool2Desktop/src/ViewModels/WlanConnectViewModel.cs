@@ -2,6 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using UndergroundTool2.Core.Adb;
+using UndergroundTool2.Core.Settings;
+using UndergroundTool2.Desktop.Services;
 
 namespace UndergroundTool2.Desktop.ViewModels;
 
@@ -15,6 +17,7 @@ public sealed partial class WlanConnectViewModel : ObservableObject
 
     private readonly IAdbService _adbService;
     private readonly IDeviceMonitorService _monitor;
+    private readonly ISettingsService _settings;
     private readonly ILogger<WlanConnectViewModel> _logger;
 
     /// <summary>The device's address as typed: an IP or host name, optionally with ":port".</summary>
@@ -31,24 +34,35 @@ public sealed partial class WlanConnectViewModel : ObservableObject
     [ObservableProperty]
     private bool _isConnected;
 
-    public WlanConnectViewModel(IAdbService adbService, IDeviceMonitorService monitor, ILogger<WlanConnectViewModel> logger)
+    public WlanConnectViewModel(
+        IAdbService adbService,
+        IDeviceMonitorService monitor,
+        ISettingsService settings,
+        IUiDispatcher dispatcher,
+        ILogger<WlanConnectViewModel> logger)
     {
         _adbService = adbService;
         _monitor = monitor;
+        _settings = settings;
         _logger = logger;
+        // Follows adb's list as the device bar does, so a device that drops while the dialog is open turns the button
+        // back to Connect.
+        _monitor.DevicesChanged += (_, _) => dispatcher.Post(RefreshConnected);
     }
 
     /// <summary>
-    /// Clears the last visit's messages and, with nothing typed yet, fills in the address of the
-    /// USB-attached device.
+    /// Clears the last visit's messages and, with nothing typed yet, fills in the address last
+    /// connected to or else the address of the USB-attached device.
     /// </summary>
     public async Task OnOpenedAsync()
     {
         ErrorMessage = null;
         StatusMessage = null;
-        if (string.IsNullOrWhiteSpace(Address) && UsbSerial() is { } serial)
+        if (string.IsNullOrWhiteSpace(Address))
         {
-            Address = await _adbService.GetDeviceIpAsync(serial).ConfigureAwait(true) ?? "";
+            Address = _settings.Settings.AdbIpAddress
+                ?? (UsbSerial() is { } serial ? await _adbService.GetDeviceIpAsync(serial).ConfigureAwait(true) : null)
+                ?? "";
         }
         RefreshConnected();
     }
@@ -85,6 +99,11 @@ public sealed partial class WlanConnectViewModel : ObservableObject
             _logger.LogInformation("adb connect {Target}: {Outcome}", target, outcome);
             IsConnected = outcome.Attached();
             StatusMessage = IsConnected ? $"Connected to {target}." : null;
+            if (IsConnected)
+            {
+                _settings.Settings.AdbIpAddress = Address.Trim();
+                _settings.Save();
+            }
             ErrorMessage = outcome switch
             {
                 AdbConnectOutcome.Refused => $"{target} refused the connection. Enable TCP/IP on the device first.",

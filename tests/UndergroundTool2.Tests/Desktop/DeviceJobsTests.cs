@@ -4,10 +4,13 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
 using UndergroundTool2.Core.Adb;
 using UndergroundTool2.Desktop.Services;
 using UndergroundTool2.Desktop.ViewModels;
+using UndergroundTool2.Desktop.Views;
 using UndergroundTool2.Desktop.Views.Pages;
 
 namespace UndergroundTool2.Tests.Desktop;
@@ -76,7 +79,7 @@ public class DeviceJobsTests
     }
 
     [AvaloniaFact]
-    public async Task WlanDialogEnablesTcpIpConnectsAndDisconnects()
+    public async Task WlanDialogEnablesTcpIpConnectsRemembersTheAddressAndFollowsTheDeviceList()
     {
         await SelectCableAsync();
         var wlan = TestProgram.Get<WlanConnectViewModel>();
@@ -91,14 +94,46 @@ public class DeviceJobsTests
         await wlan.EnableTcpIpCommand.ExecuteAsync(null);
         Assert.Null(wlan.ErrorMessage);
         Assert.Equal("127.0.0.2", wlan.Address);
+        wlan.Address = Wireless;
         await wlan.ConnectCommand.ExecuteAsync(null);
-        Assert.True(wlan.IsConnected, wlan.ErrorMessage);
-        await TestProgram.WaitFor(() => IsOnline(Wireless));
+        await TestProgram.WaitFor(() => wlan.IsConnected && IsOnline(Wireless));
+
+        // Opened again with the box emptied, the dialog offers the address last connected to, not the device's own guess.
+        wlan.Address = "";
+        var dialog = await OpenWlanDialogAsync();
+        await TestProgram.WaitFor(() => wlan.Address != "");
+        Assert.Equal(Wireless, wlan.Address);
+        Assert.True(wlan.IsConnected);
 
         await wlan.ConnectCommand.ExecuteAsync(null);
         Assert.False(wlan.IsConnected);
         Assert.Equal("Disconnected from 127.0.0.2:5555.", wlan.StatusMessage);
         await TestProgram.WaitFor(() => Monitor.Devices.All(d => d.Serial != Wireless));
+
+        // Dropped outside the dialog while it is open, the device takes the Disconnect button with it.
+        await wlan.ConnectCommand.ExecuteAsync(null);
+        await TestProgram.WaitFor(() => wlan.IsConnected);
+        await DisconnectWirelessAsync();
+        await TestProgram.WaitFor(() => !wlan.IsConnected);
+        dialog.Hide();
+    }
+
+    [AvaloniaFact]
+    public async Task HowToEnableAdbOpensItsHelpWhileNoDeviceIsThere()
+    {
+        var page = await ShowPageAsync<DevicePage>();
+        var viewModel = TestProgram.Get<DevicePageViewModel>();
+        TestProgram.RunAdb("kill-server");
+        await TestProgram.WaitFor(() => viewModel.ShowEnableAdbHelp);
+        var help = page.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "How to enable ADB"));
+        Assert.True(help.IsEffectivelyVisible);
+        help.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await TestProgram.WaitFor(() => TestProgram.Window.GetVisualDescendants().OfType<EnableAdbDialog>().Any());
+        var dialog = TestProgram.Window.GetVisualDescendants().OfType<EnableAdbDialog>().Single();
+        Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Enable and allow USB debugging");
+        dialog.Hide();
+        await TestProgram.Get<IAdbServerRestart>().RestartAsync();
+        await TestProgram.WaitFor(() => IsOnline(Cable));
     }
 
     [AvaloniaFact]
@@ -212,13 +247,29 @@ public class DeviceJobsTests
     private static async Task<PropertiesPageViewModel> ShowPropertiesAsync()
     {
         await SelectCableAsync();
+        await ShowPageAsync<PropertiesPage>();
+        var properties = TestProgram.Get<PropertiesPageViewModel>();
+        await TestProgram.WaitFor(() => properties.Properties.Count > 0);
+        return properties;
+    }
+
+    private static async Task<T> ShowPageAsync<T>() where T : Control
+    {
         var window = TestProgram.Window;
         // The window opens on its first page; a page chosen before that lands would be replaced by it.
         await TestProgram.WaitFor(() => window.ContentFrame.Content is Control { IsLoaded: true });
         window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.OfType<FANavigationViewItem>()
-            .Single(item => Equals(item.Tag, typeof(PropertiesPage)));
-        var properties = TestProgram.Get<PropertiesPageViewModel>();
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is PropertiesPage && properties.Properties.Count > 0);
-        return properties;
+            .Single(item => Equals(item.Tag, typeof(T)));
+        await TestProgram.WaitFor(() => window.ContentFrame.Content is T { IsLoaded: true });
+        return (T)window.ContentFrame.Content!;
+    }
+
+    /// <summary>Opens the WLAN dialog from the device bar's "Connect over WLAN" entry, as a user does.</summary>
+    private static async Task<WlanConnectDialog> OpenWlanDialogAsync()
+    {
+        var bar = TestProgram.Get<DeviceBarViewModel>();
+        bar.SelectedDevice = bar.Devices.Single(d => d.IsWlanAction);
+        await TestProgram.WaitFor(() => TestProgram.Window.GetVisualDescendants().OfType<WlanConnectDialog>().Any());
+        return TestProgram.Window.GetVisualDescendants().OfType<WlanConnectDialog>().Single();
     }
 }

@@ -57,11 +57,12 @@ public class ProgramStartsTests
     public async Task AnUnhandledFaultShowsTheCrashDialog()
     {
         TestProgram.Start();
-        Dispatcher.UIThread.Post(() => throw new InvalidOperationException("test fault"));
-        await TestProgram.WaitFor(() => TestProgram.Windows.Any(w => w is CrashDialog));
-        foreach (var dialog in TestProgram.Windows.OfType<CrashDialog>().ToList())
-        {
-            dialog.Close();
-        }
+        var fault = "test fault " + Guid.NewGuid();
+        Dispatcher.UIThread.Post(() => throw new InvalidOperationException(fault));
+        // The dialog that shows this fault, among any other test's.
+        CrashDialog? shown = null;
+        await TestProgram.WaitFor(() => (shown = TestProgram.Windows.OfType<CrashDialog>()
+            .FirstOrDefault(d => d.FindControl<TextBox>("DetailsBox")!.Text!.StartsWith("System.InvalidOperationException: " + fault))) is not null);
+        shown!.Close();
     }
 }

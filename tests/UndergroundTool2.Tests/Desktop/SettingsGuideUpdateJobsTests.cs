@@ -178,23 +178,27 @@ public class SettingsGuideUpdateJobsTests
     [AvaloniaFact]
     public async Task AServicePasswordIsRefusedAndTheOptionsStayLocked()
     {
-        var page = await PageAsync<SettingsPage>();
-        var viewModel = TestProgram.Get<SettingsPageViewModel>();
-
-        Click(page, "Unlock");
-        await TestProgram.WaitFor(() => Dialogs().OfType<ServicePasswordDialog>().Any());
-        var dialog = Dialogs().OfType<ServicePasswordDialog>().Single();
+        await PageAsync<SettingsPage>();
+        // The Settings page never shows its service options card; the password dialog is the one the program builds,
+        // over its main window, as that card's Unlock and the cloud gate show it.
+        Assert.False(TestProgram.Get<SettingsPageViewModel>().IsServiceOptionsCardVisible);
+        var dialog = TestProgram.Get<Func<ServicePasswordDialog>>()();
+        var shown = dialog.ShowAsync(TestProgram.Window);
+        await TestProgram.WaitFor(() => Dialogs().Contains(dialog));
         dialog.FindControl<TextBox>("PasswordInput")!.Text = "service";
         Click(dialog, "OK");
         await TestProgram.WaitFor(() => dialog.FindControl<TextBlock>("MessageText")!.IsVisible);
         Assert.Equal("Invalid password!", dialog.FindControl<TextBlock>("MessageText")!.Text);
         dialog.Hide();
-        await TestProgram.WaitFor(() => !Dialogs().Any());
+        await shown;
+        Assert.False(dialog.Unlocked);
 
-        Assert.False(viewModel.AreServiceOptionsUnlocked);
-        viewModel.LockServiceOptionsCommand.Execute(null);
+        // What the gate keeps: the store locked, so the Fastboot page offers no brand choice and no production-mode save.
         Assert.False(TestProgram.Get<IServiceOptionsStore>().IsUnlocked);
         Assert.False(File.Exists(AppPaths.ServiceOptionsStateFile));
+        var fastboot = TestProgram.Get<FastbootPageViewModel>();
+        fastboot.RefreshServiceOptions();
+        Assert.False(fastboot.AreServiceOptionsUnlocked);
     }
 
     [AvaloniaFact]
