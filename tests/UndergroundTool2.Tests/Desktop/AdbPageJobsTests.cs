@@ -107,13 +107,14 @@ public class AdbPageJobsTests
     public async Task ForwardsALocalPortToADevicePort()
     {
         var adb = await AdbPageAsync();
-        adb.LocalPort = 4333;
-        adb.DevicePort = 6734;
+        // Other ports than the page's own defaults (4333 and 6734), so the ones typed are the ones forwarded.
+        adb.LocalPort = 4334;
+        adb.DevicePort = 6735;
 
         await Run(adb.ForwardPortCommand.ExecuteAsync(null));
 
-        Assert.Contains($"{Serial} tcp:4333 tcp:6734", TestProgram.RunAdb("forward --list"));
-        TestProgram.RunAdb("forward --remove tcp:4333");
+        Assert.Contains($"{Serial} tcp:4334 tcp:6735", TestProgram.RunAdb("forward --list"));
+        TestProgram.RunAdb("forward --remove tcp:4334");
     }
 
     [AvaloniaTheory]

@@ -38,19 +38,21 @@ public class ProgramStartsTests
     {
         var viewModel = (MainWindowViewModel)TestProgram.Window.DataContext!;
         var before = viewModel.IsServiceModeActive;
+        var cloud = TestProgram.Window.RootNavigation.MenuItems.OfType<FANavigationViewItem>()
+            .Single(item => Equals(item.Tag, typeof(CloudPage)));
+        Assert.Equal(before, cloud.IsVisible);
         for (var tap = 0; tap < 10; tap++)
         {
             viewModel.RegisterLogoTap();
         }
         Assert.NotEqual(before, viewModel.IsServiceModeActive);
-        var cloud = TestProgram.Window.RootNavigation.MenuItems.OfType<FANavigationViewItem>()
-            .Single(item => Equals(item.Tag, typeof(CloudPage)));
         Assert.Equal(viewModel.IsServiceModeActive, cloud.IsVisible);
         for (var tap = 0; tap < 10; tap++)
         {
             viewModel.RegisterLogoTap();
         }
         Assert.Equal(before, viewModel.IsServiceModeActive);
+        Assert.Equal(before, cloud.IsVisible);
     }
 
     [AvaloniaFact]

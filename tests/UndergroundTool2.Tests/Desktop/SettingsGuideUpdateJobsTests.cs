@@ -211,11 +211,14 @@ public class SettingsGuideUpdateJobsTests
         var toasts = TestProgram.Toasts.Count;
 
         await TestProgram.WaitFor(() => FindButton(page, "Check for updates") is { IsEffectivelyEnabled: true });
+        // The check runs anew: the phases it passes through, not only the startup check's result.
+        var phases = new List<UpdatePhase>();
+        updates.Changed += (_, _) => phases.Add(updates.Phase);
         Click(page, "Check for updates");
 
         await TestProgram.WaitFor(() => TestProgram.Toasts.Skip(toasts).Any(t => t.Title == "Updates"));
         Assert.Equal("Version 1.1.0 is available.", TestProgram.Toasts.Skip(toasts).First(t => t.Title == "Updates").Message);
-        Assert.Equal(UpdatePhase.Available, updates.Phase);
+        Assert.Equal([UpdatePhase.Checking, UpdatePhase.Available], phases.Distinct());
         Assert.Equal("Version 1.1.0 is available.", TestProgram.Get<SettingsPageViewModel>().UpdateStatus);
     }
 
