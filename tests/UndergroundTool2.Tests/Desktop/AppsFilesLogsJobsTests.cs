@@ -164,6 +164,7 @@ public class AppsFilesLogsJobsTests
         var logs = await PageAsync<LogsPage, LogsPageViewModel>();
         logs.ClearViewCommand.Execute(null);
         logs.Filter = "ut2-live";
+        logs.SelectedBuffer = logs.Buffers.Single(b => b == "-b default");
 
         logs.StartStreamCommand.Execute(null);
         Assert.True(logs.IsStreaming);
@@ -181,6 +182,7 @@ public class AppsFilesLogsJobsTests
         logs.ClearViewCommand.Execute(null);
         Assert.Empty(logs.Lines);
         logs.Filter = "";
+        logs.SelectedBuffer = "";
     }
 
     [AvaloniaFact]
@@ -202,13 +204,20 @@ public class AppsFilesLogsJobsTests
         Shell("log -t UT2 ut2-saved; log -t UT2 ut2-left-out");
         logs.Filter = "ut2-saved";
 
-        await Run(logs.SaveLogcatCommand.ExecuteAsync(null));
+        // Each buffer the page offers is one the device reads; the first, no -b, holds the app log.
+        foreach (var buffer in logs.Buffers)
+        {
+            logs.SelectedBuffer = buffer;
+            await Run(logs.SaveLogcatCommand.ExecuteAsync(null));
+        }
+        logs.SelectedBuffer = "";
         logs.Filter = "";
 
-        var saved = Assert.Single(Directory.GetFiles(Path.Combine(output, "Logs"), "logcat_*.txt"));
-        Assert.Contains("ut2-saved", File.ReadAllText(saved));
-        Assert.DoesNotContain("ut2-left-out", File.ReadAllText(saved));
-        File.Delete(saved);
+        var saved = Directory.GetFiles(Path.Combine(output, "Logs"), "logcat_*.txt").Order().ToArray();
+        Assert.Equal(logs.Buffers.Count, saved.Length);
+        Assert.Contains("ut2-saved", File.ReadAllText(saved[0]));
+        Assert.DoesNotContain("ut2-left-out", File.ReadAllText(saved[0]));
+        Array.ForEach(saved, File.Delete);
         Assert.Equal([Path.Combine(output, "Logs")], await TestProgram.OpenedByDesktop(() => logs.OpenLogFolderCommand.Execute(null)));
     }
 
