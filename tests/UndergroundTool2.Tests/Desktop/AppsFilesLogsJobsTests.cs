@@ -20,6 +20,7 @@ namespace UndergroundTool2.Tests.Desktop;
 public class AppsFilesLogsJobsTests
 {
     private const string Demo = "org.ut2.demo";
+    private const string SystemApp = "com.android.settings";
 
     // ---- E. Apps page ----
 
@@ -27,15 +28,14 @@ public class AppsFilesLogsJobsTests
     public async Task ListsInstalledAppsWithTheSystemSwitchAndFilter()
     {
         await InstalledAsync(Demo);
-        await InstalledAsync("org.ut2.sys", system: true);
         var apps = await AppsAsync();
 
         Assert.Contains(apps.Packages, p => p.Name == Demo && p.ApkPath.StartsWith("/data/app/"));
-        Assert.DoesNotContain(apps.Packages, p => p.Name == "org.ut2.sys");
+        Assert.DoesNotContain(apps.Packages, p => p.Name == SystemApp);
         apps.ShowSystemApps = true;
-        Assert.Contains(apps.Packages, p => p.Name == "org.ut2.sys" && p.IsSystem);
-        apps.Filter = "ut2.sy";
-        Assert.Equal(["org.ut2.sys"], apps.Packages.Select(p => p.Name));
+        Assert.Contains(apps.Packages, p => p.Name == SystemApp && p.IsSystem);
+        apps.Filter = "android.sett";
+        Assert.Equal([SystemApp], apps.Packages.Select(p => p.Name));
         apps.Filter = "";
         apps.ShowSystemApps = false;
     }
@@ -64,11 +64,10 @@ public class AppsFilesLogsJobsTests
     public async Task UninstallsAUserAppButNotASystemApp()
     {
         await InstalledAsync("org.ut2.gone");
-        await InstalledAsync("org.ut2.sys", system: true);
         var apps = await AppsAsync();
         apps.ShowSystemApps = true;
 
-        Select(apps, "org.ut2.sys");
+        Select(apps, SystemApp);
         Assert.False(apps.UninstallSelectedCommand.CanExecute(null));
         Assert.NotNull(apps.UninstallTip);
 
@@ -428,19 +427,13 @@ public class AppsFilesLogsJobsTests
     }
 
     /// <summary>Installs the package straight through adb unless it is there already.</summary>
-    private static async Task InstalledAsync(string package, bool system = false)
+    private static async Task InstalledAsync(string package)
     {
         await TestProgram.WaitFor(() => TestProgram.Get<IDeviceMonitorService>().ActiveDevice?.State == DeviceConnectionState.Online);
         if (Shell($"pm path {package}").Trim().Length == 0)
         {
             var apk = TestApk.Build(Directory.CreateTempSubdirectory("ut2-apk-").FullName, package);
             Assert.Contains("Success", TestProgram.RunAdb($"-s {Serial} install \"{apk}\""));
-        }
-        if (system)
-        {
-            // The stand-in ships no system apps; its package record says which ones are.
-            var record = Path.Combine(TestProgram.DeviceFolder, "fs", "data", "system", "packages", package, "package.prop");
-            File.WriteAllText(record, File.ReadAllText(record).Replace("system=0", "system=1"));
         }
     }
 
