@@ -444,20 +444,6 @@ class Device:
         self.tcp_port = None
         self.set_runtime_prop("service.adb.tcp.port", "")
 
-    def follow_wlan(self):
-        """Wi-Fi going down (svc wifi disable) takes adb over Wi-Fi with it; when it is back, adbd
-        listens on it again."""
-        address = self.wlan_address()
-        wireless = self.tcpip_listeners()
-        if address is None and wireless:
-            for key in wireless:
-                self.close_listener(self.listeners.pop(key))
-                for conn in [c for c in self.connections if c.where == f"{key[0]}:{key[1]}"]:
-                    conn.drop()
-            log("Wi-Fi is down: adb over Wi-Fi stopped")
-        elif address and (address, self.tcp_port) not in self.listeners:
-            self.start_tcpip(self.tcp_port)
-
     def shutdown(self):
         self.up = False
         for server in self.listeners.values():
@@ -545,8 +531,6 @@ class Device:
                 self.tick += 1
                 if self.tick % 8 == 0:
                     self.write_meminfo()
-                    if self.tcp_port:
-                        self.follow_wlan()
                 power = read_props(os.path.join(self.run_dir, "properties/runtime.prop")).get("sys.powerctl", "")
                 if power.startswith("reboot"):
                     threading.Thread(target=self.reboot, args=(power.partition(",")[2],), daemon=True).start()
