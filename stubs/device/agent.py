@@ -13,8 +13,7 @@
 Both refuse (CLSE) while the owner has not allowed them on the handset: the screen until the consent file SCREEN_CONSENT
 exists, input while the agent's accessibility service is not in the secure setting enabled_accessibility_services.
 
-The screen size is the device's own: /sys/class/graphics/fb0/virtual_size, or the `wm size` override kept in
-the global setting display_size_forced.
+The screen size is the device's own: /sys/class/graphics/fb0/virtual_size.
 """
 
 import json
@@ -38,15 +37,6 @@ SCREEN_CONSENT = "data/data/com.soltalin.adbcloud.agent/screen_capture_allowed"
 
 
 def screen_size(fs):
-    """The device's current screen size: the wm override if one is set, else the panel's."""
-    try:
-        with open(os.path.join(fs, "data/system/users/0/settings_global"), encoding="utf-8") as f:
-            for line in f:
-                if line.startswith("display_size_forced="):
-                    width, height = line.strip().split("=", 1)[1].split(",")
-                    return int(width), int(height)
-    except (OSError, ValueError):
-        pass
     try:
         with open(os.path.join(fs, "sys/class/graphics/fb0/virtual_size"), encoding="utf-8") as f:
             width, height = f.read().strip().split(",")
@@ -204,15 +194,6 @@ def serve_input(device, stream):
         message = stream.read_exactly(length) if length else b""
         if message is None:
             break
-        if kind == 6:
-            set_display(device.fs, "on")
         device.append_log("I", "input", describe(kind, flags, message, width, height))
     device.append_log("I", "agent", "input channel closed")
     stream.close()
-
-
-def set_display(fs, state):
-    """The screen's power state (on/off), which input keyevent POWER/WAKEUP/SLEEP also change."""
-    path = os.path.join(fs, "data/system/display_state")
-    with open(path, "w", encoding="utf-8") as f:
-        f.write(state + "\n")
