@@ -4,10 +4,9 @@ Replies: INFO<text>, OKAY<text>, FAIL<text>, DATA%08x.
 
 What it knows lives in the device folder: `bootloader.vars` (key: value; serialno, unlocked, hw.*, ...) and
 `partitions` (name, size, type). Commands: getvar:NAME|all, download:%08x, flash:P (raw or Android sparse
-images, kept as flashed/P.img; userdata and cache also wipe the device's /data and /cache), erase:P,
-oem setvar:NAME:VALUE, oem lock|unlock|device-info, flashing lock|unlock|get_unlock_ability (a lock change
-factory-resets the device), set_active:SLOT (only when slot-count is set), reboot, reboot-bootloader,
-reboot-recovery, continue. Rebooting writes the mode file; adbd comes back up for the new mode.
+images, kept as flashed/P.img; userdata and cache also wipe the device's /data and /cache),
+oem setvar:NAME:VALUE, flashing lock|unlock (a lock change factory-resets the device), reboot (writes the mode
+file; adbd comes back up).
 """
 
 import os
@@ -78,20 +77,15 @@ class Bootloader:
     def getvar(self, name):
         values = self.variables()
         partitions = self.partitions()
-        slots = int(values.get("slot-count", "0") or "0")
         kind, _, partition = name.partition(":")
         if name in values:
             return values[name]
         if name == "max-download-size":
             return f"0x{MAX_DOWNLOAD:08x}"
-        if name == "version":
-            return "0.4"
         if kind == "partition-size" and partition in partitions:
             return f"0x{partitions[partition][0]:016x}"
         if kind == "partition-type" and partition in partitions:
             return partitions[partition][1]
-        if kind == "has-slot" and slots and partition in partitions:
-            return "yes" if partition in ("boot", "dtbo", "system", "vendor", "vbmeta", "modem") else "no"
         return None
 
     def all_variables(self):
@@ -193,24 +187,11 @@ class Bootloader:
             self.download(sock, int(argument, 16))
         elif name == "flash":
             self.send(sock, self.flash(argument))
-        elif name == "erase":
-            self.send(sock, self.erase(argument))
         elif command.startswith("oem ") or command.startswith("flashing "):
             self.oem(sock, command)
-        elif name == "set_active":
-            values = self.variables()
-            if int(values.get("slot-count", "0") or "0") < 2:
-                self.send(sock, "FAILDevice does not support slots")
-            elif argument not in ("a", "b", "_a", "_b"):
-                self.send(sock, f"FAILInvalid slot: {argument}")
-            else:
-                self.set_variable("current-slot", argument.lstrip("_"))
-                self.send(sock, "OKAY")
-        elif command in ("reboot", "continue", "reboot-bootloader", "reboot-fastboot", "reboot-recovery"):
-            target = {"reboot-bootloader": "bootloader", "reboot-fastboot": "bootloader",
-                      "reboot-recovery": "recovery"}.get(command, "")
+        elif command == "reboot":
             self.send(sock, "OKAY")
-            return lambda: threading.Thread(target=self.device.reboot, args=(target,), daemon=True).start()
+            return lambda: threading.Thread(target=self.device.reboot, args=("",), daemon=True).start()
         else:
             self.send(sock, "FAILunknown command")
         return None
@@ -316,18 +297,6 @@ class Bootloader:
             out.flush()
             offset = hole
 
-    def erase(self, partition):
-        if not self.unlocked():
-            return "FAILErase is not allowed in Lock State"
-        if partition not in self.partitions():
-            return "FAILpartition table doesn't exist"
-        target = os.path.join(self.folder, "flashed", partition + ".img")
-        if os.path.exists(target):
-            os.remove(target)
-        self.wipe(partition)
-        log(f"erased {partition}")
-        return "OKAY"
-
     def wipe(self, partition):
         """userdata is the device's /data (and the shared storage on it), cache its /cache."""
         fs = self.device.fs
@@ -357,7 +326,7 @@ class Bootloader:
             self.set_variable(key, value)
             self.send(sock, f"INFO{key}: {value}")
             self.send(sock, "OKAY")
-        elif rest in ("unlock", "lock"):
+        elif verb == "flashing" and rest in ("unlock", "lock"):
             unlock = rest == "unlock"
             if self.unlocked() == unlock:
                 self.send(sock, f"FAILDevice already : {'unlocked' if unlock else 'locked'}!")
@@ -366,14 +335,6 @@ class Bootloader:
             self.wipe("cache")
             self.set_variable("unlocked", "yes" if unlock else "no")
             self.send(sock, f"INFODevice {'unlocked' if unlock else 'locked'}, user data erased")
-            self.send(sock, "OKAY")
-        elif verb == "flashing" and rest == "get_unlock_ability":
-            self.send(sock, "INFOget_unlock_ability: 1")
-            self.send(sock, "OKAY")
-        elif verb == "oem" and rest == "device-info":
-            self.send(sock, "INFODevice tampered: false")
-            self.send(sock, f"INFODevice unlocked: {str(self.unlocked()).lower()}")
-            self.send(sock, "INFOCharger screen enabled: false")
             self.send(sock, "OKAY")
         else:
             self.send(sock, "FAILunknown command")
