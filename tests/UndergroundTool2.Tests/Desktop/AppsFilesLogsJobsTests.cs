@@ -20,6 +20,7 @@ namespace UndergroundTool2.Tests.Desktop;
 public class AppsFilesLogsJobsTests
 {
     private const string Demo = "org.ut2.demo";
+    private const string SystemApp = "com.android.settings";
 
     // ---- E. Apps page ----
 
@@ -27,15 +28,14 @@ public class AppsFilesLogsJobsTests
     public async Task ListsInstalledAppsWithTheSystemSwitchAndFilter()
     {
         await InstalledAsync(Demo);
-        await InstalledAsync("org.ut2.sys", system: true);
         var apps = await AppsAsync();
 
         Assert.Contains(apps.Packages, p => p.Name == Demo && p.ApkPath.StartsWith("/data/app/"));
-        Assert.DoesNotContain(apps.Packages, p => p.Name == "org.ut2.sys");
+        Assert.DoesNotContain(apps.Packages, p => p.Name == SystemApp);
         apps.ShowSystemApps = true;
-        Assert.Contains(apps.Packages, p => p.Name == "org.ut2.sys" && p.IsSystem);
-        apps.Filter = "ut2.sy";
-        Assert.Equal(["org.ut2.sys"], apps.Packages.Select(p => p.Name));
+        Assert.Contains(apps.Packages, p => p.Name == SystemApp && p.IsSystem);
+        apps.Filter = "android.sett";
+        Assert.Equal([SystemApp], apps.Packages.Select(p => p.Name));
         apps.Filter = "";
         apps.ShowSystemApps = false;
     }
@@ -64,11 +64,10 @@ public class AppsFilesLogsJobsTests
     public async Task UninstallsAUserAppButNotASystemApp()
     {
         await InstalledAsync("org.ut2.gone");
-        await InstalledAsync("org.ut2.sys", system: true);
         var apps = await AppsAsync();
         apps.ShowSystemApps = true;
 
-        Select(apps, "org.ut2.sys");
+        Select(apps, SystemApp);
         Assert.False(apps.UninstallSelectedCommand.CanExecute(null));
         Assert.NotNull(apps.UninstallTip);
 
@@ -164,6 +163,7 @@ public class AppsFilesLogsJobsTests
         var logs = await PageAsync<LogsPage, LogsPageViewModel>();
         logs.ClearViewCommand.Execute(null);
         logs.Filter = "ut2-live";
+        logs.SelectedBuffer = logs.Buffers.Single(b => b == "-b default");
 
         logs.StartStreamCommand.Execute(null);
         Assert.True(logs.IsStreaming);
@@ -181,6 +181,7 @@ public class AppsFilesLogsJobsTests
         logs.ClearViewCommand.Execute(null);
         Assert.Empty(logs.Lines);
         logs.Filter = "";
+        logs.SelectedBuffer = "";
     }
 
     [AvaloniaFact]
@@ -202,13 +203,20 @@ public class AppsFilesLogsJobsTests
         Shell("log -t UT2 ut2-saved; log -t UT2 ut2-left-out");
         logs.Filter = "ut2-saved";
 
-        await Run(logs.SaveLogcatCommand.ExecuteAsync(null));
+        // Each buffer the page offers is one the device reads; the first, no -b, holds the app log.
+        foreach (var buffer in logs.Buffers)
+        {
+            logs.SelectedBuffer = buffer;
+            await Run(logs.SaveLogcatCommand.ExecuteAsync(null));
+        }
+        logs.SelectedBuffer = "";
         logs.Filter = "";
 
-        var saved = Assert.Single(Directory.GetFiles(Path.Combine(output, "Logs"), "logcat_*.txt"));
-        Assert.Contains("ut2-saved", File.ReadAllText(saved));
-        Assert.DoesNotContain("ut2-left-out", File.ReadAllText(saved));
-        File.Delete(saved);
+        var saved = Directory.GetFiles(Path.Combine(output, "Logs"), "logcat_*.txt").Order().ToArray();
+        Assert.Equal(logs.Buffers.Count, saved.Length);
+        Assert.Contains("ut2-saved", File.ReadAllText(saved[0]));
+        Assert.DoesNotContain("ut2-left-out", File.ReadAllText(saved[0]));
+        Array.ForEach(saved, File.Delete);
         Assert.Equal([Path.Combine(output, "Logs")], await TestProgram.OpenedByDesktop(() => logs.OpenLogFolderCommand.Execute(null)));
     }
 
@@ -419,19 +427,13 @@ public class AppsFilesLogsJobsTests
     }
 
     /// <summary>Installs the package straight through adb unless it is there already.</summary>
-    private static async Task InstalledAsync(string package, bool system = false)
+    private static async Task InstalledAsync(string package)
     {
         await TestProgram.WaitFor(() => TestProgram.Get<IDeviceMonitorService>().ActiveDevice?.State == DeviceConnectionState.Online);
         if (Shell($"pm path {package}").Trim().Length == 0)
         {
             var apk = TestApk.Build(Directory.CreateTempSubdirectory("ut2-apk-").FullName, package);
             Assert.Contains("Success", TestProgram.RunAdb($"-s {Serial} install \"{apk}\""));
-        }
-        if (system)
-        {
-            // The stand-in ships no system apps; its package record says which ones are.
-            var record = Path.Combine(TestProgram.DeviceFolder, "fs", "data", "system", "packages", package, "package.prop");
-            File.WriteAllText(record, File.ReadAllText(record).Replace("system=0", "system=1"));
         }
     }
 
