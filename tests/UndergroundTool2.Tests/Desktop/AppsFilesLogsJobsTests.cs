@@ -171,9 +171,10 @@ public class AppsFilesLogsJobsTests
         await TestProgram.WaitFor(() => logs.Lines.Count(l => l.Contains("ut2-live")) == 2);
         Assert.DoesNotContain(logs.Lines, l => l.Contains("ut2-other"));
 
-        logs.SelectedLines.Add(logs.Lines[^1]);
+        // The first line alone: with nothing selected the whole view is copied.
+        logs.SelectedLines.Add(logs.Lines[0]);
         await Run(logs.CopySelectedLinesCommand.ExecuteAsync(null));
-        Assert.EndsWith("ut2-live two", await TestProgram.Window.Clipboard!.TryGetTextAsync());
+        Assert.Equal(logs.Lines[0], await TestProgram.Window.Clipboard!.TryGetTextAsync());
         logs.SelectedLines.Clear();
 
         logs.StopStreamCommand.Execute(null);
