@@ -456,7 +456,10 @@ sealed partial class Gateway(Model model, ILogger<Gateway> logger)
 
     // ---- what the agent would do on the device ----
 
-    /// <summary>Re-reads a device: its ports, then the agent's version and grant as the device reports them.</summary>
+    /// <summary>
+    /// Re-reads a device: its ports, then the agent's version and grant, its make and Android version and what its owner
+    /// allowed (the screen, tapping: what the agent checks) as the device reports them.
+    /// </summary>
     private async Task RecheckAsync(ControlConnection connection, string id, JsonNode? message, Outbox outbox)
     {
         Device device;
@@ -481,6 +484,16 @@ sealed partial class Gateway(Model model, ILogger<Gateway> logger)
                         }
                         device.CanHoldWirelessDebugging = report.Contains("android.permission.WRITE_SECURE_SETTINGS: granted=true");
                     }
+                }
+                var facts = (await DeviceShell.RunAsync(shell, "getprop ro.product.manufacturer; getprop ro.product.model; " +
+                    "getprop ro.build.version.release; settings get secure enabled_accessibility_services; " +
+                    $"test -e /data/data/{Artifacts.AgentPackage}/screen_capture_allowed && echo allowed", TimeSpan.FromSeconds(15)))
+                    .Split('\n', StringSplitOptions.TrimEntries);
+                lock (model.Gate)
+                {
+                    (device.Manufacturer, device.Model, device.AndroidRelease) = (EmptyAsNull(facts[0]), EmptyAsNull(facts[1]), EmptyAsNull(facts[2]));
+                    device.InputConnected = facts[3].Contains(Artifacts.AgentPackage + "/");
+                    device.ScreenShared = facts[4] == "allowed";
                 }
             }
             catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException or OperationCanceledException)

@@ -283,12 +283,12 @@ public class AgentJobsTests
     private static string Shell(string command) => TestProgram.RunAdb($"-s emulator-5554 shell {command}");
 
     /// <summary>Switches the agent's accessibility service on the device, which is what lets the agent tap.</summary>
-    private static void AllowTapping(bool allowed) =>
+    internal static void AllowTapping(bool allowed) =>
         TestProgram.RunAdb("-s emulator-5554 shell settings put secure enabled_accessibility_services " +
             (allowed ? AgentPackage.InputAccessibilityService : "null"));
 
     /// <summary>Gives or takes back the owner's consent to the agent's screen capture, on the handset.</summary>
-    private static void AllowScreen(bool allowed)
+    internal static void AllowScreen(bool allowed)
     {
         var consent = Path.Combine(TestProgram.DeviceFolder, "fs", "data", "data", AgentPackage.Name, "screen_capture_allowed");
         Directory.CreateDirectory(Path.GetDirectoryName(consent)!);

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
@@ -147,7 +148,7 @@ public class CloudJobsTests : IDisposable
         await page.RefreshCommand.ExecuteAsync(null);
         Assert.Same(row, page.Groups.Single(g => g.Name == "Workbench").Devices.Single());
 
-        page.Filter = "pixel";
+        page.Filter = "phone";
         Assert.True(row.IsMatch);
         Assert.False(page.IsEmpty);
         page.Filter = "no such thing";
@@ -217,13 +218,29 @@ public class CloudJobsTests : IDisposable
     public async Task DeviceDetailsShowTheDeviceConnectionReachabilityAndAgent()
     {
         var page = await OpenCloudPage(MariaToken);
-        var dialog = await OpenDeviceDialog(BenchPhone(page));
-        var sections = ((CloudDeviceDetailsView)dialog.DataContext!).Sections;
-        Assert.Equal(["Device", "Connection", "Reachability", "Agent connection"], sections.Select(section => section.Header));
-        Assert.Contains(new CloudDetailRow("Hardware", "Google · Pixel 7"), sections[0].Rows);
-        Assert.Contains(new CloudDetailRow("ADB", CloudDeviceDetails.Reachable), sections[1].Rows);
-        Assert.Contains(new CloudDetailRow("Remote tapping", CloudDeviceDetails.Yes), sections[3].Rows);
-        dialog.Hide();
+        // At the handset, the owner has allowed the screen and left the agent's tapping off.
+        AgentJobsTests.AllowScreen(true);
+        AgentJobsTests.AllowTapping(false);
+        string Property(string name) => TestProgram.RunAdb($"-s emulator-5554 shell getprop {name}").Trim();
+        var hardware = new CloudDetailRow("Hardware", $"{Property("ro.product.manufacturer")} · {Property("ro.product.model")}");
+        var android = new CloudDetailRow("Android version", Property("ro.build.version.release"));
+        try
+        {
+            var dialog = await OpenDeviceDialog(BenchPhone(page));
+            var details = (CloudDeviceDetailsView)dialog.DataContext!;
+            await TestProgram.WaitFor(() => details.Sections.Any(section => section.Rows.Contains(new CloudDetailRow("Screen sharing", CloudDeviceDetails.Yes))));
+            var sections = details.Sections;
+            Assert.Equal(["Device", "Connection", "Reachability", "Agent connection"], sections.Select(section => section.Header));
+            Assert.Contains(hardware, sections[0].Rows);
+            Assert.Contains(android, sections[0].Rows);
+            Assert.Contains(new CloudDetailRow("ADB", CloudDeviceDetails.Reachable), sections[1].Rows);
+            Assert.Contains(new CloudDetailRow("Remote tapping", CloudDeviceDetails.No), sections[3].Rows);
+            dialog.Hide();
+        }
+        finally
+        {
+            AgentJobsTests.AllowScreen(false);
+        }
     }
 
     [AvaloniaFact]
@@ -233,6 +250,10 @@ public class CloudJobsTests : IDisposable
         await InstallTheAgentWithoutItsGrant();
         var row = BenchPhone(page);
         await page.ConnectCommand.ExecuteAsync(row);
+        // Wireless debugging, which the grant keeps on, came with Android 11: the device is updated to it for this test.
+        var buildProp = Path.Combine(TestProgram.DeviceFolder, "fs", "system", "build.prop");
+        var system = File.ReadAllText(buildProp);
+        File.WriteAllText(buildProp, Regex.Replace(system, "ro.build.version.release=.*", "ro.build.version.release=11"));
         try
         {
             var dialog = await OpenDeviceDialog(row);
@@ -249,6 +270,7 @@ public class CloudJobsTests : IDisposable
         {
             await page.DisconnectCommand.ExecuteAsync(row);
             TestProgram.RunAdb($"-s emulator-5554 uninstall {AgentPackage.Name}");
+            File.WriteAllText(buildProp, system);
         }
     }
 
