@@ -1,6 +1,6 @@
 // Stand-in for the cloud gateway (hosts.md §5): what the device's agent would do on the gateway's
-// behalf (install, uninstall, re-report), done here as one adb shell command over the device
-// stand-in's own adb transport (hosts.md §2.1: CNXN without AUTH, then OPEN/OKAY/WRTE/CLSE).
+// behalf (install, uninstall, re-report, a notice to the owner), done here as one adb shell command
+// over the device stand-in's own adb transport (hosts.md §2.1: CNXN without AUTH, then OPEN/OKAY/WRTE/CLSE).
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;

@@ -168,13 +168,14 @@ sealed partial class Gateway(Model model, ILogger<Gateway> logger)
                 return;
             case "requestScreenShare":
                 var shared = VisibleDevice(me, message);
-                if (!shared.Online)
+                var shell = shared.AdbdReachable ? shared.Adbd : shared.AgentReachable ? shared.Agent : null;
+                if (shell is null)
                 {
                     throw new Refusal($"{shared.Name} is offline, so nobody can allow it.");
                 }
-                // There is no owner at the device to ask; the stand-in's owner always allows.
-                shared.ScreenShared = true;
-                DeviceChanged(connection, id, shared, outbox);
+                // The agent puts a notice up on the handset; allowing is the owner's to do there, and recheckDevice reads it.
+                _ = DeviceShell.RunAsync(shell, "log -t agent " + DeviceShell.Quote($"notice: {me.Name} asks to see this screen and to tap on it"),
+                    TimeSpan.FromSeconds(15));
                 return;
             case "closeSession":
                 var sessionId = message.Text("sessionId") ?? "";

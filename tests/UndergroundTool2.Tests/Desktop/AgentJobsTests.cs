@@ -68,7 +68,8 @@ public class AgentJobsTests
                 Assert.StartsWith("This device would not show its screen.", screen.Status);
                 await screen.AskForScreenCommand.ExecuteAsync(null);
                 await TestProgram.WaitFor(() => screen.AskStatus == CloudScreenShareText.Asked("Bench phone"));
-                await TestProgram.WaitFor(() => CloudJobsTests.BenchPhone(page).Device.ScreenShared == true);
+                // The notice is up on the handset, and the owner allows the screen there.
+                await TestProgram.WaitFor(() => DeviceLog().Contains("notice: maria asks to see this screen"));
                 AllowScreen(true);
                 // The agent's H.264 decoded by the FFmpeg 7.1 the program carries.
                 await TestProgram.WaitFor(() => screen.Frame is not null);
@@ -118,10 +119,6 @@ public class AgentJobsTests
             AllowTapping(false);
             AllowScreen(false);
             await LetGoAsync(page, row);
-            // The gateway's record says the screen is shared from now on; the other tests start from the seed, signed in again.
-            CloudJobsTests.Gateway.Restart();
-            await TestProgram.Get<ICloudGatewayClient>().DisconnectAsync();
-            await CloudJobsTests.SignIn(MariaToken);
         }
     }
 
