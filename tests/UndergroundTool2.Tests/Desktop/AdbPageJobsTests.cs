@@ -257,30 +257,16 @@ public class AdbPageJobsTests
 
     private sealed record ScrcpyWindow(Process Process, string Arguments);
 
-    /// <summary>The running scrcpy stand-in showing <paramref name="serial"/>.</summary>
+    /// <summary>This run's scrcpy stand-in showing <paramref name="serial"/>.</summary>
     private static async Task<ScrcpyWindow> ScrcpyAsync(string serial)
     {
         ScrcpyWindow? found = null;
         await TestProgram.WaitFor(() =>
         {
-            foreach (var process in Process.GetProcesses())
-            {
-                string[] command;
-                try
-                {
-                    command = File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0', StringSplitOptions.RemoveEmptyEntries);
-                }
-                catch (IOException)
-                {
-                    continue;
-                }
-                if (command.Length > 1 && command[1].EndsWith("platform-tools/linux/scrcpy") && command.Contains(serial))
-                {
-                    found = new ScrcpyWindow(process, string.Join(' ', command[2..]));
-                    return true;
-                }
-            }
-            return false;
+            var (pid, command) = TestProgram.OwnProcesses()
+                .FirstOrDefault(p => p.Command.Length > 1 && p.Command[1].EndsWith("platform-tools/linux/scrcpy") && p.Command.Contains(serial));
+            found = command is null ? null : new ScrcpyWindow(Process.GetProcessById(pid), string.Join(' ', command[2..]));
+            return found is not null;
         });
         return found!;
     }

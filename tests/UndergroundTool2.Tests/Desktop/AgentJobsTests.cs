@@ -1,10 +1,12 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
+using UndergroundTool2.Core;
 using UndergroundTool2.Core.Adb;
 using UndergroundTool2.Core.Cloud;
 using UndergroundTool2.Core.Display;
@@ -126,7 +128,22 @@ public class AgentJobsTests
     public async Task TheGatewaysTeamKeyBecomesTheAdbIdentityOfTheRestartedServer()
     {
         await CloudJobsTests.SignIn(MariaToken);
-        await TestProgram.WaitFor(() => TestProgram.Get<CloudTeamKeyGate>().Check() == CloudTeamKeyStatus.InEffect);
+        var gate = TestProgram.Get<CloudTeamKeyGate>();
+        await TestProgram.WaitFor(() => gate.Check() == CloudTeamKeyStatus.InEffect);
+        // From a computer that holds no team key: cloud off, the key gone and the server restarted without it.
+        var owner = TestProgram.Get<CloudConnectionOwner>();
+        await owner.SetEnabledAsync(false);
+        Directory.Delete(AppPaths.TeamAdbKeyDirectory, recursive: true);
+        await TestProgram.Get<IAdbServerRestart>().RestartAsync();
+        Assert.NotEqual(CloudTeamKeyStatus.InEffect, gate.Check());
+
+        using (var held = new TcpClient("127.0.0.1", 5037))
+        {
+            Assert.Equal(CloudConnectionState.Connected, (await owner.SetEnabledAsync(true)).State);
+            // The key the connect brings restarts the server, which closes every connection as it goes.
+            Assert.Equal(0, await held.GetStream().ReadAsync(new byte[1], new CancellationTokenSource(10_000).Token));
+        }
+        await TestProgram.WaitFor(() => gate.Check() == CloudTeamKeyStatus.InEffect);
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", MariaToken);
         Assert.Equal(await http.GetByteArrayAsync(CloudJobsTests.Gateway.Url + "/team-key"),
@@ -153,8 +170,10 @@ public class AgentJobsTests
         var dialog = Dialog<PairDeviceDialog>()!;
         var pairing = (PairDeviceViewModel)dialog.DataContext!;
 
+        var tunnels = TestProgram.Get<ICloudSessionService>();
         await pairing.StartCommand.ExecuteAsync(null);
         Assert.True(pairing.IsReadyForCode, pairing.Error);
+        Assert.NotEmpty(tunnels.Sessions);
         var shown = File.ReadAllText(Path.Combine(TestProgram.DeviceFolder, "pairing-code")).Trim();
         pairing.Code = ((int.Parse(shown) + 1) % 1_000_000).ToString("D6");
         await pairing.PairCommand.ExecuteAsync(null);
@@ -168,7 +187,7 @@ public class AgentJobsTests
         Assert.Contains("Paired with 127.0.0.1", DeviceLog());
         dialog.Hide();
         await TestProgram.WaitFor(() => Dialog<PairDeviceDialog>() is null);
-        await TestProgram.WaitFor(() => TestProgram.Get<ICloudBridgeService>().Sessions.Count == 0);
+        await TestProgram.WaitFor(() => tunnels.Sessions.Count == 0);
     }
 
     [AvaloniaFact]
@@ -304,42 +323,7 @@ public class AgentJobsTests
 
     /// <summary>The agent's encoder: the ffmpeg of this run's device stand-in drawing the screen.</summary>
     private static int Encoder() =>
-        Directory.GetDirectories("/proc").Select(dir => int.TryParse(Path.GetFileName(dir), out var pid) ? pid : 0)
-            .Where(pid => pid > 0 && ReadCommandLine(pid).StartsWith("/usr/bin/ffmpeg") && ReadCommandLine(pid).Contains("zerolatency")
-                && IsMine(pid)).Max();
-
-    /// <summary>Whether the process descends from this test run (other runs on the machine have their own device stand-ins).</summary>
-    private static bool IsMine(int pid)
-    {
-        for (var depth = 0; pid > 1 && depth < 10; depth++)
-        {
-            try
-            {
-                pid = int.Parse(File.ReadLines($"/proc/{pid}/status").First(line => line.StartsWith("PPid:"))[5..].Trim());
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                return false;
-            }
-            if (pid == Environment.ProcessId)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
-    private static string ReadCommandLine(int pid)
-    {
-        try
-        {
-            return File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ');
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            return "";
-        }
-    }
+        TestProgram.OwnProcesses().Where(p => p.Command[0] == "/usr/bin/ffmpeg" && p.Command.Contains("zerolatency")).Max(p => p.Pid);
 
     private static void Signal(string signal, int pid)
     {

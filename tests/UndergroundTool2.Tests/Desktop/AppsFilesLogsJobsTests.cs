@@ -177,8 +177,11 @@ public class AppsFilesLogsJobsTests
         Assert.Equal(logs.Lines[0], await TestProgram.Window.Clipboard!.TryGetTextAsync());
         logs.SelectedLines.Clear();
 
+        // Stop ends the adb logcat the stream reads.
+        Assert.Contains(TestProgram.OwnProcesses(), p => p.Command.Contains("logcat"));
         logs.StopStreamCommand.Execute(null);
         Assert.False(logs.IsStreaming);
+        await TestProgram.WaitFor(() => !TestProgram.OwnProcesses().Any(p => p.Command.Contains("logcat")));
         logs.ClearViewCommand.Execute(null);
         Assert.Empty(logs.Lines);
         logs.Filter = "";

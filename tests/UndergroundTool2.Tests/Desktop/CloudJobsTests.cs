@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Notifications;
 using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.Hosting;
 using UndergroundTool2.Core.Adb;
@@ -145,7 +146,11 @@ public class CloudJobsTests : IDisposable
         Assert.True(row.CanConnect);
         Assert.Contains("maria", page.ConnectionStatus);
 
+        // The refresh reads the list again: the status line it writes is back, and the row is the same one.
+        await TestProgram.WaitFor(() => !page.Busy);
+        page.ConnectionStatus = "";
         await page.RefreshCommand.ExecuteAsync(null);
+        Assert.Contains("maria", page.ConnectionStatus);
         Assert.Same(row, page.Groups.Single(g => g.Name == "Workbench").Devices.Single());
 
         page.Filter = "phone";
@@ -290,6 +295,7 @@ public class CloudJobsTests : IDisposable
         Assert.Contains("Lab tablet", enrol.MintedSummary);
         await enrol.CopyLinkCommand.ExecuteAsync(null);
         Assert.True(enrol.LinkCopied);
+        Assert.Equal(enrol.Link, await TestProgram.Window.Clipboard!.TryGetTextAsync());
         Assert.Contains("\"name\":\"Lab tablet\"", await Fetch(enrol.Link!));
         dialog.Hide();
         await TestProgram.WaitFor(() => !IsShown<EnrollDeviceDialog>());
@@ -431,6 +437,7 @@ public class CloudJobsTests : IDisposable
         Assert.StartsWith("ut2.", token);
         await users.CopyBearerCommand.ExecuteAsync(null);
         Assert.Equal("Copied.", users.CopyStatus);
+        Assert.Equal(token, await TestProgram.Window.Clipboard!.TryGetTextAsync());
         users.ShowListCommand.Execute(null);
         Assert.Equal("", users.Bearer);
         await TestProgram.WaitFor(() => users.Users.Any(row => row.Name == "olga" && row.DisplayName == "Olga"));

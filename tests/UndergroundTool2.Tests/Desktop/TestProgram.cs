@@ -213,6 +213,53 @@ public static class TestProgram
         }
     }
 
+    /// <summary>
+    /// The processes that descend from this test run, with their command lines (other runs on the machine have their own
+    /// programs and device stand-ins).
+    /// </summary>
+    public static IEnumerable<(int Pid, string[] Command)> OwnProcesses()
+    {
+        foreach (var dir in Directory.GetDirectories("/proc"))
+        {
+            if (int.TryParse(Path.GetFileName(dir), out var pid) && DescendsFromThisRun(pid))
+            {
+                string[] command;
+                try
+                {
+                    command = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0', StringSplitOptions.RemoveEmptyEntries);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    continue;
+                }
+                if (command.Length > 0)
+                {
+                    yield return (pid, command);
+                }
+            }
+        }
+    }
+
+    private static bool DescendsFromThisRun(int pid)
+    {
+        for (var depth = 0; pid > 1 && depth < 10; depth++)
+        {
+            try
+            {
+                pid = int.Parse(File.ReadLines($"/proc/{pid}/status").First(line => line.StartsWith("PPid:"))[5..].Trim());
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+            if (pid == Environment.ProcessId)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
     private static string FindRepoRoot() =>
         typeof(TestProgram).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
             .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "RepoRoot").Value!;
