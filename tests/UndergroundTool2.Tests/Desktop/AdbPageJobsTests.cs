@@ -189,14 +189,9 @@ public class AdbPageJobsTests
 
     private static async Task<AdbPageViewModel> AdbPageAsync()
     {
-        var window = TestProgram.Window;
         var monitor = TestProgram.Get<IDeviceMonitorService>();
-        // After the window's own first navigation, which would otherwise land on top of this one.
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is not null
-            && monitor.ActiveDevice is { Serial: Serial, State: DeviceConnectionState.Online });
-        var item = window.RootNavigation.MenuItems.OfType<FANavigationViewItem>().Single(i => Equals(i.Tag, typeof(AdbPage)));
-        window.RootNavigation.SelectedItem = item;
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is AdbPage);
+        await TestProgram.WaitFor(() => monitor.ActiveDevice is { Serial: Serial, State: DeviceConnectionState.Online });
+        await TestProgram.ShowPage<AdbPage>();
         var adb = TestProgram.Get<AdbPageViewModel>();
         await TestProgram.WaitFor(() => !adb.IsBusy);
         return adb;

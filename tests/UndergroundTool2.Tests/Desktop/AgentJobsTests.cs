@@ -276,13 +276,9 @@ public class AgentJobsTests
         await TestProgram.WaitFor(() => !monitor.Devices.Any(d => d.Serial.StartsWith("127.0.0.1:")));
     }
 
-    private static async Task<TViewModel> PageAsync<TPage, TViewModel>() where TViewModel : notnull
+    private static async Task<TViewModel> PageAsync<TPage, TViewModel>() where TPage : Control where TViewModel : notnull
     {
-        var window = TestProgram.Window;
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is not null);
-        window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.Concat(window.RootNavigation.FooterMenuItems)
-            .OfType<FANavigationViewItem>().Single(item => Equals(item.Tag, typeof(TPage)));
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is TPage);
+        await TestProgram.ShowPage<TPage>();
         return TestProgram.Get<TViewModel>();
     }
 

@@ -371,15 +371,9 @@ public class AppsFilesLogsJobsTests
 
     private static async Task<T> PageAsync<TPage, T>() where TPage : Control where T : notnull
     {
-        var window = TestProgram.Window;
         var monitor = TestProgram.Get<IDeviceMonitorService>();
         await TestProgram.WaitFor(() => monitor.ActiveDevice?.State == DeviceConnectionState.Online);
-        // The window opens on its first page; a page chosen before that lands would be replaced by it.
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is Control { IsLoaded: true });
-        var item = window.RootNavigation.MenuItems.OfType<FANavigationViewItem>().Single(i => Equals(i.Tag, typeof(TPage)));
-        window.RootNavigation.SelectedItem = item;
-        // The page loads its data once it is in the window; until then a command would race that load.
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is TPage { IsLoaded: true });
+        await TestProgram.ShowPage<TPage>();
         return TestProgram.Get<T>();
     }
 

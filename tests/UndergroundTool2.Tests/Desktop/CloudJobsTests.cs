@@ -643,11 +643,8 @@ public class CloudJobsTests : IDisposable
     internal static async Task<CloudPageViewModel> OpenCloudPage(string token)
     {
         await SignIn(token);
-        var window = TestProgram.Window;
         await ServiceMode();
-        window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.OfType<FANavigationViewItem>()
-            .Single(item => Equals(item.Tag, typeof(CloudPage)));
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is CloudPage);
+        await TestProgram.ShowPage<CloudPage>();
         var page = TestProgram.Get<CloudPageViewModel>();
         await TestProgram.WaitFor(() => page.IsLocked && page.Groups.Any(group => group.Devices.Any(row => row.Name == "Bench phone")));
         return page;

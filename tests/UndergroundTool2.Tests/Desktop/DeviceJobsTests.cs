@@ -121,7 +121,7 @@ public class DeviceJobsTests
     [AvaloniaFact]
     public async Task HowToEnableAdbOpensItsHelpWhileNoDeviceIsThere()
     {
-        var page = await ShowPageAsync<DevicePage>();
+        var page = await TestProgram.ShowPage<DevicePage>();
         var viewModel = TestProgram.Get<DevicePageViewModel>();
         TestProgram.RunAdb("kill-server");
         await TestProgram.WaitFor(() => viewModel.ShowEnableAdbHelp);
@@ -247,21 +247,10 @@ public class DeviceJobsTests
     private static async Task<PropertiesPageViewModel> ShowPropertiesAsync()
     {
         await SelectCableAsync();
-        await ShowPageAsync<PropertiesPage>();
+        await TestProgram.ShowPage<PropertiesPage>();
         var properties = TestProgram.Get<PropertiesPageViewModel>();
         await TestProgram.WaitFor(() => properties.Properties.Count > 0);
         return properties;
-    }
-
-    private static async Task<T> ShowPageAsync<T>() where T : Control
-    {
-        var window = TestProgram.Window;
-        // The window opens on its first page; a page chosen before that lands would be replaced by it.
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is Control { IsLoaded: true });
-        window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.OfType<FANavigationViewItem>()
-            .Single(item => Equals(item.Tag, typeof(T)));
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is T { IsLoaded: true });
-        return (T)window.ContentFrame.Content!;
     }
 
     /// <summary>Opens the WLAN dialog from the device bar's "Connect over WLAN" entry, as a user does.</summary>

@@ -45,7 +45,7 @@ public class SettingsGuideUpdateJobsTests
     public async Task UpdateCheckAtStartupAnnouncesTheFeedsVersionAndOpensTheUpdatesCard()
     {
         var shown = TestProgram.Toasts.Count;
-        await PageAsync<DevicePage>();
+        await TestProgram.ShowPage<DevicePage>();
         // Short enough that the Updates card starts below the fold.
         TestProgram.Window.Height = TestProgram.Window.MinHeight;
         await ScrolledAsync(() => TestProgram.Window.ContentFrame.Bounds.Height < TestProgram.Window.MinHeight - 50);
@@ -105,7 +105,7 @@ public class SettingsGuideUpdateJobsTests
     [AvaloniaFact]
     public async Task ChoosesWhereCapturedFilesGo()
     {
-        var page = await PageAsync<SettingsPage>();
+        var page = await TestProgram.ShowPage<SettingsPage>();
         var settings = TestProgram.Get<ISettingsService>();
         var before = settings.Settings.OutputDirectory;
         var chosen = Directory.CreateTempSubdirectory("ut2-captures-").FullName;
@@ -129,7 +129,7 @@ public class SettingsGuideUpdateJobsTests
     [AvaloniaFact]
     public async Task SwitchesThemeAndDebugLoggingAndOpensTheLogFolder()
     {
-        var page = await PageAsync<SettingsPage>();
+        var page = await TestProgram.ShowPage<SettingsPage>();
         var viewModel = TestProgram.Get<SettingsPageViewModel>();
         var theme = page.GetLogicalDescendants().OfType<ComboBox>().Single();
 
@@ -178,7 +178,7 @@ public class SettingsGuideUpdateJobsTests
     [AvaloniaFact]
     public async Task AServicePasswordIsRefusedAndTheOptionsStayLocked()
     {
-        await PageAsync<SettingsPage>();
+        await TestProgram.ShowPage<SettingsPage>();
         // The Settings page never shows its service options card; the password dialog is the one the program builds,
         // over its main window, as that card's Unlock and the cloud gate show it.
         Assert.False(TestProgram.Get<SettingsPageViewModel>().IsServiceOptionsCardVisible);
@@ -204,7 +204,7 @@ public class SettingsGuideUpdateJobsTests
     [AvaloniaFact]
     public async Task ChecksForUpdatesNow()
     {
-        var page = await PageAsync<SettingsPage>();
+        var page = await TestProgram.ShowPage<SettingsPage>();
         var updates = TestProgram.Get<UpdateCoordinator>();
         // The check at startup has had its turn (the same coordinator serves both).
         await TestProgram.WaitFor(() => updates.Phase is not (UpdatePhase.Unchecked or UpdatePhase.Checking));
@@ -226,7 +226,7 @@ public class SettingsGuideUpdateJobsTests
     public async Task ShowsTheUpdatesNotesAndUpdateNowRunsToPkexec()
     {
         InterFont();
-        var page = await PageAsync<SettingsPage>();
+        var page = await TestProgram.ShowPage<SettingsPage>();
         var updates = TestProgram.Get<UpdateCoordinator>();
         await TestProgram.WaitFor(() => updates.Phase == UpdatePhase.Available);
         await TestProgram.WaitFor(() => FindButton(page, "What's in 1.1.0") is { IsEffectivelyVisible: true });
@@ -289,7 +289,7 @@ public class SettingsGuideUpdateJobsTests
     public async Task AboutShowsTheVersionReleaseNotesAndLicences()
     {
         InterFont();
-        var page = await PageAsync<SettingsPage>();
+        var page = await TestProgram.ShowPage<SettingsPage>();
         Assert.Contains(page.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Version " + AppInfo.Version);
 
         Click(page, "Release notes");
@@ -309,7 +309,7 @@ public class SettingsGuideUpdateJobsTests
     {
         InterFont();
         var window = TestProgram.Window;
-        await PageAsync<SettingsPage>();
+        await TestProgram.ShowPage<SettingsPage>();
 
         window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
         var guide = await GuideAsync();
@@ -428,17 +428,6 @@ public class SettingsGuideUpdateJobsTests
 
     /// <summary>The settings as the file on disk holds them.</summary>
     private static AppSettings Saved() => new SettingsService(AppPaths.SettingsFile, NullLogger<SettingsService>.Instance).Settings;
-
-    private static async Task<T> PageAsync<T>() where T : Control
-    {
-        var window = TestProgram.Window;
-        // The window's first load selects the first page itself.
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is not null);
-        window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.Concat(window.RootNavigation.FooterMenuItems)
-            .OfType<FANavigationViewItem>().First(item => Equals(item.Tag, typeof(T)));
-        await TestProgram.WaitFor(() => window.ContentFrame.Content is T);
-        return (T)window.ContentFrame.Content!;
-    }
 
     /// <summary>The toast titled <paramref name="title"/> among those shown after the first <paramref name="since"/>.</summary>
     private static async Task<Notification> ToastAsync(string title, int since)

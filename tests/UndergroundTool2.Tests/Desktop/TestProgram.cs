@@ -105,6 +105,19 @@ public static class TestProgram
 
     public static T Get<T>() where T : notnull => Start().Services.GetRequiredService<T>();
 
+    /// <summary>Opens the sidebar's page <typeparamref name="T"/>, as a user's click on it does, and waits until it is in the window.</summary>
+    public static async Task<T> ShowPage<T>() where T : Control
+    {
+        var window = Window;
+        // The window opens on its first page; a page chosen before that lands would be replaced by it.
+        await WaitFor(() => window.ContentFrame.Content is Control { IsLoaded: true });
+        window.RootNavigation.SelectedItem = window.RootNavigation.MenuItems.Concat(window.RootNavigation.FooterMenuItems)
+            .OfType<FluentAvalonia.UI.Controls.FANavigationViewItem>().Single(item => Equals(item.Tag, typeof(T)));
+        // The page loads its data once it is in the window; until then a command would race that load.
+        await WaitFor(() => window.ContentFrame.Content is T { IsLoaded: true });
+        return (T)window.ContentFrame.Content!;
+    }
+
     /// <summary>Lets the UI thread run until <paramref name="condition"/> holds.</summary>
     public static async Task WaitFor(Func<bool> condition, int seconds = 30)
     {
