@@ -1023,9 +1023,9 @@ public sealed partial class AdbService : IAdbService
         // pkill, not killall: busybox's killall exits nonzero when there is nothing to kill,
         // which would throw before the file could be pulled.
         await ExecuteShellAsync(serial, "pkill -2 screenrecord; sleep 1", cancellationToken).ConfigureAwait(false);
-        // Signalling the recorder is what asks it to finish, not what makes it finish, so the file
-        // is waited on before it is pulled.
-        await processRunner.RunAsync(AppPaths.AdbExe, $"-s {serial} shell \"while [ ! -f {ScreenRecordDevicePath} ]; do sleep 1; done\"",
+        // Signalling the recorder is what asks it to finish, not what makes it finish, so its exit
+        // (the file is complete only then) is waited on before the file is pulled.
+        await processRunner.RunAsync(AppPaths.AdbExe, $"-s {serial} shell \"while pgrep screenrecord >/dev/null; do sleep 1; done\"",
             timeout: TimeSpan.FromSeconds(30), cancellationToken: cancellationToken).ConfigureAwait(false);
         // PullAsync throws when the pull fails, so the device copy is removed only after it has
         // been pulled.

@@ -222,15 +222,15 @@ internal static class DumpsysPackageParser
 
         foreach (var raw in block[start..].Split('\n').Skip(1))
         {
-            var line = raw.Trim();
-            // Any line that is not a bare permission name, including a blank line or the next
-            // header, ends the list.
-            if (!Regex.IsMatch(line, @"^[\w.]+$"))
+            // Any line that is not a permission name, bare or with an annotation such as
+            // ": restricted=true" after it, ends the list; a blank line or the next header does.
+            var line = Regex.Match(raw.Trim(), @"^([\w.]+)(: .*)?$");
+            if (!line.Success)
             {
                 yield break;
             }
 
-            yield return line;
+            yield return line.Groups[1].Value;
         }
     }
 

@@ -57,9 +57,9 @@ public sealed record ApkManifest(string Package, long VersionCode, string? Versi
 		entryStream.CopyTo(buffer);
 
 		try { return Parse(buffer.ToArray()); }
-		catch (ArgumentOutOfRangeException)
+		catch (Exception ex) when (ex is ArgumentOutOfRangeException or IndexOutOfRangeException or OverflowException)
 		{
-			// An index pointing past a pool another pointer said was empty: a
+			// An index or offset pointing past a pool, or a count no pool can hold: a
 			// damaged manifest, reported like every other way of being damaged.
 			throw new InvalidDataException("Its AndroidManifest.xml is damaged.");
 		}

@@ -647,8 +647,7 @@ public sealed class CloudBridgeService : ICloudBridgeService, IDisposable
     private string? FarSideReason(string sessionId)
     {
         var reason = TakeReason(sessionId);
-        // "clientGone" is dropped so the generic drop wording is used in its place. Note that
-        // RaiseDropped calls TakeReason directly and does not apply this filter.
+        // "clientGone" is dropped so the generic drop wording is used in its place.
         return reason == "clientGone" ? null : reason;
     }
 
@@ -667,7 +666,7 @@ public sealed class CloudBridgeService : ICloudBridgeService, IDisposable
 
         // Taken once and kept: the diagnostic and the display below both need
         // it.
-        var reason = TakeReason(session.SessionId);
+        var reason = FarSideReason(session.SessionId);
         _logger.LogWarning(
             "Cloud bridge for {Device} ({Serial}) dropped: {Reason}; the device gave {OfflineReason}",
             device.Name,

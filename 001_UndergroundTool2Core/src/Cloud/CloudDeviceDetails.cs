@@ -179,14 +179,14 @@ public static class CloudDeviceDetails
     /// <summary>
     /// Whether the device stays reachable over the network. Shown only when
     /// the device has network adb and has said whether it can hold wireless
-    /// debugging; the grant is offered only while the device is online.
+    /// debugging; the grant is offered only while the device is online and not disabled.
     /// </summary>
     private static CloudDetailRow? StaysReachable(CloudDevice device, CloudGrantButton? grant) =>
         device is null || device.HasNoNetworkAdb || device.CanHoldWirelessDebugging is null ? null
         : device.CanHoldWirelessDebugging == true
             ? new CloudDetailRow(StaysReachableLabel, Yes)
             : new CloudDetailRow(StaysReachableLabel, No,
-                device.Online ? grant : null);
+                device.Online && !device.Disabled ? grant : null);
 
     /// <summary>
     /// Whitespace counts as unknown, so a device reporting "  " gets no row.

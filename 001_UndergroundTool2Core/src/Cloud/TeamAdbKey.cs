@@ -23,7 +23,8 @@ public static class TeamAdbKey
 	{
 		// Both variables are set because auto-connect and discovery are controlled separately.
 		// They only affect an adb server started by this process after this call.
-		Environment.SetEnvironmentVariable(MdnsAutoConnectVariable, string.Empty);
+		// "0" turns auto-connect off; an empty value would remove the variable and leave adb's default.
+		Environment.SetEnvironmentVariable(MdnsAutoConnectVariable, "0");
 		Environment.SetEnvironmentVariable(MdnsVariable, "0");
 		logger.LogDebug("adb mDNS discovery disabled; only devices this tool connects will appear");
 	}

@@ -24,6 +24,9 @@ public sealed class InputSession : IDisposable
     /// </summary>
     private readonly SemaphoreSlim _writing = new(1, 1);
     private readonly CancellationTokenSource _reading = new();
+    /// <summary>Hello is several fields wide, so it is read and replaced whole under this.</summary>
+    private readonly Lock _helloLock = new();
+    private InputHello _hello;
 
     private InputSession(AdbServiceStream stream, InputHello hello)
     {
@@ -35,7 +38,11 @@ public sealed class InputSession : IDisposable
     }
 
     /// <summary>What the device said about itself, updated in place when it re-speaks — see the type.</summary>
-    public InputHello Hello { get; private set; }
+    public InputHello Hello
+    {
+        get { lock (_helloLock) return _hello; }
+        private set { lock (_helloLock) _hello = value; }
+    }
 
     /// <summary>Raised on the reader's thread when the device re-speaks. Subscribers that touch the UI
     /// have to marshal onto its thread themselves.</summary>

@@ -61,9 +61,9 @@ public static class FlashPlan
     public static bool IsHh86(string model) => model.Contains(Hh86, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// True when the model has a flash sequence the in-app flasher supports: legacy HH83/HH85.
+    /// True when the model has a flash sequence the in-app flasher supports: legacy HH83/HH85 or HH86.
     /// </summary>
-    public static bool IsFlashSupported(string model) => IsLegacyModel(model);
+    public static bool IsFlashSupported(string model) => IsLegacyModel(model) || IsHh86(model);
 
     /// <summary>Every <see cref="FlashScope"/> that has a sequence for the model.</summary>
     public static IEnumerable<FlashScope> ScopesFor(string model) =>

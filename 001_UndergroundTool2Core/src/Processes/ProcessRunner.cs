@@ -187,6 +187,13 @@ public sealed class ProcessRunner : IProcessRunner
             cancellationToken.ThrowIfCancellationRequested();
             throw new TimeoutException($"'{Path.GetFileName(fileName)} {arguments}' timed out after {timeout}");
         }
+        catch
+        {
+            // Any other failure, such as an output file that cannot be written, leaves the child's
+            // output unread, so it is killed too rather than left blocked past this call.
+            TryKill(process, fileName);
+            throw;
+        }
 
         // Belt-and-braces for the output-read race: the streams are closed by the time the
         // process has exited, but wait for the reader's flush with a hard cap so it can never hang.

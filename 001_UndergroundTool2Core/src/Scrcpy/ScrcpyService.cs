@@ -87,7 +87,8 @@ public sealed class ScrcpyService : IScrcpyService
 
         window.Exited += (_, _) =>
         {
-            _windows.TryRemove(serial, out _);
+            // Only this window's own entry: a newer Launch for the serial may already have replaced it.
+            _windows.TryRemove(new KeyValuePair<string, Process>(serial, window));
 
             // An unreadable code comes back as 0, so that exit can never count as failed to open.
             var exitCode = ReadExitCode(window);

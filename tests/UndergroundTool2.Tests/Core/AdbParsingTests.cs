@@ -30,6 +30,7 @@ public class AdbParsingTests
             requested permissions:
               android.permission.INTERNET
               android.permission.CAMERA
+              android.permission.ACCESS_BACKGROUND_LOCATION: restricted=true
               android.permission.READ_CONTACTS
             install permissions:
               android.permission.INTERNET: granted=true
@@ -52,13 +53,13 @@ public class AdbParsingTests
         Assert.Equal([".MainActivity"], details.Activities);
         Assert.Equal([".NotesProvider"], details.Providers);
         Assert.Equal(
-            ["android.permission.INTERNET", "android.permission.CAMERA", "android.permission.READ_CONTACTS"],
+            ["android.permission.INTERNET", "android.permission.CAMERA", "android.permission.ACCESS_BACKGROUND_LOCATION", "android.permission.READ_CONTACTS"],
             details.Permissions.Select(p => p.Name));
         var camera = details.Permissions[1];
         Assert.True(camera.IsChangeable);
         Assert.False(camera.Granted);
         Assert.False(details.Permissions[0].IsChangeable);
-        Assert.False(details.Permissions[2].IsChangeable);
+        Assert.False(details.Permissions[3].IsChangeable);
     }
 
     [Theory]

@@ -15,9 +15,10 @@ public class FastbootRulesTests
     [InlineData(FlashScope.Boot, "HH83", "brady", "aboot boot recovery dtbo splash")]
     [InlineData(FlashScope.System, "HH85", null, "system vendor persist userdata cache mdtp vbmeta")]
     [InlineData(FlashScope.Super, "HH83", null, "")]
-    [InlineData(FlashScope.All, "HH86", null, "")]
+    [InlineData(FlashScope.All, "HH86", "Brady", "boot_a boot_b dtbo_a dtbo_b vbmeta_a vbmeta_b vbmeta_system product recovery splash system system_ext userdata vendor")]
+    [InlineData(FlashScope.Super, "hh86", null, "abl_a abl_b boot_a boot_b dtbo_a dtbo_b vbmeta_a vbmeta_b vbmeta_system super recovery userdata splash")]
     [InlineData(FlashScope.All, "", null, "")]
-    public void FlashPlan_LegacyModelsOnly_SplashDroppedForBradyAlone(FlashScope scope, string model, string? brand, string partitions)
+    public void FlashPlan_LegacyAndHh86Models_SplashDroppedForBradyLegacyAlone(FlashScope scope, string model, string? brand, string partitions)
     {
         Assert.Equal(partitions, string.Join(' ', FlashPlan.For(scope, model, brand).Select(step => step.Partition)));
         Assert.Equal(partitions.Length > 0, FlashPlan.ScopesFor(model).Contains(scope));
@@ -82,7 +83,7 @@ public class FastbootRulesTests
     [InlineData("fw.zip", "HH83", typeof(FileNotFoundException), "The firmware package is missing: vbmeta.img")]
     [InlineData("fw.tar.gz", "HH83", typeof(FileNotFoundException), "The firmware package is missing: vbmeta.img")]
     [InlineData("fw.rar", "HH83", typeof(NotSupportedException), "Unsupported firmware package format")]
-    [InlineData("fw.zip", "HH86", typeof(NotSupportedException), "No flash sequence for All on HH86.")]
+    [InlineData("fw.zip", "HH99", typeof(NotSupportedException), "No flash sequence for All on HH99.")]
     public async Task FirmwareFlash_RefusesBeforeAnythingIsFlashed(string name, string model, Type refusal, string message)
     {
         var files = FlashPlan.For(FlashScope.All, FlashPlan.Hh83, "nid").Select(s => s.File).Where(file => file != "vbmeta.img");
