@@ -250,7 +250,8 @@ public partial class SettingsPageViewModel : ObservableObject
     private async Task ProbeCloudGatewayAsync(CancellationToken cancellationToken)
     {
         Uri? probed = CloudProtocol.ParseBaseUrl(CloudGatewayUrl);
-        string? token = Blank(CloudUserToken);
+        // Stripped as Save strips it, so the probe tests the token that Save would keep.
+        string? token = Blank(StripNonToken(CloudUserToken));
         // A blank token stops here before the note is cleared, so the previous note stays on
         // screen with the warning.
         if (token is null)

@@ -101,6 +101,12 @@ public class CloudJobsTests : IDisposable
         settings.CloudUserToken = "nobody.knows.this";
         await settings.ProbeCloudGatewayCommand.ExecuteAsync(null);
         await TestProgram.WaitFor(() => Toasted("Cloud", "refused the token: This gateway does not know that token."));
+        // A token pasted with its quotes and line break is tested as Save would keep it.
+        var toasts = TestProgram.Toasts.Count;
+        settings.CloudUserToken = $"\"{AdminToken}\"\n";
+        await settings.ProbeCloudGatewayCommand.ExecuteAsync(null);
+        await TestProgram.WaitFor(() => TestProgram.Toasts.Skip(toasts).Any(t => t.Message?.Contains(" the token") == true));
+        Assert.Contains("accepted the token", TestProgram.Toasts.Skip(toasts).First(t => t.Message?.Contains(" the token") == true).Message);
         settings.CloudGatewayUrl = "http://127.0.0.1:8799";
         await settings.ProbeCloudGatewayCommand.ExecuteAsync(null);
         await TestProgram.WaitFor(() => Toasted("Cloud", "did not answer"));
