@@ -38,9 +38,10 @@ public sealed unsafe class H264Decoder : IDisposable
         Height = height;
     }
 
-    public int Width { get; }
+    /// <summary>The size of the pictures decoded last; the stream's header size until the first one.</summary>
+    public int Width { get; private set; }
 
-    public int Height { get; }
+    public int Height { get; private set; }
 
     /// <summary>
     /// Loads FFmpeg and opens an H.264 decoder for the stream's size, primed with the codec
@@ -163,6 +164,11 @@ public sealed unsafe class H264Decoder : IDisposable
             {
                 throw new InvalidOperationException($"The decoder failed to produce a frame ({Describe(received)}).");
             }
+
+            // A new codec configuration may have changed the size (the handset rotated), so the
+            // size is the picture's own rather than the header's.
+            Width = _frame->width;
+            Height = _frame->height;
 
             // A skipped frame still counts as received; drew stays false if every frame was
             // skipped.

@@ -888,7 +888,13 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
     private bool Present(H264Decoder decoder, DisplayFrame frame)
     {
 	// Each surface is created lazily at the decoder's size when it is first used and then reused.
-	// A later size change in the decoder does not recreate it.
+	// After a size change in the decoder (the handset rotated or changed resolution) a surface of
+	// the old size is disposed on the UI thread, after the posts that may still show it, and made anew.
+	if (_surfaces[_next] is { } stale && stale.PixelSize != new Avalonia.PixelSize(decoder.Width, decoder.Height))
+	{
+	    _surfaces[_next] = null;
+	    dispatcher.Post(stale.Dispose);
+	}
 	_surfaces[_next] ??= new WriteableBitmap(
 	    new Avalonia.PixelSize(decoder.Width, decoder.Height),
 	    new Avalonia.Vector(96, 96),
@@ -902,7 +908,9 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
 	    drew = decoder.TryDecode(frame.Payload, buffer);
 	}
 
-	if (!drew)
+	// A picture that changed the decoder's size was clipped to this surface, so it is not shown;
+	// the next one is drawn into a surface of the new size.
+	if (!drew || surface.PixelSize != new Avalonia.PixelSize(decoder.Width, decoder.Height))
 	{
 	    return false;
 	}
