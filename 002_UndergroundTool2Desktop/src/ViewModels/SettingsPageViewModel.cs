@@ -587,6 +587,7 @@ public partial class SettingsPageViewModel : ObservableObject
         OnPropertyChanged(nameof(IsUpdateWorking));
         OnPropertyChanged(nameof(HasUpdateNotes));
         OnPropertyChanged(nameof(UpdateNotesLabel));
+        OnPropertyChanged(nameof(AvailableUpdate));
         // Both commands' CanExecute depend on the phase, so they are re-queried along with the
         // properties above.
         CheckUpdatesCommand.NotifyCanExecuteChanged();
