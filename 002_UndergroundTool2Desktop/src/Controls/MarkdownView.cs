@@ -122,7 +122,7 @@ public sealed class MarkdownView : StackPanel
                     // starting at offset 40 records (40, 19).
                     owner.AddLink(autoStart, offset - autoStart, autolink.Url);
                     break;
-                case LinkInline link:
+                case LinkInline link when !link.IsImage:
                     var linkSpan = Styled(new Span(), "guideLink");
                     into.Add(linkSpan);
                     var linkStart = offset;
