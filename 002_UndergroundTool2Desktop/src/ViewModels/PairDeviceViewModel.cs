@@ -189,6 +189,8 @@ public sealed partial class PairDeviceViewModel : ObservableObject
                 if (_abandoned) break;
 
                 await Task.Delay(TimeSpan.FromSeconds(1.5));
+                // A dialog dismissed during the pause gets no new tunnel, and so no prompt on the device.
+                if (_abandoned) break;
                 await OpenTunnelAsync(device);
                 // OpenTunnelAsync leaves _session null when it fails or is abandoned. That case
                 // ends the loop and keeps the error from the pairing failure.
