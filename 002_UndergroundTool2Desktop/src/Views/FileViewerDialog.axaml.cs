@@ -71,7 +71,7 @@ public partial class FileViewerDialog : FAContentDialog
         DialogSizing.TrackWindowSize(this, ViewerRoot, 0.78, 0.65);
     }
 
-    /// <summary>Relative to the last loaded text, not the last save.</summary>
+    /// <summary>Relative to the text last loaded or saved: a save records its text in the file.</summary>
     private bool IsDirty => (ContentBox.Text ?? "") != _file.Text;
 
     /// <summary>
@@ -167,8 +167,8 @@ public partial class FileViewerDialog : FAContentDialog
         finally
         {
             _saving = false;
-            // IsDirty compares against the loaded text, so after a save the button stays enabled
-            // while the text still differs.
+            // A save records its text as the file's, so after one the button stays enabled only
+            // while the text was edited again or the save failed.
             IsPrimaryButtonEnabled = CanSave;
         }
     }
