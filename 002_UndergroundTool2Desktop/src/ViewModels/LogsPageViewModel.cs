@@ -506,10 +506,11 @@ public partial class LogsPageViewModel : PageViewModelBase, IDisposable
 
     public void Dispose()
     {
-        // Disposal does not go through EndStream; a continuation that posts afterward finds
-        // _streamCts unchanged, but nothing is reset here.
+        // Disposal does not go through EndStream; the source is cleared, so a continuation that
+        // posts afterward finds it gone and returns instead of cancelling the disposed one.
         _streamCts?.Cancel();
         _streamCts?.Dispose();
+        _streamCts = null;
         _flushTimer.Stop();
     }
 

@@ -189,6 +189,31 @@ public class AppsFilesLogsJobsTests
     }
 
     [AvaloniaFact]
+    public async Task AStreamRunningWhenThePageIsDisposedEndsWithoutAFault()
+    {
+        var logs = await PageAsync<LogsPage, LogsPageViewModel>();
+        var faults = new List<Exception>();
+        Avalonia.Threading.DispatcherUnhandledExceptionEventHandler onFault = (_, e) => faults.Add(e.Exception);
+        Avalonia.Threading.Dispatcher.UIThread.UnhandledException += onFault;
+        try
+        {
+            logs.StartStreamCommand.Execute(null);
+            await TestProgram.WaitFor(() => TestProgram.OwnProcesses().Any(p => p.Command.Contains("logcat")));
+
+            // As the program's end disposes it: the stream's adb logcat ends, and its end is posted afterwards.
+            logs.Dispose();
+            await TestProgram.WaitFor(() => !TestProgram.OwnProcesses().Any(p => p.Command.Contains("logcat")));
+            await Task.Delay(1000);
+
+            Assert.Empty(faults);
+        }
+        finally
+        {
+            Avalonia.Threading.Dispatcher.UIThread.UnhandledException -= onFault;
+        }
+    }
+
+    [AvaloniaFact]
     public async Task ClearsTheDevicesLog()
     {
         var logs = await PageAsync<LogsPage, LogsPageViewModel>();
