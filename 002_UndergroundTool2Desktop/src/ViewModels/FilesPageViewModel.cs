@@ -873,6 +873,14 @@ public partial class FilesPageViewModel : PageViewModelBase
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to list files in {Path}", path);
+            // The rows still on show are the folder before's, and would be acted on as this one's.
+            if (version == _listVersion)
+            {
+                Files.Clear();
+                SelectedFiles.Clear();
+                OnSelectionChanged();
+            }
+
             Status = $"Could not read {path}";
         }
     }
