@@ -175,7 +175,7 @@ public partial class FilesPageViewModel : PageViewModelBase
     private bool CanPull() => CanAct() && SelectedFiles.Count > 0;
     private bool CanOpenFile() => CanAct() && SelectedFiles.Count == 1;
     private bool CanDeleteFiles() => CanAct() && SelectedFiles.Count > 0;
-    private bool CanDeleteDirectory() => CanAct() && SelectedDirectory != null && SelectedDirectory.Path != "/";
+    private bool CanDeleteDirectory() => CanAct() && SelectedDirectory?.Parent != null;
 
     /// <summary>Re-evaluates selection-dependent commands after the view updates <see cref="SelectedFiles"/>.</summary>
     public void OnSelectionChanged()
