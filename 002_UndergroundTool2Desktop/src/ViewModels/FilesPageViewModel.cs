@@ -516,6 +516,8 @@ public partial class FilesPageViewModel : PageViewModelBase
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to pull files for a drag");
+            // The files pulled before the failure are not the selection, so nothing is dragged.
+            local.Clear();
         }
 
         Status = local.Count == 0 ? "Could not prepare the drag" : $"{local.Count} file{(local.Count == 1 ? "" : "s")} ready · drop to copy";
