@@ -175,7 +175,7 @@ public partial class FilesPageViewModel : PageViewModelBase
     private bool CanPull() => CanAct() && SelectedFiles.Count > 0;
     private bool CanOpenFile() => CanAct() && SelectedFiles.Count == 1;
     private bool CanDeleteFiles() => CanAct() && SelectedFiles.Count > 0;
-    private bool CanDeleteDirectory() => CanAct() && SelectedDirectory != null && SelectedDirectory.Path != "/";
+    private bool CanDeleteDirectory() => CanAct() && SelectedDirectory?.Parent != null;
 
     /// <summary>Re-evaluates selection-dependent commands after the view updates <see cref="SelectedFiles"/>.</summary>
     public void OnSelectionChanged()
@@ -516,6 +516,8 @@ public partial class FilesPageViewModel : PageViewModelBase
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to pull files for a drag");
+            // The files pulled before the failure are not the selection, so nothing is dragged.
+            local.Clear();
         }
 
         Status = local.Count == 0 ? "Could not prepare the drag" : $"{local.Count} file{(local.Count == 1 ? "" : "s")} ready · drop to copy";
@@ -873,6 +875,14 @@ public partial class FilesPageViewModel : PageViewModelBase
         catch (Exception ex)
         {
             Logger.LogWarning(ex, "Failed to list files in {Path}", path);
+            // The rows still on show are the folder before's, and would be acted on as this one's.
+            if (version == _listVersion)
+            {
+                Files.Clear();
+                SelectedFiles.Clear();
+                OnSelectionChanged();
+            }
+
             Status = $"Could not read {path}";
         }
     }
