@@ -152,6 +152,13 @@ public partial class DevicePageViewModel : ObservableObject
 
             if (device?.State == DeviceConnectionState.Online)
             {
+                // Another unit's rows, headline and hardware go first, so a load that fails
+                // leaves none of them under this unit's connection summary.
+                if (_loadedSerial != device.Serial)
+                {
+                    ShowDisconnected(device.Serial, "");
+                }
+
                 // Clearing guidance before loading hides the disconnected explanation as soon as
                 // the unit is authorized, even while properties are still loading.
                 Guidance = null;
@@ -167,13 +174,6 @@ public partial class DevicePageViewModel : ObservableObject
                 // repeated events reuse what is already shown.
                 if (_loadedSerial != device.Serial || !HasProperties)
                 {
-                    // Another unit's rows, headline and hardware go first, so a load that fails
-                    // leaves none of them under this unit's connection summary.
-                    if (_loadedSerial != device.Serial)
-                    {
-                        ShowDisconnected(device.Serial, "");
-                        Guidance = null;
-                    }
                     await LoadPropertiesAsync(device.Serial);
                 }
 
