@@ -140,8 +140,18 @@ public class AgentJobsTests
         using (var held = new TcpClient("127.0.0.1", 5037))
         {
             Assert.Equal(CloudConnectionState.Connected, (await owner.SetEnabledAsync(true)).State);
-            // The key the connect brings restarts the server, which closes every connection as it goes.
-            Assert.Equal(0, await held.GetStream().ReadAsync(new byte[1], new CancellationTokenSource(10_000).Token));
+            // The key the connect brings restarts the server, which closes every connection as it goes:
+            // an orderly close, or a reset when the server goes down before it has closed them.
+            int read;
+            try
+            {
+                read = await held.GetStream().ReadAsync(new byte[1], new CancellationTokenSource(10_000).Token);
+            }
+            catch (IOException error) when (error.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionReset })
+            {
+                read = 0;
+            }
+            Assert.Equal(0, read);
         }
         await TestProgram.WaitFor(() => gate.Check() == CloudTeamKeyStatus.InEffect);
         using var http = new HttpClient();
