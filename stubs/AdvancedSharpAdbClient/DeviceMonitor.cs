@@ -39,6 +39,8 @@ public sealed class DeviceMonitor(IAdbSocket socket, ILogger<DeviceMonitor>? log
         }
         await socket.SendAdbRequestAsync("host:track-devices-l", cancellationToken).ConfigureAwait(false);
         await socket.ReadAdbResponseAsync(cancellationToken).ConfigureAwait(false);
+        // The server's first list is read before StartAsync returns, so Devices already holds it for the caller.
+        Update(DeviceData.ParseList(await AdbSocket.ReadStringAsync(socket.Socket.GetStream(), cancellationToken).ConfigureAwait(false)));
         IsRunning = true;
         _ = Task.Run(ReadLoopAsync, CancellationToken.None);
     }
