@@ -1249,7 +1249,7 @@ public sealed partial class AdbService : IAdbService
     /// Wraps the value in single quotes and rewrites each embedded quote as '\'' (close, escaped
     /// quote, reopen), so "it's" becomes 'it'\''s' and reaches the shell as one literal word.
     /// </summary>
-    private static string EscapeShellArgument(string path) => $"'{path.Replace("'", @"'\''")}'";
+    private static string EscapeShellArgument(string value) => $"'{value.Replace("'", @"'\''")}'";
 
     /// <summary>
     /// `adb shell` exits zero for pm's refusals and for am's whether or not a component resolved,

@@ -9,15 +9,15 @@ public sealed class DeviceTextFile
     /// <param name="serial">The device the file is on.</param>
     /// <param name="path">The absolute path of the file on the device.</param>
     /// <param name="text">The decoded content.</param>
-    /// <param name="Baseline">The state the file was read at; null for a file not yet created.</param>
-    public DeviceTextFile(string serial, string path, DecodedText text, DeviceFileState? Baseline)
+    /// <param name="baseline">The state the file was read at; null for a file not yet created.</param>
+    public DeviceTextFile(string serial, string path, DecodedText text, DeviceFileState? baseline)
     {
         Serial = serial;
         Path = path;
         Text = text.Text;
         Format = text.Format;
         NotEditable = text.NotEditable;
-        this.Baseline = Baseline;
+        Baseline = baseline;
     }
 
     public string Serial { get; }

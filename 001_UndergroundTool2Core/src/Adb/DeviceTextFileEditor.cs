@@ -1,6 +1,6 @@
 namespace UndergroundTool2.Core.Adb;
 
-/// <summary>Opens a device file for text editing and saves it back (§43.5, §44.5).</summary>
+/// <summary>Opens a device file for text editing and saves it back.</summary>
 ///
 /// <remarks>
 ///   <para>
@@ -43,12 +43,12 @@ public sealed class DeviceTextFileEditor
             throw new InvalidOperationException(DeviceListingText.NotRead(devicePath));
         }
 
-        // Anything that is not a regular file, or is over 262144 bytes (256 KiB), is opened
+        // Anything that is not a regular file, or is over EditableText.MaxBytes (256 KiB), is opened
         // read-only as a preview of at most that many bytes instead of being pulled whole.
-        if (!state.IsRegularFile || state.Size > 262144L)
+        if (!state.IsRegularFile || state.Size > EditableText.MaxBytes)
         {
             // Only the head is shown; a NUL byte in it marks the file as binary.
-            var head = await this.adb.ReadFileAsync(serial, devicePath, 262144, cancellationToken);
+            var head = await this.adb.ReadFileAsync(serial, devicePath, EditableText.MaxBytes, cancellationToken);
             // A non-regular file reports NotRegularFile even when small; TooLarge applies only to
             // regular files past the limit.
             var reason = state.IsRegularFile ? NotEditableReason.TooLarge : NotEditableReason.NotRegularFile;
@@ -89,7 +89,7 @@ public sealed class DeviceTextFileEditor
     ///
     /// <returns>The new file; its baseline is unset, so saving it does not overwrite.</returns>
     public static DeviceTextFile CreateNew(string serial, string devicePath) =>
-        new(serial, devicePath, new DecodedText(string.Empty, TextFormat.NewFile, NotEditable: null), Baseline: null);
+        new(serial, devicePath, new DecodedText(string.Empty, TextFormat.NewFile, NotEditable: null), baseline: null);
 
     /// <summary>Saves <paramref name="text"/> over the opened file.</summary>
     ///

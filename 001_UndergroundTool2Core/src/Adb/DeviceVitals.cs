@@ -1,6 +1,6 @@
 namespace UndergroundTool2.Core.Adb;
 
-/// <summary>A point-in-time reading of a device's battery, storage, and boot state (§43.9).</summary>
+/// <summary>A point-in-time reading of a device's battery, storage, and boot state.</summary>
 ///
 /// <remarks>
 ///   <para>
@@ -10,7 +10,7 @@ namespace UndergroundTool2.Core.Adb;
 ///   </para>
 ///   <para>
 ///     These are all global reads — nothing here has a per-user meaning, unlike the
-///     settings in §43.10.
+///     settings.
 ///   </para>
 /// </remarks>
 public sealed record DeviceVitals

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace UndergroundTool2.Core.Adb;
 
-/// <summary>Parses the text the details query runs over a package (§43.6).</summary>
+/// <summary>Parses the text the details query runs over a package.</summary>
 ///
 /// <remarks>
 ///   <para>
@@ -64,10 +64,10 @@ internal static class DumpsysPackageParser
         foreach (var line in duOutput.Split('\n'))
         {
             var trimmed = line.TrimStart();
-            var kiloBytes = trimmed.IndexOfAny([' ', '\t']);
+            var separator = trimmed.IndexOfAny([' ', '\t']);
             // A line whose first token is not a number, such as an error message, is skipped
             // instead of failing the sum.
-            if (kiloBytes > 0 && long.TryParse(trimmed[..kiloBytes], out var size))
+            if (separator > 0 && long.TryParse(trimmed[..separator], out var size))
             {
                 total += size;
             }

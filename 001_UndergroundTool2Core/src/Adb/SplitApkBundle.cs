@@ -41,12 +41,12 @@ public sealed record SplitApkBundle(ApkManifest Base, IReadOnlyList<string> File
         if (bases.Count > 1) throw new InvalidDataException(Path.GetFileName(bases[1].Path) + " is a second base APK.");
         var @base = bases[0].Manifest;
 
-        foreach (var (f, p) in parts)
+        foreach (var (f, manifest) in parts)
         {
-            if (p.Package != @base.Package)
-                throw new InvalidDataException($"{Path.GetFileName(f)} belongs to {p.Package}, not {@base.Package}.");
-            if (p.VersionCode != @base.VersionCode)
-                throw new InvalidDataException($"{Path.GetFileName(f)} is version code {p.VersionCode}, not {@base.VersionCode}.");
+            if (manifest.Package != @base.Package)
+                throw new InvalidDataException($"{Path.GetFileName(f)} belongs to {manifest.Package}, not {@base.Package}.");
+            if (manifest.VersionCode != @base.VersionCode)
+                throw new InvalidDataException($"{Path.GetFileName(f)} is version code {manifest.VersionCode}, not {@base.VersionCode}.");
         }
 
         // The base goes first: readers of this bundle's parts take element 0 as the base.

@@ -171,8 +171,8 @@ public sealed record CloudDevice
   /// </summary>
   public bool HasNoNetworkAdb =>
     int.TryParse(AndroidRelease, System.Globalization.NumberStyles.None,
-      System.Globalization.CultureInfo.InvariantCulture, out var apiLevel) &&
-    apiLevel < FirstReleaseWithWirelessDebugging;
+      System.Globalization.CultureInfo.InvariantCulture, out var release) &&
+    release < FirstReleaseWithWirelessDebugging;
 
   /// <summary>Online, adb reachable, not in use and not disabled.</summary>
   public bool IsAvailable => Online && AdbdReachable && InUseBy is null && Disabled is false;

@@ -186,7 +186,7 @@ public sealed class CloudSessionService : ICloudSessionService, IAsyncDisposable
 		using JsonDocument document = JsonDocument.Parse(reply);
 		// Only an explicit "attached" reply lets the session go on; any other type fails
 		// StartAsync, which then frees the listener and socket.
-		if (CloudProtocol.TypeOf(document.RootElement) != "attached")
+		if (CloudProtocol.TypeOf(document.RootElement) != CloudProtocol.AttachedType)
 		{
 			throw new CloudGatewayException("The gateway did not attach the session's data socket.");
 		}

@@ -83,10 +83,9 @@ public static class CloudTeamKey
 			SetOwnerOnly(installed);
 
 			// A stale .pub from the personal key must not sit beside the team key.
-			string publicKey = installed + ".pub";
 			// File.Delete does nothing when the .pub is absent, so this is harmless on a first
 			// install.
-			File.Delete(publicKey);
+			File.Delete(installed + ".pub");
 
 			logger.LogInformation("Team key installed as adb identity");
 			return true;
@@ -133,8 +132,7 @@ public static class CloudTeamKey
 			// personal key still backed up.
 			File.Delete(backup);
 
-			string publicKey = installed + ".pub";
-			File.Delete(publicKey);
+			File.Delete(installed + ".pub");
 
 			logger.LogInformation("Personal adb key restored from backup");
 		}

@@ -46,7 +46,7 @@ public sealed class CloudTokenRotation
         {
             return new CloudRotationOutcome(
                 CloudRotationResult.Refused,
-                "This gateway does not support user management. It is running an older build than this application.",
+                CloudUserText.NoUserManagement,
                 SessionsEnded: 0,
                 Token: null);
         }
@@ -57,7 +57,7 @@ public sealed class CloudTokenRotation
         {
             return new CloudRotationOutcome(
                 CloudRotationResult.Refused,
-                "No gateway address is saved, so there is nothing to regenerate the token against.",
+                CloudUserText.NoGatewayToRotateAgainst,
                 SessionsEnded: 0,
                 Token: null);
         }
@@ -84,7 +84,7 @@ public sealed class CloudTokenRotation
         {
             return new CloudRotationOutcome(
                 CloudRotationResult.Rotated,
-                "This computer is already using it. Any computer that was signed in as you is signed out until you give it this token.",
+                CloudUserText.Rotated,
                 sessionsEnded,
                 bearer.Token);
         }
@@ -115,7 +115,7 @@ public sealed class CloudTokenRotation
             await gateway.DisconnectAsync().ConfigureAwait(false);
             return new CloudRotationOutcome(
                 CloudRotationResult.SignedOut,
-                "This computer is signed out of the cloud. The gateway address or token is empty, so any open session has ended.",
+                CloudUserText.SignedOut,
                 dropped,
                 Token: null);
         }

@@ -30,8 +30,7 @@ public sealed record CloudOrphanGroupsMessage : CloudControlMessage
 public sealed record CloudResolveOrphanGroupMessage : CloudControlMessage
 {
     /// <summary>
-    /// Names the staging group to act on; the shown code gives no rule tying it to an entry of a
-    /// CloudOrphanGroupsMessage list.
+    /// Names the group to act on.
     /// </summary>
     public required Guid GroupId { get; init; }
     public required CloudOrphanAction Action { get; init; }

@@ -14,9 +14,9 @@ public static class SyntheticFileRoots
 	/// </summary>
 	public static IReadOnlyList<string> All { get; } =
 	[
-		"/sdcard",
+		Shared,
 		AgentFiles,
-		"/data/local/tmp"
+		Tmp
 	];
 
 	public const string Shared = "/sdcard";

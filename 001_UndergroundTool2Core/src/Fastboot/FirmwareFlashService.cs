@@ -23,7 +23,7 @@ public sealed class FirmwareFlashService : IFirmwareFlashService
 
     // Brand splashes live in the platform-tools images folder as <brand>-splash.img.
     private static string SplashImage(string brand) =>
-        Path.Combine(AppPaths.PlatformToolsDirectory!, "images", brand + "-splash.img");
+        Path.Combine(AppPaths.PlatformToolsDirectory, "images", brand + "-splash.img");
 
     /// <inheritdoc />
     public async Task FlashAsync(FlashRequest request, IProgress<FlashProgress> progress)

@@ -24,7 +24,7 @@ public static class GuideSearch
         var hits = new List<(GuideSearchResult Result, int Heading)>();
         foreach (var chapter in catalog.Visible(serviceMode))
         {
-            if (chapter.Id == "release-notes") continue;
+            if (chapter.Id == GuideCatalog.ReleaseNotesId) continue;
             foreach (var section in chapter.Sections)
             {
                 // Every term must appear in the section, though each may be in either the heading
