@@ -114,10 +114,7 @@ public sealed unsafe class H264Decoder : IDisposable
             ffmpeg.av_packet_free(&packet);
             ffmpeg.av_frame_free(&frame);
 
-            // The field is readonly-free here but avcodec_free_context needs an address to null,
-            // hence the local copy.
-            var leaked = context;
-            ffmpeg.avcodec_free_context(&leaked);
+            ffmpeg.avcodec_free_context(&context);
             throw;
         }
     }

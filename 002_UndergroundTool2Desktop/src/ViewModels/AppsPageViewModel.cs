@@ -478,7 +478,7 @@ public partial class AppsPageViewModel : PageViewModelBase
             Status = "Checking " + Path.GetFileName(file) + "…";
             // Unpacking runs off the UI thread. The token only stops the task from starting; an
             // unpack already running goes on to the end.
-            var bundle = await Task.Run(() => SplitApkBundle.Unpack(file, staging, 4294967296L), token);
+            var bundle = await Task.Run(() => SplitApkBundle.Unpack(file, staging, SplitApkBundle.MaxUnpackedBytes), token);
             var app = AppActionText.Bundle(bundle.Base, bundle.Files.Count);
 
             Status = "Installing " + app + "…";

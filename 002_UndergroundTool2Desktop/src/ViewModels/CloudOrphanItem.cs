@@ -15,7 +15,7 @@ public sealed partial class CloudOrphanItem : ObservableObject
     /// A change of target also raises CanTransfer, so the transfer button updates with the
     /// selection.
     /// </summary>
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanTransfer))]
     private CloudTransferTarget? _transferTarget;
 

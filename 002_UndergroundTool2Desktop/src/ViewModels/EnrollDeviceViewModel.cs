@@ -15,7 +15,7 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
 {
     private readonly ICloudGatewayClient gateway;
     private readonly ICloudOnboardingService onboarding;
-    private readonly IDeviceMonitorService dbgMonitor;
+    private readonly IDeviceMonitorService monitor;
     private readonly IClipboardService clipboard;
     private readonly IUiDispatcher dispatcher;
     private readonly ILogger<EnrollDeviceViewModel> logger;
@@ -84,7 +84,7 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
     {
         this.gateway = gateway;
         this.onboarding = onboarding;
-        this.dbgMonitor = monitor;
+        this.monitor = monitor;
         this.clipboard = clipboardService;
         this.dispatcher = dispatcher;
         this.logger = logger;
@@ -149,8 +149,8 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
         {
             // Both events share one delegate, so both unsubscriptions must happen before the field
             // is cleared.
-            dbgMonitor.DevicesChanged -= _cableChanged;
-            dbgMonitor.ActiveDeviceChanged -= _cableChanged;
+            monitor.DevicesChanged -= _cableChanged;
+            monitor.ActiveDeviceChanged -= _cableChanged;
             _cableChanged = null;
         }
     }
@@ -168,8 +168,8 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
         // The lambda is kept in a field because removing a new lambda in Cancel would not match
         // this delegate and the handler would stay subscribed.
         _cableChanged = (_, _) => QueueRefresh();
-        dbgMonitor.DevicesChanged += _cableChanged;
-        dbgMonitor.ActiveDeviceChanged += _cableChanged;
+        monitor.DevicesChanged += _cableChanged;
+        monitor.ActiveDeviceChanged += _cableChanged;
     }
 
     /// <summary>Marshal a <see cref="RefreshAttachedDevice" /> onto the UI thread, latched to one queued at a time.</summary>
@@ -204,7 +204,7 @@ public sealed partial class EnrollDeviceViewModel : ObservableObject
     /// </remarks>
     private void RefreshAttachedDevice()
     {
-        DeviceInfo? device = dbgMonitor.ActiveDevice;
+        DeviceInfo? device = monitor.ActiveDevice;
         AttachedSerial = device is not null
             && device.State == DeviceConnectionState.Online
             && !device.IsWireless

@@ -504,12 +504,12 @@ public partial class FilesPageViewModel : PageViewModelBase
 
                 // `adb pull` recreates the device file's leaf name inside the destination.
                 var leaf = devicePath[(devicePath.TrimEnd('/').LastIndexOf('/') + 1)..].TrimEnd('/');
-                var local1 = Path.Combine(staging, leaf);
+                var localPath = Path.Combine(staging, leaf);
                 // Only files that actually landed are offered; a folder or a pull that wrote
                 // nothing is left out of the drag.
-                if (File.Exists(local1))
+                if (File.Exists(localPath))
                 {
-                    local.Add(local1);
+                    local.Add(localPath);
                 }
             }
         }
@@ -775,7 +775,7 @@ public partial class FilesPageViewModel : PageViewModelBase
             {
                 var root = new DirectoryNode(synthetic, null, LoadChildrenAsync, synthetic);
                 Roots.Add(root);
-                if (synthetic == "/sdcard/Android/data/com.soltalin.adbcloud.agent/files")
+                if (synthetic == SyntheticFileRoots.Landing)
                 {
                     syntheticDefault = root;
                 }

@@ -133,7 +133,7 @@ public partial class PropertiesPageViewModel : PageViewModelBase
         // SelectedProperties; without a selection the visible Properties list is written as-is.
         var rows = isSelection
             ? SelectedProperties.ToList()
-            : (IReadOnlyList<DeviceProperty>)Properties;
+            : Properties;
         try
         {
             var path = await _filePicker.SaveFileAsync(

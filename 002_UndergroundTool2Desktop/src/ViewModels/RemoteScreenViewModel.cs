@@ -346,11 +346,10 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
     {
 	try
 	{
-	    InputSession input = await InputSession.OpenAsync(
+	    _input = await InputSession.OpenAsync(
 		adbServerEndPoint,
 		serial,
 		cancellationToken).ConfigureAwait(false);
-	    _input = input;
 	    // Subscribed before the touch check, so the disposal below has to leave the handler
 	    // attached to a session that is dropped at once.
 	    _input.CapabilitiesChanged += OnCapabilitiesChanged;

@@ -789,11 +789,11 @@ public partial class SettingsPageViewModel : ObservableObject
     /// </summary>
     private static string Redact(string token)
     {
-        // A dot at index 0 gives sign 0, which fails the test, so a token starting with a dot
+        // A dot at index 0 gives dotIndex 0, which fails the test, so a token starting with a dot
         // shows only the mask. Everything after the dot is masked, so "ab12.xyz" shows as
         // "ab12.••••••••" and "ab12" with no dot shows "••••••••".
-        int sign = token.IndexOf('.', StringComparison.Ordinal);
-        return sign > 0 ? string.Concat(token.AsSpan(0, sign + 1), Secret.AsSpan()) : Secret;
+        int dotIndex = token.IndexOf('.', StringComparison.Ordinal);
+        return dotIndex > 0 ? string.Concat(token.AsSpan(0, dotIndex + 1), Secret.AsSpan()) : Secret;
     }
 
     /// <summary>Blank input means "clear it"; anything else is trimmed.</summary>
