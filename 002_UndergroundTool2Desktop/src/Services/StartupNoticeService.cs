@@ -104,7 +104,7 @@ public sealed class StartupNoticeService : IHostedService
                 toastService.ShowPersistentInfo(
                     "What's new",
                     StartupNoticeText.WhatsNew(AppInfo.Version),
-                    () => guide.Show("release-notes", notice.Section.Anchor));
+                    () => guide.Show(GuideCatalog.ReleaseNotesId, notice.Section.Anchor));
                 break;
         }
     }

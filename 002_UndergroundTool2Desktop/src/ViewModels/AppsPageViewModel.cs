@@ -255,7 +255,7 @@ public partial class AppsPageViewModel : PageViewModelBase
     private static List<string> Names(IEnumerable<InstalledPackage> packages) => packages.Select(p => p.Name).ToList();
 
     // The package of the agent that carries a cloud session
-    private static bool IsAgent(InstalledPackage package) => package.Name == "com.soltalin.adbcloud.agent";
+    private static bool IsAgent(InstalledPackage package) => package.Name == AgentPackage.Name;
 
     // Acting on the agent would end the session that carries these commands, so it is refused while a bridge is open
     private async Task<bool> RefusedForTheAgentAsync(string title, IReadOnlyList<InstalledPackage> packages)
@@ -299,7 +299,7 @@ public partial class AppsPageViewModel : PageViewModelBase
         var serial = OnlineSerial ?? throw new InvalidOperationException("The device is not online.");
 
         // Revoking from the agent would sever the connection that is carrying these calls, so it is refused while the bridge is open
-        if (!grant && packageName == "com.soltalin.adbcloud.agent" && CarryingBridge() is { } bridge)
+        if (!grant && packageName == AgentPackage.Name && CarryingBridge() is { } bridge)
             throw new InvalidOperationException(CloudPackageText.WouldEndTheConnection(bridge.Device.Name));
 
         if (grant)
@@ -391,7 +391,7 @@ public partial class AppsPageViewModel : PageViewModelBase
         {
             if (files.Any(IsBundle))
             {
-                await DialogService.ShowErrorAsync("Install APK", "An .apks needs the device's own adb. The agent can hand Android one APK file only.");
+                await DialogService.ShowErrorAsync("Install APK", CloudPackageText.NoSplitApps);
                 return;
             }
             await AskToInstallAsync(bridge, serial, files);
@@ -433,7 +433,7 @@ public partial class AppsPageViewModel : PageViewModelBase
         // Several files are refused as a whole, not trimmed to the first one.
         if (files.Count > 1)
         {
-            await DialogService.ShowErrorAsync("Install APK", "One at a time on this session. Each one opens a confirmation on the handset, and nothing here is told when it has been answered.");
+            await DialogService.ShowErrorAsync("Install APK", CloudPackageText.OneAtATime);
             return;
         }
 
@@ -564,7 +564,7 @@ public partial class AppsPageViewModel : PageViewModelBase
         // A second guard behind CanUninstall's single-item rule for agent sessions.
         if (selected.Count > 1)
         {
-            await DialogService.ShowErrorAsync("Uninstall", "One at a time on this session. Each one opens a confirmation on the handset, and nothing here is told when it has been answered.");
+            await DialogService.ShowErrorAsync("Uninstall", CloudPackageText.OneAtATime);
             return;
         }
 

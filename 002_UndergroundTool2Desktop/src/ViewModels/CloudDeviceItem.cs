@@ -138,7 +138,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
     /// </summary>
     public string? DisconnectExplained => !CanReleaseStrandedSession
         ? null
-        : "The gateway is still holding a session this computer opened, and there is no connection left behind it. Disconnect asks the gateway to end that session and let the device go.";
+        : CloudStrandedSessionText.Explained;
 
     /// <summary>
     /// Whether the device is available and nothing is open to it from here yet.
@@ -238,7 +238,7 @@ public sealed partial class CloudDeviceItem : ObservableObject
 
     /// <summary>What the ask button explains: why it is blocked, or otherwise what it does.</summary>
     public string AskExplained => AskBlockedReason
-        ?? "Ask the owner to allow whichever is missing: screen sharing, remote tapping, or both. A notice appears on their device and opens the agent when they tap it. Allowing it is theirs to do, at the device.";
+        ?? CloudScreenShareText.AskExplained;
 
     /// <summary>What a request that was pressed anyway lands on, if there is one.</summary>
     public string? AskBlockedReason => CloudDeviceHold.Blocks(CloudDeviceVerb.AskTheOwner, Device, Identity);

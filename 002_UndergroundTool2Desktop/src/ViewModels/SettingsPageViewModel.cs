@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using UndergroundTool2.Core;
 using UndergroundTool2.Core.Cloud;
+using UndergroundTool2.Core.Guide;
 using UndergroundTool2.Core.Logging;
 using UndergroundTool2.Core.Security;
 using UndergroundTool2.Core.Settings;
@@ -387,10 +388,9 @@ public partial class SettingsPageViewModel : ObservableObject
     private async Task RotateOwnTokenAsync(CancellationToken cancellationToken)
     {
         if (!await _dialogService.ConfirmAsync(
-                "Regenerate your token?",
-                "The current token stops working immediately and this computer switches to the new one automatically. " +
-                "Any other computer signed in as you will need the new token.",
-                "Regenerate",
+                CloudUserText.RegenerateOwnHeading,
+                CloudUserText.RegeneratingYourOwn,
+                CloudUserText.RegenerateAction,
                 "Cancel").ConfigureAwait(true))
         {
             return;
@@ -414,14 +414,14 @@ public partial class SettingsPageViewModel : ObservableObject
         if (outcome is { Result: CloudRotationResult.Rotated, Token: { Length: > 0 } token })
         {
             await _dialogService.ShowTokenAsync(
-                "Your new token",
+                CloudUserText.RotatedOwnHeading,
                 outcome.Message,
                 token,
                 new TokenDialogText(
-                    "Copy token",
-                    "Copied.",
-                    "There was no window to copy through. Select the token and copy it manually.",
-                    "The clipboard refused. Select the token and copy it manually."))
+                    CloudUserText.CopyTokenAction,
+                    CloudUserText.Copied,
+                    CloudUserText.NoWindowToCopyThrough,
+                    CloudUserText.ClipboardRefused))
                 .ConfigureAwait(true);
         }
         else if (outcome.Result == CloudRotationResult.Rotated)
@@ -486,7 +486,7 @@ public partial class SettingsPageViewModel : ObservableObject
     [RelayCommand]
     private void OpenReleaseNotes()
     {
-        _guide.Show("release-notes");
+        _guide.Show(GuideCatalog.ReleaseNotesId);
     }
 
     /// <summary>

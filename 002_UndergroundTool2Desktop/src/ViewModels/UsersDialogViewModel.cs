@@ -109,7 +109,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         UsersDialogState.Detail => DetailUser?.Name ?? UsersHeading,
         UsersDialogState.NewUser => NewUserHeading,
         UsersDialogState.Bearer => BearerHeading,
-        UsersDialogState.Orphans => "Groups without an owner",
+        UsersDialogState.Orphans => CloudUserText.OrphansHeading,
         UsersDialogState.Remove => RemoveHeading,
         UsersDialogState.Regenerate => RegenerateHeading,
         _ => UsersHeading,
@@ -175,10 +175,10 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         UsersDialogState.List => new FooterShape(NewUserHeading, ShowNewUserCommand, "Close", null, FooterEmphasis.Strong),
         UsersDialogState.Detail => new FooterShape("Back to users", ShowListCommand, "Close", null, FooterEmphasis.None),
         UsersDialogState.NewUser => new FooterShape("Create user", CreateUserCommand, "Cancel", ShowListCommand, FooterEmphasis.Strong),
-        UsersDialogState.Bearer => new FooterShape("Copy token", CopyBearerCommand, "Done", ShowListCommand, FooterEmphasis.Strong),
+        UsersDialogState.Bearer => new FooterShape(CloudUserText.CopyTokenAction, CopyBearerCommand, "Done", ShowListCommand, FooterEmphasis.Strong),
         UsersDialogState.Orphans => new FooterShape("", null, "Later", CloseOrphansCommand, FooterEmphasis.None),
         UsersDialogState.Remove => new FooterShape("Remove", RemoveUserCommand, "Cancel", CancelRemoveCommand, FooterEmphasis.Destructive),
-        UsersDialogState.Regenerate => new FooterShape("Regenerate", ConfirmRegenerateCommand, "Cancel", CancelRegenerateCommand, FooterEmphasis.Strong),
+        UsersDialogState.Regenerate => new FooterShape(CloudUserText.RegenerateAction, ConfirmRegenerateCommand, "Cancel", CancelRegenerateCommand, FooterEmphasis.Strong),
         _ => throw new ArgumentOutOfRangeException(nameof(State), State, null),
     };
 
@@ -332,7 +332,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
             var bearer = await _gateway.CreateUserAsync(name, displayName, NewUserIsAdmin);
             ShowBearer(
                 CloudUserText.BearerFor(name),
-                "Copy this token now. It is shown only once and cannot be retrieved later. If it is lost, regenerate the token and send the new one.",
+                CloudUserText.BearerShownOnce,
                 bearer.Token);
         });
     }
@@ -392,7 +392,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         // ShowList clear it.
         Expect(OrphanReportPurpose.Price, item.User);
         RemoveHeading = CloudUserText.RemoveHeading(item.Name);
-        RemoveWarning = "Checking what this removes…";
+        RemoveWarning = CloudUserText.PricingRemoval;
         IsPriced = false;
         ShowPanel(UsersDialogState.Remove);
         // This call passes no changes. It only prompts the gateway for an orphan report, which
@@ -411,9 +411,9 @@ public sealed partial class UsersDialogViewModel : ObservableObject
         _regenerating = item;
         var caller = _gateway.CurrentUser;
         var isSelf = caller is not null && CloudUserGuards.IsSelf(item.User, caller);
-        RegenerateHeading = isSelf ? "Regenerate your token?" : CloudUserText.RegenerateHeading(item.Name);
+        RegenerateHeading = isSelf ? CloudUserText.RegenerateOwnHeading : CloudUserText.RegenerateHeading(item.Name);
         RegenerateWarning = isSelf
-            ? "The current token stops working immediately and this computer switches to the new one automatically. Any other computer signed in as you will need the new token."
+            ? CloudUserText.RegeneratingYourOwn
             : CloudUserText.RegeneratingSomebodyElse(item.Name);
         ShowPanel(UsersDialogState.Regenerate);
     }
@@ -573,7 +573,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
             var bearer = await _gateway.RotateTokenAsync(item.User.UserId);
             ShowBearer(
                 CloudUserText.BearerFor(name),
-                "Copy this token now. It is shown only once and cannot be retrieved later. If it is lost, regenerate the token and send the new one.",
+                CloudUserText.BearerShownOnce,
                 bearer.Token);
         });
     }
@@ -592,7 +592,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
             }
             else if (outcome.Token is { Length: > 0 } token)
             {
-                ShowBearer("Your new token", outcome.Message, token);
+                ShowBearer(CloudUserText.RotatedOwnHeading, outcome.Message, token);
             }
             else
             {
@@ -617,13 +617,13 @@ public sealed partial class UsersDialogViewModel : ObservableObject
             // and both cases ask the user to copy by hand.
             var copied = await _clipboard.SetTextAsync(Bearer);
             CopyStatus = copied
-                ? "Copied."
-                : "There was no window to copy through. Select the token and copy it manually.";
+                ? CloudUserText.Copied
+                : CloudUserText.NoWindowToCopyThrough;
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not copy a bearer to the clipboard");
-            CopyStatus = "The clipboard refused. Select the token and copy it manually.";
+            CopyStatus = CloudUserText.ClipboardRefused;
         }
     }
 
@@ -755,7 +755,7 @@ public sealed partial class UsersDialogViewModel : ObservableObject
             Users.Clear();
             SelectedUser = null;
             DetailUser = null;
-            Error = "This gateway does not support user management. It is running an older build than this application.";
+            Error = CloudUserText.NoUserManagement;
             LeaveDetailWithoutARow();
             return;
         }
