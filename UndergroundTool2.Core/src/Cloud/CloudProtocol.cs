@@ -92,7 +92,6 @@ public sealed record CloudGroupsMessage : CloudControlMessage
 }
 
 public sealed record CloudGroup
-    : IEquatable<CloudGroup>
 {
     public required Guid GroupId { get; init; }
     public required string Name { get; init; }

@@ -16,7 +16,7 @@ public sealed record DisplayFrame(
     bool IsCodecConfig,
     bool IsKeyFrame,
     long PresentationTimeUs,
-    byte[] Payload) : IEquatable<DisplayFrame>;
+    byte[] Payload);
 
 /// <summary>
 /// Reads a device's screen out of the gateway's display channel: a metadata block (codec, width,

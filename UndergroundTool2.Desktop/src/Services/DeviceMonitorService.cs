@@ -90,13 +90,11 @@ public sealed class DeviceMonitorService : IDeviceMonitorService
         try
         {
             DropMonitor();
-            IDeviceMonitor? monitor = null;
             try
             {
-                monitor = _monitorFactory();
+                var monitor = _monitorFactory();
                 // The handler is bound to this monitor, so a late event from one already replaced is ignored.
-                var started = monitor;
-                EventHandler<DeviceDataNotifyEventArgs> handler = (_, args) => OnAdbDevices(started, args.Devices);
+                EventHandler<DeviceDataNotifyEventArgs> handler = (_, args) => OnAdbDevices(monitor, args.Devices);
                 lock (_gate)
                 {
                     _monitor = monitor;

@@ -70,7 +70,7 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
     /// Whether the stall caption is up, so the next frame knows to take it
     /// down again.
     /// </summary>
-    private Boolean reportedAStall;
+    private bool reportedAStall;
 
     [ObservableProperty]
     private WriteableBitmap? _frame;
@@ -491,22 +491,22 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
     }
 
     /// <summary>Whether an input session is open.</summary>
-    public Boolean CanNavigate => _input is not null;
+    public bool CanNavigate => _input is not null;
 
     /// <summary>Whether the handset offers Back.</summary>
-    public Boolean CanGoBack	=> _input?.Hello.Offers(GlobalActionBack) == true;
+    public bool CanGoBack	=> _input?.Hello.Offers(GlobalActionBack) == true;
 
     /// <summary>Whether the handset offers Home.</summary>
-    public Boolean CanGoHome	=> _input?.Hello.Offers(GlobalActionHome) == true;
+    public bool CanGoHome	=> _input?.Hello.Offers(GlobalActionHome) == true;
 
     /// <summary>Whether the handset offers Recents.</summary>
-    public Boolean CanShowRecents => _input?.Hello.Offers(GlobalActionRecents) == true;
+    public bool CanShowRecents => _input?.Hello.Offers(GlobalActionRecents) == true;
 
     /// <summary>Whether the handset offers the power dialog.</summary>
-    public Boolean CanShowPowerDialog	=> _input?.Hello.Offers(GlobalActionPowerDialog) == true;
+    public bool CanShowPowerDialog	=> _input?.Hello.Offers(GlobalActionPowerDialog) == true;
 
     /// <summary>Whether the handset accepts a request to wake its display.</summary>
-    public Boolean CanWake => _input?.Hello.AcceptsWake == true;
+    public bool CanWake => _input?.Hello.AcceptsWake == true;
 
     /// <summary>Back; see <see cref="CanGoBack" />.</summary>
     [RelayCommand(CanExecute = nameof(CanGoBack))]
