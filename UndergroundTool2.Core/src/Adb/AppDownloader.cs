@@ -50,7 +50,7 @@ public sealed class AppDownloader
     /// </para>
     /// </summary>
     /// <param name="serial">Identifies the device.</param>
-    /// <param name="userId">Which Android user, from <see cref="IAdbService.GetUsersAsync"/>.</param>
+    /// <param name="userId">Which Android user, from <see cref="PackageList.UserId"/>.</param>
     /// <param name="packageName">The app, e.g. <c>org.example.app</c>.</param>
     /// <param name="destinationFolder">Folder for the finished save. Must exist.</param>
     /// <param name="progress">Receives the download state as it advances.</param>

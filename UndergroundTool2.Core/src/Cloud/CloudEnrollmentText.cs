@@ -17,7 +17,7 @@ public static class CloudEnrollmentText
 
     /// <summary>
     /// What an operator is shown when they mint a block of enrollments: who is about to appear, which
-    /// school it lands in, and the consent those devices will be told they got.
+    /// group it lands in, and the consent those devices will be told they got.
     /// </summary>
     public static string Minted(string deviceName, string groupName, CloudConsentPolicy policy)
     {

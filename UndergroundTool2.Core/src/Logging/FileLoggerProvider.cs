@@ -12,7 +12,7 @@ namespace UndergroundTool2.Core.Logging;
 ///    matches what the old C++ tool wrote, so users migrating from it find the same files in the
 ///    same place.
 /// 2) We also want <see cref="MinimumLevel"/> to be runtime-mutable from the UI settings toggle
-///    (Config.DebugMode → <see cref="LogLevel.Debug"/> vs <see cref="LogLevel.Information"/>).
+///    (AppSettings.DebugLoggingEnabled → <see cref="LogLevel.Debug"/> vs <see cref="LogLevel.Information"/>).
 /// </remarks>
 public sealed class FileLoggerProvider : ILoggerProvider
 {
@@ -29,7 +29,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
     }
 
     /// <summary>Minimum level emitted. Defaults to <see cref="LogLevel.Information"/>; flips to
-    /// <see cref="LogLevel.Debug"/> when the user enables Config.DebugMode.</summary>
+    /// <see cref="LogLevel.Debug"/> when the user enables AppSettings.DebugLoggingEnabled.</summary>
     public LogLevel MinimumLevel { get; set; }
 
     public ILogger CreateLogger(string categoryName)

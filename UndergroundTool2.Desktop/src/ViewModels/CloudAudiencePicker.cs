@@ -7,7 +7,7 @@ using UndergroundTool2.Core.Cloud;
 namespace UndergroundTool2.Desktop.ViewModels;
 
 /// <summary>
-/// Выбор состава: либо «все», либо «только я», либо отмеченные галочками.
+/// The choice of audience: everyone, only me, or the people ticked.
 /// </summary>
 public sealed partial class CloudAudiencePicker : ObservableObject
 {
@@ -16,7 +16,7 @@ public sealed partial class CloudAudiencePicker : ObservableObject
 
     public ObservableCollection<CloudAudienceMemberItem> Candidates { get; } = new();
 
-    /// <summary>Выбран ли состав «все».</summary>
+    /// <summary>Whether everyone is the audience.</summary>
     public bool PicksEveryone
     {
         get => Choice == CloudAudienceChoice.Everyone;
@@ -35,7 +35,7 @@ public sealed partial class CloudAudiencePicker : ObservableObject
         set => Pick(value, CloudAudienceChoice.Chosen);
     }
 
-    /// <summary>Id отмеченных галочками кандидатов.</summary>
+    /// <summary>The ids of the ticked candidates.</summary>
     public IReadOnlyList<string> ChosenMembers
     {
         get
@@ -69,7 +69,7 @@ public sealed partial class CloudAudiencePicker : ObservableObject
     }
 
     /// <summary>
-    /// Новый выбор перерисовывает все три переключателя сразу, а не только нажатый.
+    /// A new choice redraws all three switches at once, not only the one pressed.
     /// </summary>
     partial void OnChoiceChanged(CloudAudienceChoice value)
     {
@@ -79,7 +79,7 @@ public sealed partial class CloudAudiencePicker : ObservableObject
     }
 }
 
-/// <summary>Кандидат в состав с переключателем «выбран».</summary>
+/// <summary>A candidate for the audience, with its "chosen" switch.</summary>
 public sealed partial class CloudAudienceMemberItem : ObservableObject
 {
     [ObservableProperty]

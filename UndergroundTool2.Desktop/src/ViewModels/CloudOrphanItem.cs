@@ -6,8 +6,8 @@ using UndergroundTool2.Core.Cloud;
 namespace UndergroundTool2.Desktop.ViewModels;
 
 /// <summary>
-/// Брошенная группа: описание, текст удаления и команды
-/// забрать, передать и удалить.
+/// An orphaned group: its description, its delete text and the commands to
+/// take it over, transfer it and delete it.
 /// </summary>
 public sealed partial class CloudOrphanItem : ObservableObject
 {
@@ -28,7 +28,7 @@ public sealed partial class CloudOrphanItem : ObservableObject
         Targets = System.Array.Empty<CloudTransferTarget>();
     }
 
-    /// <summary>Id брошенной группы.</summary>
+    /// <summary>The orphaned group's id.</summary>
     public System.Guid GroupId { get; }
 
     public string Summary { get; }

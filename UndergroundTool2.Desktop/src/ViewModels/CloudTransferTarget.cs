@@ -1,4 +1,4 @@
 namespace UndergroundTool2.Desktop.ViewModels;
 
-/// <summary>Преподаватель, которому можно передать брошенную группу.</summary>
+/// <summary>A user an orphaned group can be transferred to.</summary>
 public sealed record CloudTransferTarget(string UserId, string Name);

@@ -33,7 +33,7 @@ public partial class FilesPageViewModel : PageViewModelBase
     /// </summary>
     private bool _listingRefused;
 
-    /// <summary>Whether the current folder stands open in the editor.</summary>
+    /// <summary>Whether the current folder was read at all (<see cref="DeviceListing.Opened"/>).</summary>
     private bool _listingOpened;
 
     /// <summary>

@@ -23,8 +23,7 @@ namespace UndergroundTool2.Desktop.Views;
 public partial class UsersDialog : FAContentDialog
 {
     /// <summary>
-    /// Holds the last state at which a panel's footer was applied; the ViewModel is the only source
-    /// of panel state this class reads.
+    /// The dialog's ViewModel, the only source of panel state this class reads.
     /// </summary>
     private readonly UsersDialogViewModel _viewModel;
     private readonly ILogger<UsersDialog> _logger;
