@@ -1,5 +1,6 @@
 using Avalonia;
 using System;
+using UndergroundTool2.Core;
 
 namespace UndergroundTool2.Desktop;
 
@@ -25,7 +26,7 @@ static class Program
             {
                 // Disable the dbus menu which renders the native Linux menu kinda useless
                 UseDBusMenu = false,
-                WmClass = "SoltaLin.UndergroundTool2"
+                WmClass = AppInfo.PackageId
             })
             .LogToTrace();
 }

@@ -19,7 +19,7 @@ public sealed record CloudGrantButton(bool IsGranting = false)
   /// The label follows IsGranting alone; the record keeps no success or failure state, so the host
   /// resets it after the dispatch ends.
   /// </summary>
-  public string Text => IsGranting ? "Granting…" : "Grant";
+  public string Text => IsGranting ? CloudDeviceDetails.Granting : CloudDeviceDetails.Grant;
 
   /// <summary>
   /// Disabled exactly while Text reads "Granting…", so label and enabled state cannot disagree.

@@ -199,7 +199,7 @@ public sealed class FastbootService : IFastbootService
     /// Where firmware packages are extracted, under the user's temp directory.
     /// </summary>
     private static readonly string FirmwareTempDirectory = Path.Combine(
-        Path.GetTempPath(), "UndergroundTool2", "FwFilesTemp");
+        Path.GetTempPath(), AppPaths.AppName, "FwFilesTemp");
 
     /// <summary>
     /// Extracts a firmware package to a temp directory.

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Microsoft.Extensions.Logging;
+using UndergroundTool2.Core;
 using UndergroundTool2.Core.Settings;
 
 namespace UndergroundTool2.Desktop.Services;
@@ -104,7 +105,7 @@ public sealed class OutputFolderService : IOutputFolderService
                 Title = "Choose where captured files are saved",
                 AllowMultiple = false,
                 SuggestedStartLocation = start,
-                SuggestedFileName = "UndergroundTool2",
+                SuggestedFileName = AppPaths.AppName,
             });
 
         if (picked.Count == 0)

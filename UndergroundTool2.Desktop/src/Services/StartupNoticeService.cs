@@ -92,8 +92,8 @@ public sealed class StartupNoticeService : IHostedService
                 // The persistent form stays until dismissed or clicked, as the welcome would
                 // otherwise be missed.
                 toastService.ShowPersistentInfo(
-                    "Welcome",
-                    "New to UndergroundTool 2? Click to open the user guide.",
+                    StartupNoticeText.WelcomeTitle,
+                    StartupNoticeText.Welcome,
                     () => guide.Show(null, null));
                 break;
 
@@ -102,7 +102,7 @@ public sealed class StartupNoticeService : IHostedService
             case StartupNoticeKind.WhatsNew when notice.Section is not null:
                 logger.LogInformation("Announcing what's new in {Version}", AppInfo.Version);
                 toastService.ShowPersistentInfo(
-                    "What's new",
+                    StartupNoticeText.WhatsNewTitle,
                     StartupNoticeText.WhatsNew(AppInfo.Version),
                     () => guide.Show(GuideCatalog.ReleaseNotesId, notice.Section.Anchor));
                 break;

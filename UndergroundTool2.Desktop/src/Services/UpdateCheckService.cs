@@ -79,7 +79,7 @@ public sealed class UpdateCheckService : IHostedService
             if (update is not null)
             {
                 toastService.ShowPersistentInfo(
-                    "Update available",
+                    UpdateStatusText.NoticeTitle,
                     UpdateStatusText.Notice(update.Version),
                     shellViewModel.RequestUpdates);
             }

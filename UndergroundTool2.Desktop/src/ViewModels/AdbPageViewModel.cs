@@ -96,7 +96,7 @@ public partial class AdbPageViewModel : PageViewModelBase
     /// full-screen prompt gives nothing away on its own.
     /// </summary>
     [ObservableProperty]
-    private string _shellTerminal = "No device attached, so there is nothing to type into.";
+    private string _shellTerminal = ShellAttachmentText.NoDevice;
 
     // The two ends are independent on purpose: a lot of WSA / emulator setups serve a port on one
     // side and expect it on another, so the left is where the host listens and the right is where
@@ -314,7 +314,7 @@ public partial class AdbPageViewModel : PageViewModelBase
         // shell may each be what comes back, and the device is what reports it.
         if (serial is null)
         {
-            FeedNotice("waiting for a device");
+            FeedNotice(ShellAttachmentText.WaitingForADevice);
             return;
         }
 
@@ -343,7 +343,7 @@ public partial class AdbPageViewModel : PageViewModelBase
                 _shellSerial = null;
                 session.Dispose();
                 _localInput.Reset();
-                FeedNotice("shell exited");
+                FeedNotice(ShellAttachmentText.Exited);
             }
         });
         // Assigned only after both handlers are attached, so the ReferenceEquals check in Exited

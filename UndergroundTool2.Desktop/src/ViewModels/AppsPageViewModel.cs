@@ -134,7 +134,7 @@ public partial class AppsPageViewModel : PageViewModelBase
 
     // The reason the button sits idle, or null when a selection makes it live. A disabled control swallows its own hover, so the reason has to live somewhere else
     public string? UninstallTip => SelectedPackages.Any(p => p.IsSystem)
-        ? "System apps cannot be uninstalled. Disable it instead."
+        ? AppActionText.SystemAppNotUninstallable
         : null;
 
     private bool CanViewDetails() => CanAct() && SelectedPackages.Count == 1;

@@ -98,8 +98,8 @@ public sealed partial class CloudDeviceItem : ObservableObject
                 // route on offer the owner is the only way; with one, the button is missing only
                 // because no adb session is open yet.
                 return !Routes.Adb
-                    ? "Only the owner can update this one, by opening the app on the handset."
-                    : "Connect over adb first. The install goes over the session.";
+                    ? CloudAgentUpdateText.OwnerMustUpdate
+                    : CloudAgentUpdateText.ConnectToUpdate;
             }
             return null;
         }

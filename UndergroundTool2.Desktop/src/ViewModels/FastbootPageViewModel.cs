@@ -44,7 +44,7 @@ public partial class FastbootPageViewModel : PageViewModelBase
     [ObservableProperty] private bool _areServiceOptionsUnlocked;
 
     /// <summary>Brand names offered for selection.</summary>
-    public IReadOnlyList<string> Brands { get; } = new[] { "", "nid", "Brady" };
+    public IReadOnlyList<string> Brands { get; } = new[] { "", FlashPlan.NordicIdBrand, FlashPlan.BradyBrand };
 
     public ObservableCollection<FastbootVariable> Variables { get; } = new();
 

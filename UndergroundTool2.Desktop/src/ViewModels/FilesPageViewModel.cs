@@ -740,7 +740,7 @@ public partial class FilesPageViewModel : PageViewModelBase
 
         if (!DeviceTextFileEditor.IsValidName(name))
         {
-            _toastService.ShowWarning("New file", "Enter a file name with no slash in it.");
+            _toastService.ShowWarning("New file", DeviceFileText.InvalidName);
             return;
         }
 

@@ -657,7 +657,7 @@ public sealed partial class RemoteScreenViewModel : ObservableObject
 
 	// This counts UTF-8 bytes, not characters. For example, 4090 bytes already built plus "ééé" (6
 	// bytes) makes 4096 and is allowed, while one more "é" makes 4098 and is refused.
-	if (Encoding.UTF8.GetByteCount(printable) + Encoding.UTF8.GetByteCount(_typed.ToString()) > 4096)
+	if (Encoding.UTF8.GetByteCount(printable) + Encoding.UTF8.GetByteCount(_typed.ToString()) > InputMessageWriter.MaxTextBytes)
 	{
 	    return false;
 	}

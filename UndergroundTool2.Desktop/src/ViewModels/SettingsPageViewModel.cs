@@ -551,7 +551,7 @@ public partial class SettingsPageViewModel : ObservableObject
         // handled below.
         if (!await _updates.CheckAsync(cancellationToken).ConfigureAwait(true))
         {
-            _toastService.ShowWarning("Updates", "Could not check for updates. See the app log.");
+            _toastService.ShowWarning(UpdateStatusText.ToastTitle, UpdateStatusText.CheckFailed);
             return;
         }
 
@@ -561,7 +561,7 @@ public partial class SettingsPageViewModel : ObservableObject
         // it.
         if (message is not null)
         {
-            _toastService.ShowSuccess("Updates", message);
+            _toastService.ShowSuccess(UpdateStatusText.ToastTitle, message);
         }
     }
 
@@ -575,7 +575,7 @@ public partial class SettingsPageViewModel : ObservableObject
         // coordinator's change events.
         if (!await _updates.UpdateNowAsync(cancellationToken).ConfigureAwait(true))
         {
-            _toastService.ShowWarning("Updates", "The update could not be installed. See the app log.");
+            _toastService.ShowWarning(UpdateStatusText.ToastTitle, UpdateStatusText.UpdateFailed);
         }
     }
 

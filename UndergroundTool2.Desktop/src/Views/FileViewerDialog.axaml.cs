@@ -122,7 +122,7 @@ public partial class FileViewerDialog : FAContentDialog
         {
             args.Cancel = true;
             _discardArmed = true;
-            ShowNotice("Unsaved changes. Click Close again to discard them.", warning: true);
+            ShowNotice(DeviceFileText.UnsavedChanges, warning: true);
         }
     }
 
@@ -153,7 +153,7 @@ public partial class FileViewerDialog : FAContentDialog
                     break;
                 // Every outcome other than Saved is reported as a change on the device.
                 default:
-                    ShowNotice("This file changed on the device after you opened it. Click Save again to overwrite it.",
+                    ShowNotice(DeviceFileText.ChangedOnDevice,
                         warning: true);
                     break;
             }
